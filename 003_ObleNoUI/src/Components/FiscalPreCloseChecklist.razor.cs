@@ -142,10 +142,10 @@ public class FiscalPreCloseChecklist : ComponentBase
     /// </summary>
     private static string StatusLabel(FiscalPreCloseStatus status) => status switch
     {
-        FiscalPreCloseStatus.Ok => "Correcto",
-        FiscalPreCloseStatus.Info => "Informativo",
+        FiscalPreCloseStatus.Ready => "Correcto",
+        FiscalPreCloseStatus.Information => "Informativo",
         FiscalPreCloseStatus.Warning => "Revisar",
-        FiscalPreCloseStatus.Blocking => "Bloquea cierre",
+        FiscalPreCloseStatus.Blocked => "Bloquea cierre",
         _ => "No evaluado"
     };
 }

@@ -152,10 +152,10 @@ public class FiscalPreCloseRetainedEvidence : WorkflowComponent
         if (current is not null)
         {
             // Concept details have no source-specific list, yet the title still names the source.
-            var title = $"{(current.Kind == IvaDetailKind.Concept ? "Conceptos" : "Integración")} · {current.Field.Label} · {current.Direction} · {(current.Source == IvaIntegrationSource.IngressEgress ? "Ingresos-Egresos" : "Pagos")}";
+            var title = $"{(current.Kind == IvaDetailKind.Concept ? "Conceptos" : "Integración")} · {current.Field.Label} · {current.Direction} · {(current.Source == IvaIntegrationSource.Income ? "Ingresos-Egresos" : "Pagos")}";
             if (current.Kind == IvaDetailKind.Concept)
                 RenderExplorer(builder, 52, concepts, title, ConceptDocument, CloseDetail, ConceptPreview);
-            else if (current.Source == IvaIntegrationSource.IngressEgress)
+            else if (current.Source == IvaIntegrationSource.Income)
                 RenderExplorer(builder, 60, incomeDetail, title, IncomeDocument, CloseDetail);
             else
                 RenderExplorer(builder, 65, paymentDetail, title, PaymentDocument, CloseDetail);
@@ -196,8 +196,8 @@ public class FiscalPreCloseRetainedEvidence : WorkflowComponent
         // Opens on top of the IEPS drawer and reuses the lists that OpenIeps already filtered.
         if (iepsSource is IvaIntegrationSource source)
         {
-            var title = "Integración · IEPS retenido · " + (source == IvaIntegrationSource.IngressEgress ? "Ingresos-Egresos" : "Pagos");
-            if (source == IvaIntegrationSource.IngressEgress)
+            var title = "Integración · IEPS retenido · " + (source == IvaIntegrationSource.Income ? "Ingresos-Egresos" : "Pagos");
+            if (source == IvaIntegrationSource.Income)
                 RenderExplorer(builder, 91, iepsIncome, title, IepsIncomeDocument, CloseIepsDetail);
             else
                 RenderExplorer(builder, 96, iepsPayments, title, IepsPaymentDocument, CloseIepsDetail);
@@ -322,7 +322,7 @@ public class FiscalPreCloseRetainedEvidence : WorkflowComponent
         detail = value;
         if (value.Kind == IvaDetailKind.Concept)
             return RunAsync(async () => concepts = await Service.ConceptsAsync(view.Filter, value, NewRequest()));
-        if (value.Source == IvaIntegrationSource.IngressEgress)
+        if (value.Source == IvaIntegrationSource.Income)
             incomeDetail = view.Incomes.Where(x => x.TipoConsulta == value.Direction && Read(x, value.Field.BaseProperty) != 0).ToArray();
         else
             paymentDetail = view.Payments.Where(x => x.TipoConsulta == value.Direction && Read(x, value.Field.BaseProperty) != 0).ToArray();
@@ -518,7 +518,7 @@ public class FiscalPreCloseRetainedEvidence : WorkflowComponent
         Export(source,
             selection?.Tax ?? "Retención",
             selection?.Direction ?? "",
-            source == IvaIntegrationSource.IngressEgress
+            source == IvaIntegrationSource.Income
                 ? view.Incomes.Cast<object>().ToArray()
                 : view.Payments.Cast<object>().ToArray());
 
@@ -526,7 +526,7 @@ public class FiscalPreCloseRetainedEvidence : WorkflowComponent
         Export(source,
             "IEPS",
             iepsDirection ?? "",
-            source == IvaIntegrationSource.IngressEgress
+            source == IvaIntegrationSource.Income
                 ? iepsIncome.Cast<object>().ToArray()
                 : iepsPayments.Cast<object>().ToArray());
 

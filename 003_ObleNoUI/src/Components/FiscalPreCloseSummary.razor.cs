@@ -13,7 +13,7 @@ public partial class FiscalPreCloseSummary : ComponentBase
     /// </summary>
     private static string StatusLabel(FiscalPreCloseStatus status) => status switch
     {
-        FiscalPreCloseStatus.WithWarnings => "Con observaciones",
+        FiscalPreCloseStatus.Warning => "Con observaciones",
         FiscalPreCloseStatus.Blocked => "Cierre bloqueado",
         _ => "Listo para revisión"
     };

@@ -94,7 +94,7 @@ public class FiscalPreCloseTransferredEvidence : WorkflowComponent
         {
             var title = (iva.Kind == IvaDetailKind.Concepts ? "Conceptos" : "Integración") + " · " + iva.Field.Label;
             if (iva.Kind == IvaDetailKind.Concepts) Explorer(builder, 30, ivaConcepts, title, IvaConceptDocument, CloseIvaDetail, ConceptPreview);
-            else if (iva.Source == IvaIntegrationSource.Issued) Explorer(builder, 40, ivaIncomeDetail, title, IvaIncomeDocument, CloseIvaDetail);
+            else if (iva.Source == IvaIntegrationSource.Income) Explorer(builder, 40, ivaIncomeDetail, title, IvaIncomeDocument, CloseIvaDetail);
             else Explorer(builder, 50, ivaPaymentDetail, title, IvaPaymentDocument, CloseIvaDetail);
         }
 
@@ -119,7 +119,7 @@ public class FiscalPreCloseTransferredEvidence : WorkflowComponent
         {
             var title = (ieps.Kind == IvaDetailKind.Concepts ? "Conceptos" : "Integración") + " · " + ieps.Field.Label;
             if (ieps.Kind == IvaDetailKind.Concepts) Explorer(builder, 70, iepsConcepts, title, IepsConceptDocument, CloseIepsDetail, ConceptPreview);
-            else if (ieps.Source == IvaIntegrationSource.Issued) Explorer(builder, 80, iepsIncomeDetail, title, IepsIncomeDocument, CloseIepsDetail);
+            else if (ieps.Source == IvaIntegrationSource.Income) Explorer(builder, 80, iepsIncomeDetail, title, IepsIncomeDocument, CloseIepsDetail);
             else Explorer(builder, 90, iepsPaymentDetail, title, IepsPaymentDocument, CloseIepsDetail);
         }
 
@@ -202,7 +202,7 @@ public class FiscalPreCloseTransferredEvidence : WorkflowComponent
         // breakdowns call the service.
         if (detail.Kind == IvaDetailKind.Amount)
         {
-            if (detail.Source == IvaIntegrationSource.Issued) ivaIncomeDetail = ivaPresentation.IncomeDetail(detail.Field);
+            if (detail.Source == IvaIntegrationSource.Income) ivaIncomeDetail = ivaPresentation.IncomeDetail(detail.Field);
             else ivaPaymentDetail = ivaPresentation.PaymentDetail(detail.Field);
             return Task.CompletedTask;
         }
@@ -224,7 +224,7 @@ public class FiscalPreCloseTransferredEvidence : WorkflowComponent
         CloseIepsDetail(); iepsDetail = detail;
         if (detail.Kind == IvaDetailKind.Amount)
         {
-            if (detail.Source == IvaIntegrationSource.Issued) iepsIncomeDetail = iepsPresentation.IncomeDetail(detail.Field);
+            if (detail.Source == IvaIntegrationSource.Income) iepsIncomeDetail = iepsPresentation.IncomeDetail(detail.Field);
             else iepsPaymentDetail = iepsPresentation.PaymentDetail(detail.Field);
             return Task.CompletedTask;
         }
@@ -272,14 +272,14 @@ public class FiscalPreCloseTransferredEvidence : WorkflowComponent
     /// Picks the income/credit-note rows or the payment rows by source; with no presentation open,
     /// an empty list is exported.
     /// </summary>
-    private Task ExportIva(IvaIntegrationSource source) => Export(source, "IVA", ivaPresentation?.Direction ?? "", source == IvaIntegrationSource.Issued ? ivaPresentation?.IncomeRows.Cast<object>().ToArray() ?? Array.Empty<object>() : ivaPresentation?.PaymentRows.Cast<object>().ToArray() ?? Array.Empty<object>());
-    private Task ExportIeps(IvaIntegrationSource source) => Export(source, "IEPS", iepsPresentation?.Direction ?? "", source == IvaIntegrationSource.Issued ? iepsPresentation?.IncomeRows.Cast<object>().ToArray() ?? Array.Empty<object>() : iepsPresentation?.PaymentRows.Cast<object>().ToArray() ?? Array.Empty<object>());
+    private Task ExportIva(IvaIntegrationSource source) => Export(source, "IVA", ivaPresentation?.Direction ?? "", source == IvaIntegrationSource.Income ? ivaPresentation?.IncomeRows.Cast<object>().ToArray() ?? Array.Empty<object>() : ivaPresentation?.PaymentRows.Cast<object>().ToArray() ?? Array.Empty<object>());
+    private Task ExportIeps(IvaIntegrationSource source) => Export(source, "IEPS", iepsPresentation?.Direction ?? "", source == IvaIntegrationSource.Income ? iepsPresentation?.IncomeRows.Cast<object>().ToArray() ?? Array.Empty<object>() : iepsPresentation?.PaymentRows.Cast<object>().ToArray() ?? Array.Empty<object>());
     private Task Export(IvaIntegrationSource source, string tax, string direction, IReadOnlyList<object> rows) => RunAsync(async () =>
     {
         // Column names are the public properties of the first row except "Id". An empty row list
         // therefore gives no columns. With Period 3 the name carries "-03", and the suffix is
         // "Ingresos-Egresos" or "Pagos" according to the source.
-        var file = await Reports.ExportAsync(rows, rows.FirstOrDefault()?.GetType().GetProperties().Where(x => x.Name != "Id").Select(x => x.Name).ToArray() ?? Array.Empty<string>(), $"Integración {tax} {direction} {Year}-{Period:00} {(source == IvaIntegrationSource.Issued ? "Ingresos-Egresos" : "Pagos")}", NewRequest());
+        var file = await Reports.ExportAsync(rows, rows.FirstOrDefault()?.GetType().GetProperties().Where(x => x.Name != "Id").Select(x => x.Name).ToArray() ?? Array.Empty<string>(), $"Integración {tax} {direction} {Year}-{Period:00} {(source == IvaIntegrationSource.Income ? "Ingresos-Egresos" : "Pagos")}", NewRequest());
         // A null file is reported as a cancelled export rather than an error.
         Notice = file is null ? "Exportación cancelada." : $"Reporte guardado en {file}";
     });

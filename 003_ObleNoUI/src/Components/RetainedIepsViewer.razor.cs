@@ -91,7 +91,7 @@ public class RetainedIepsViewer : ComponentBase
         builder.CloseElement();
         // The same totals are passed in again, and each row is shown as Base IEPS followed by
         // Impuesto IEPS.
-        builder.AddContent(36, TaxRows(IvaIntegrationSource.Incomes, Incomes.Sum(x => x.TotalRetencionesBaseIEPS), Incomes.Sum(x => x.TotalRetencionesIEPS)));
+        builder.AddContent(36, TaxRows(IvaIntegrationSource.Income, Incomes.Sum(x => x.TotalRetencionesBaseIEPS), Incomes.Sum(x => x.TotalRetencionesIEPS)));
         builder.CloseElement();
         builder.AddMarkupContent(37, "\n    ");
 
@@ -126,16 +126,16 @@ public class RetainedIepsViewer : ComponentBase
         builder.CloseElement();
         // This panel sums base and tax from the payment rows, so the payment figures never mix
         // with the income ones.
-        builder.AddContent(60, TaxRows(IvaIntegrationSource.Payments, Payments.Sum(x => x.TotalRetencionesBaseIEPS), Payments.Sum(x => x.TotalRetencionesIEPS)));
+        builder.AddContent(60, TaxRows(IvaIntegrationSource.Payment, Payments.Sum(x => x.TotalRetencionesBaseIEPS), Payments.Sum(x => x.TotalRetencionesIEPS)));
         builder.CloseElement();
 
         builder.CloseElement();
         builder.CloseElement();
     }
 
-    private Task ExportIncome() => Export.InvokeAsync(IvaIntegrationSource.Incomes);
+    private Task ExportIncome() => Export.InvokeAsync(IvaIntegrationSource.Income);
 
-    private Task ExportPayments() => Export.InvokeAsync(IvaIntegrationSource.Payments);
+    private Task ExportPayments() => Export.InvokeAsync(IvaIntegrationSource.Payment);
 
     /// <summary>
     /// Only Alt plus the numeric keypad keys match. Alt with the digit keys on the top row has

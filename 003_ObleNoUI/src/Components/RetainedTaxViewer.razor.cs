@@ -35,7 +35,7 @@ public class RetainedTaxViewer : ComponentBase
     private IReadOnlyList<CalnoTia.Objetos.VisorSAT.olstVisorSATIngresosRDetalle> IncomeRows => Incomes.Where(x => Read(x, TotalProperty) != 0).ToArray();
     private IReadOnlyList<CalnoTia.Objetos.VisorSAT.olstVisorSATPagosRDetalle> PaymentRows => Payments.Where(x => Read(x, TotalProperty) != 0).ToArray();
     private Task ExportIncome() => Export.InvokeAsync(IvaIntegrationSource.Income);
-    private Task ExportPayments() => Export.InvokeAsync(IvaIntegrationSource.Payments);
+    private Task ExportPayments() => Export.InvokeAsync(IvaIntegrationSource.Payment);
     /// <summary>
     /// Alt with the numpad keys only; the top-row digits report other Code values and do nothing.
     /// The key is handled even while Busy, so the shortcut still raises Export when the buttons are
@@ -160,7 +160,7 @@ public class RetainedTaxViewer : ComponentBase
         builder.AddComponentParameter(69, "Direction", Direction);
         builder.AddComponentParameter(70, "Rows", (IReadOnlyList<object>)Payments.Cast<object>().ToArray());
         builder.AddComponentParameter(71, "Fields", Fields);
-        builder.AddComponentParameter(72, "Source", IvaIntegrationSource.Payments);
+        builder.AddComponentParameter(72, "Source", IvaIntegrationSource.Payment);
         builder.AddComponentParameter(73, "Busy", Busy);
         builder.AddComponentParameter(74, "Detail", EventCallback.Factory.Create<RetainedTaxDetail>(this, Detail));
         builder.CloseComponent();

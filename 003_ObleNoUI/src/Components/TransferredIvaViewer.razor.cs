@@ -24,9 +24,9 @@ public partial class TransferredIvaViewer
     private Task HandleKey(KeyboardEventArgs e)
     {
         if (e.AltKey && e.Code == "Numpad1")
-            return Export.InvokeAsync(IvaIntegrationSource.Emited);
+            return Export.InvokeAsync(IvaIntegrationSource.Income);
         return e.AltKey && e.Code == "Numpad2"
-            ? Export.InvokeAsync(IvaIntegrationSource.Received)
+            ? Export.InvokeAsync(IvaIntegrationSource.Payment)
             : Task.CompletedTask;
     }
 }

@@ -65,7 +65,7 @@ public class FiscalPreClose : WorkflowComponent {
   private Task Evaluate() => RunAsync(async () => {
     selected = null;
     result = await Service.EvaluateAsync(year, period, NewRequest());
-    Notice = result.Status == FiscalPreCloseStatus.Clean
+    Notice = result.Status == FiscalPreCloseStatus.Ready
       ? "Precierre completado sin bloqueos ni observaciones."
       : "Precierre completado. Revisa los controles marcados antes de cerrar el periodo.";
   });

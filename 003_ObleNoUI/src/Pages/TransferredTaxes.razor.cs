@@ -131,7 +131,7 @@ public partial class TransferredTaxes : WorkflowComponent
         ivaDetail = detail;
         if (detail.Kind == IvaDetailKind.Integration)
         {
-            if (detail.Source == IvaIntegrationSource.IngresosEgresos)
+            if (detail.Source == IvaIntegrationSource.Income)
                 ivaIncomeDetail = ivaPresentation.IncomeDetail(detail.Field);
             else
                 ivaPaymentDetail = ivaPresentation.PaymentDetail(detail.Field);
@@ -155,7 +155,7 @@ public partial class TransferredTaxes : WorkflowComponent
     {
         if (ivaPresentation is null || result is null) throw new Application.Access.WorkflowException("Realiza una consulta primero.");
         // The Id column is left out of the exported income and payment reports.
-        var path = source == IvaIntegrationSource.IngresosEgresos
+        var path = source == IvaIntegrationSource.Income
             ? await Reports.ExportAsync(ivaPresentation.IncomeRows, typeof(olstVisorSATIngresosRDetalle).GetProperties().Where(x => x.Name != nameof(olstVisorSATIngresosRDetalle.Id)).Select(x => x.Name).ToArray(),
                 $"Integración IVA {ivaPresentation.Direction} {result.Filter.Year}-{result.Filter.Period:00} Ingresos-Egresos", NewRequest())
             : await Reports.ExportAsync(ivaPresentation.PaymentRows, typeof(olstVisorSATPagosRDetalle).GetProperties().Where(x => x.Name != nameof(olstVisorSATPagosRDetalle.Id)).Select(x => x.Name).ToArray(),
@@ -180,7 +180,7 @@ public partial class TransferredTaxes : WorkflowComponent
         iepsDetail = detail;
         if (detail.Kind == IvaDetailKind.Integration)
         {
-            if (detail.Source == IvaIntegrationSource.IngresosEgresos)
+            if (detail.Source == IvaIntegrationSource.Income)
                 iepsIncomeDetail = iepsPresentation.IncomeDetail(detail.Field);
             else
                 iepsPaymentDetail = iepsPresentation.PaymentDetail(detail.Field);
@@ -200,7 +200,7 @@ public partial class TransferredTaxes : WorkflowComponent
         if (iepsPresentation is null || result is null) throw new Application.Access.WorkflowException("Realiza una consulta primero.");
         // IEPS exports keep only rows whose IEPS base is non-zero, unlike the IVA export, which
         // sends every row.
-        var path = source == IvaIntegrationSource.IngresosEgresos
+        var path = source == IvaIntegrationSource.Income
             ? await Reports.ExportAsync(iepsPresentation.IncomeRows.Where(x => x.TotalTrasladosBaseIEPS != 0m).ToArray(), typeof(olstVisorSATIngresosRDetalle).GetProperties().Where(x => x.Name != nameof(olstVisorSATIngresosRDetalle.Id)).Select(x => x.Name).ToArray(),
                 $"Integración IEPS {iepsPresentation.Direction} {result.Filter.Year}-{result.Filter.Period:00} Ingresos-Egresos", NewRequest())
             : await Reports.ExportAsync(iepsPresentation.PaymentRows.Where(x => x.TotalTrasladosBaseIEPS != 0m).ToArray(), typeof(olstVisorSATPagosRDetalle).GetProperties().Where(x => x.Name != nameof(olstVisorSATPagosRDetalle.Id)).Select(x => x.Name).ToArray(),

@@ -1,6 +1,6 @@
 namespace ObleNo.Application.Access;
 
-public enum AccessStage { Login, Activate, Demo, RecoveryToken }
+public enum AccessStage { Login, Activate, Demo, RecoveryToken, Authentication = Login, Enrollment = Activate, Recovery = RecoveryToken }
 
 public enum IconLicenseTier { Unknown, Plus, Demo, Cloud }
 
@@ -76,3 +76,4 @@ public sealed record LicenseAccountSnapshot(
         0,
         0);
 }
+public sealed record UpdateLaunchResult(bool Success, string Message);

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using ObleNo.Application.Access;
-using ObleNo.Application.Platform;
 
 namespace ObleNo.Application.Access;
 

@@ -34,7 +34,7 @@ public static class CfdiDocumentChainProjector
             x.Equals(result.Query, StringComparison.OrdinalIgnoreCase))
             ?? (invoiceUuids.Length == 1
                 ? invoiceUuids[0]
-                : result.Mode == CfdiExplorerSearchMode.ByUuid
+                : result.Mode == CfdiExplorerSearchMode.Uuid
                     ? result.Query.Trim()
                     : "");
 

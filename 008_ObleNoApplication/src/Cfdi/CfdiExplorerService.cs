@@ -40,7 +40,7 @@ public sealed partial class CfdiExplorerService
         var uuidData = new CalnoTia.VisorCFDI.CfdiInfoFiscalUUIDResultado();
         var rfcData = new CalnoTia.VisorCFDI.HistorialRfcResultado();
 
-        if (mode == CfdiExplorerSearchMode.FiscalUuid)
+        if (mode == CfdiExplorerSearchMode.Uuid)
         {
             var reply = await api.SearchFiscalUuidAsync(new UuidRequest(session.DeviceId, rfc, query), ct);
             // Runs after every await; a stale reply is discarded as a cancellation rather than
@@ -75,8 +75,8 @@ public sealed partial class CfdiExplorerService
         else
             throw new WorkflowException("Selecciona un tipo de búsqueda válido.");
 
-        var comprobantes = mode == CfdiExplorerSearchMode.FiscalUuid ? uuidData.Comprobantes : rfcData.Comprobantes;
-        var nominas = mode == CfdiExplorerSearchMode.FiscalUuid ? uuidData.Nominas : rfcData.Nominas;
+        var comprobantes = mode == CfdiExplorerSearchMode.Uuid ? uuidData.Comprobantes : rfcData.Comprobantes;
+        var nominas = mode == CfdiExplorerSearchMode.Uuid ? uuidData.Nominas : rfcData.Nominas;
         var documents = BuildDocuments(comprobantes, nominas, rfc);
         return new CfdiExplorerResult
         {
@@ -128,7 +128,7 @@ public sealed partial class CfdiExplorerService
                 x.RiesgoFiscal,
                 Comprobante: x,
                 Nomina: null,
-                Conceptos: x.Conceptos));
+                Concepts: x.Conceptos));
         var payroll = nominas
             .Where(x => !string.IsNullOrWhiteSpace(x.UUID))
             .Select((x, index) => new CfdiExplorerDocument(
@@ -155,7 +155,7 @@ public sealed partial class CfdiExplorerService
                 "",
                 Comprobante: null,
                 Nomina: x,
-                Conceptos: ""));
+                Concepts: ""));
         // Newest first by year, month and day, ties broken by UUID ignoring case; the time of day
         // is not part of the order.
         return invoices.Concat(payroll)

@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Reflection;
 using CalnoTia.Objetos.VisorCFDIIntegraciones;
 using CalnoTia.VisorCFDI;
-using ObleNo.Contracts.Messages;
 
 namespace ObleNo.Application.Cfdi;
 
@@ -28,7 +27,7 @@ public static class FiscalPreClosePpdDetail
         var document = new CfdiExplorerDocument("PRECIERRE-PPD|" + direction + "|" + source.UUID, CfdiExplorerDocumentKind.Comprobante,
             source.UUID, direction, Effect(source.TipoDeComprobante), source.FechaCFDI, source.EjercicioCFDI, source.PeriodoCFDI, source.DiaCFDI,
             source.Serie, source.Folio, source.EmisorRFC, source.EmisorNombre, source.ReceptorRFC, source.ReceptorNombre,
-            source.EstadoComprobante, source.Moneda, source.SubTotal, source.Descuento, source.Total, RelatedUuid: "", Comprobante: comprobante);
+            source.EstadoComprobante, source.Moneda, source.SubTotal, source.Descuento, source.Total, Risk: "", Comprobante: comprobante);
         return (new CfdiExplorerResult { Mode = CfdiExplorerSearchMode.Uuid, Query = source.UUID, Comprobantes = [comprobante], Documents = [document] }, document);
     }
 

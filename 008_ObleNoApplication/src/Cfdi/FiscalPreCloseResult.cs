@@ -1,6 +1,4 @@
 using ObleNo.Contracts;
-using ObleNo.Contracts.Historial;
-using ObleNo.Contracts.Sat;
 
 namespace ObleNo.Application.Cfdi;
 

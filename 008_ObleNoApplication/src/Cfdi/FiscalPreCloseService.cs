@@ -51,13 +51,13 @@ public sealed class FiscalPreCloseService(IFiscalPreCloseApiClient api, DesktopS
     ];
 
     /// <summary>
-    /// Pending XML blocks the close (Rejected). In the other document checks, findings only make
-    /// the check NonCompliant.
+    /// Pending XML blocks the close (Blocked). In the other document checks, findings only make
+    /// the check a Warning.
     /// </summary>
-    private static FiscalPreCloseCheck Pending(IReadOnlyList<CalnoTia.VisorCFDI.oVisorCfdiCancelados> rows) => Check("xml-pending", "Integridad documental", "XML pendientes de integración", "Comprobantes vigentes que todavía no han sido descargados o leídos.", rows.Count == 0 ? FiscalPreCloseStatus.Compliant : FiscalPreCloseStatus.Rejected,
+    private static FiscalPreCloseCheck Pending(IReadOnlyList<CalnoTia.VisorCFDI.oVisorCfdiCancelados> rows) => Check("xml-pending", "Integridad documental", "XML pendientes de integración", "Comprobantes vigentes que todavía no han sido descargados o leídos.", rows.Count == 0 ? FiscalPreCloseStatus.Ready : FiscalPreCloseStatus.Blocked,
         rows.Select(x => new FiscalPreCloseEvidence(x.UUID, Direction(x.Tipo), x.EfectoComprobante, x.RfcEmisor, x.NombreEmisor, x.Monto, x.Descargas, x)).ToArray(), rows.Sum(x => x.Monto), rows.Count == 0 ? "No hay XML pendientes para el periodo." : $"{rows.Count:N0} XML requieren recuperación e integración.");
 
-    private static FiscalPreCloseCheck Cancelled(IReadOnlyList<CalnoTia.VisorCFDI.oVisorCfdiCancelados> rows) => Check("cancelled", "Integridad documental", "CFDI cancelados y cambios de estado", "Comprobantes cancelados detectados para el periodo.", rows.Count == 0 ? FiscalPreCloseStatus.Compliant : FiscalPreCloseStatus.NonCompliant,
+    private static FiscalPreCloseCheck Cancelled(IReadOnlyList<CalnoTia.VisorCFDI.oVisorCfdiCancelados> rows) => Check("cancelled", "Integridad documental", "CFDI cancelados y cambios de estado", "Comprobantes cancelados detectados para el periodo.", rows.Count == 0 ? FiscalPreCloseStatus.Ready : FiscalPreCloseStatus.Warning,
         rows.Select(x => new FiscalPreCloseEvidence(x.UUID, Direction(x.Tipo), x.EfectoComprobante, x.RfcEmisor, x.NombreEmisor, x.Monto, x.EstatusProcesoCancelacion, x)).ToArray(), rows.Sum(x => x.Monto), rows.Count == 0 ? "Sin cancelaciones detectadas." : $"{rows.Count:N0} comprobantes cancelados requieren revisión.");
 
     private static FiscalPreCloseCheck Duplicates(IReadOnlyList<CalnoTia.Objetos.VisorCFDI.oVisorDuplicadosAcumD> documents, IReadOnlyList<CalnoTia.Objetos.VisorSAT.olstVisorSATNominas> payroll)
@@ -66,7 +66,7 @@ public sealed class FiscalPreCloseService(IFiscalPreCloseApiClient api, DesktopS
         // sources.
         var evidence = documents.Select(x => new FiscalPreCloseEvidence(x.UUID, Direction(x.Tipo), x.TipoDeComprobante, x.EmisorRFC, x.EmisorNombre, x.Total, "Grupo de CFDI duplicados", x))
             .Concat(payroll.Select(x => new FiscalPreCloseEvidence(x.UUID, Direction(x.TipoConsulta), x.TipoDeComprobante, x.EmisorRFC, x.EmisorNombre, x.Total, "Grupo de recibos de nómina duplicados", x))).ToArray();
-        return Check("duplicates", "CFDI no conformes", "CFDI duplicados", "Duplicados detectados mediante los criterios fiscales de ObleNo.", evidence.Length == 0 ? FiscalPreCloseStatus.Compliant : FiscalPreCloseStatus.NonCompliant, evidence, evidence.Sum(x => x.Amount), evidence.Length == 0 ? "Sin duplicados en el periodo." : $"{evidence.Length:N0} comprobantes forman parte de grupos duplicados.");
+        return Check("duplicates", "CFDI no conformes", "CFDI duplicados", "Duplicados detectados mediante los criterios fiscales de ObleNo.", evidence.Length == 0 ? FiscalPreCloseStatus.Ready : FiscalPreCloseStatus.Warning, evidence, evidence.Sum(x => x.Amount), evidence.Length == 0 ? "Sin duplicados en el periodo." : $"{evidence.Length:N0} comprobantes forman parte de grupos duplicados.");
     }
 
     private static FiscalPreCloseCheck Efos(IReadOnlyList<CalnoTia.Objetos.VisorCFDI.oVisorEfosD> providers, IReadOnlyList<CalnoTia.Objetos.VisorCFDI.oVisorEfosD> customers)
@@ -74,11 +74,11 @@ public sealed class FiscalPreCloseService(IFiscalPreCloseApiClient api, DesktopS
         var evidence = providers.Select(x => EfosEvidence(x, "Recibidos")).Concat(customers.Select(x => EfosEvidence(x, "Emitidos"))).ToArray();
         // Counts evidence whose Detail (taken from Situacion) equals "Definitivo", ignoring case.
         // For example, 5 matches with 2 definitive give the message "5 coincidencias; 2
-        // definitivas." and Rejected status.
+        // definitivas." and Blocked status.
         var confirmed = evidence.Count(x => x.Detail.Equals("Definitivo", StringComparison.OrdinalIgnoreCase));
         // Grading escalates: any "Definitivo" match rejects the check outright; matches in any
         // other situation only make it noncompliant; no matches is compliant.
-        var status = confirmed > 0 ? FiscalPreCloseStatus.Rejected : evidence.Length > 0 ? FiscalPreCloseStatus.NonCompliant : FiscalPreCloseStatus.Compliant;
+        var status = confirmed > 0 ? FiscalPreCloseStatus.Blocked : evidence.Length > 0 ? FiscalPreCloseStatus.Warning : FiscalPreCloseStatus.Ready;
         return Check("efos", "CFDI no conformes", "Contribuyentes EFOS", "Comprobantes relacionados con listas EFOS del SAT.", status, evidence, evidence.Sum(x => x.Amount), evidence.Length == 0 ? "Sin coincidencias EFOS." : $"{evidence.Length:N0} coincidencias; {confirmed:N0} definitivas.");
     }
 
@@ -87,7 +87,7 @@ public sealed class FiscalPreCloseService(IFiscalPreCloseApiClient api, DesktopS
     private static FiscalPreCloseCheck Nonconforming(IReadOnlyList<CalnoTia.Objetos.VisorCFDIIntegraciones.oVisorCFDINoConformesGuiaSATR> issued, IReadOnlyList<CalnoTia.Objetos.VisorCFDIIntegraciones.oVisorCFDINoConformesGuiaSATR> received)
     {
         var evidence = issued.Select(x => NonconformingEvidence(x, "Emitidos")).Concat(received.Select(x => NonconformingEvidence(x, "Recibidos"))).ToArray();
-        return Check("nonconforming", "CFDI no conformes", "Riesgos fiscales y guía SAT", "Categorías y riesgos fiscales devueltos por el módulo CFDI no conformes.", evidence.Length == 0 ? FiscalPreCloseStatus.Compliant : FiscalPreCloseStatus.NonCompliant, evidence, evidence.Sum(x => x.Amount), evidence.Length == 0 ? "Sin hallazgos en CFDI no conformes." : $"{evidence.Length:N0} hallazgos clasificados por la API.");
+        return Check("nonconforming", "CFDI no conformes", "Riesgos fiscales y guía SAT", "Categorías y riesgos fiscales devueltos por el módulo CFDI no conformes.", evidence.Length == 0 ? FiscalPreCloseStatus.Ready : FiscalPreCloseStatus.Warning, evidence, evidence.Sum(x => x.Amount), evidence.Length == 0 ? "Sin hallazgos en CFDI no conformes." : $"{evidence.Length:N0} hallazgos clasificados por la API.");
     }
 
     private static FiscalPreCloseEvidence NonconformingEvidence(CalnoTia.Objetos.VisorCFDIIntegraciones.oVisorCFDINoConformesGuiaSATR row, string direction) => new(row.UUID, direction, row.TipoDeComprobante, row.EmisorRFC, row.EmisorNombre, row.Total, row.Categoria + ": " + row.RiesgoFiscal, row);
@@ -95,7 +95,7 @@ public sealed class FiscalPreCloseService(IFiscalPreCloseApiClient api, DesktopS
     private static FiscalPreCloseCheck Ppd(IReadOnlyList<CalnoTia.Objetos.VisorCFDIIntegraciones.olstVisorSATInresosPPDR> issued, IReadOnlyList<CalnoTia.Objetos.VisorCFDIIntegraciones.olstVisorSATInresosPPDR> received)
     {
         var evidence = issued.Where(IsPpdDifference).Select(x => PpdEvidence(x, "Emitidos")).Concat(received.Where(IsPpdDifference).Select(x => PpdEvidence(x, "Recibidos"))).ToArray();
-        return Check("ppd", "Conciliación fiscal", "Integración PPD", "Comprobantes PPD con diferencia de validación mayor a un peso.", evidence.Length == 0 ? FiscalPreCloseStatus.Compliant : FiscalPreCloseStatus.NonCompliant, evidence, evidence.Sum(x => x.Amount), evidence.Length == 0 ? "Sin diferencias PPD relevantes." : $"{evidence.Length:N0} comprobantes presentan diferencias.");
+        return Check("ppd", "Conciliación fiscal", "Integración PPD", "Comprobantes PPD con diferencia de validación mayor a un peso.", evidence.Length == 0 ? FiscalPreCloseStatus.Ready : FiscalPreCloseStatus.Warning, evidence, evidence.Sum(x => x.Amount), evidence.Length == 0 ? "Sin diferencias PPD relevantes." : $"{evidence.Length:N0} comprobantes presentan diferencias.");
     }
 
     /// <summary>

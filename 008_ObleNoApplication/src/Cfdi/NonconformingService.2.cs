@@ -1,4 +1,3 @@
-using CalnoTia.Cfdi;
 using CalnoTia.Objetos.VisorCFDIIntegraciones;
 using CalnoTia.VisorCFDI;
 namespace ObleNo.Application.Cfdi;

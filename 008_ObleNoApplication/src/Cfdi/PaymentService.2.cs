@@ -1,3 +1,4 @@
+using ObleNo.Contracts;
 namespace ObleNo.Application.Cfdi;
 public sealed record PaymentRequest(string Mac, string RfcContribuyente, int Ejercicio, int Periodo, string TipoConsulta, CalnoTia.Objetos.VisorSAT.olstVisorSATPagos lst);
 public sealed class PaymentOptions

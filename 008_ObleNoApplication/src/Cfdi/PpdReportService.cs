@@ -15,7 +15,7 @@ public sealed class PpdReportService
         var revision = session.Revision;
         if (result.Rows.Count == 0) throw new WorkflowException("Realiza una consulta con resultados primero.");
         var title = $"Integración PPD {result.Filter.Direction} {result.Filter.Year}";
-        if (kind == PpdExportKind.Grid)
+        if (kind == PpdExportKind.Integration)
             return await grid.ExportAsync(result.Rows, Columns<olstVisorSATInresosPPDR>(), title, ct);
         if (kind == PpdExportKind.Balances)
             return await grid.ExportAsync(result.Balances, Columns<olstVisorSATInresosPPDSaldosR>(), title + " Saldos", ct);

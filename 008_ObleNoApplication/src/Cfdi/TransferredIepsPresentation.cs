@@ -1,5 +1,4 @@
 using CalnoTia.Objetos.VisorSAT;
-using ObleNo.Application.Contracts;
 
 namespace ObleNo.Application.Cfdi;
 /// <summary>
@@ -29,7 +28,7 @@ public sealed class TransferredIepsPresentation
     }
 
     public decimal Value(IvaIntegrationSource source, IepsField field) 
-        => source == IvaIntegrationSource.Incomes ? 
+        => source == IvaIntegrationSource.Income ? 
             IncomeRows.Sum(x => Read(x, field)) : PaymentRows.Sum(x => Read(x, field));
 
     public IReadOnlyList<olstVisorSATIngresosRDetalle> IncomeDetail(IepsField field) 

@@ -1,5 +1,4 @@
 using CalnoTia.Objetos.VisorSAT;
-using ObleNo.Application.Contracts;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -24,10 +23,10 @@ public sealed class TransferredIvaPresentation
     /// </summary>
     public decimal PaymentBase => PaymentRows.Sum(x => x.TotalTrasladosBaseIVA);
     /// <summary>
-    /// Any source other than Incomes reads payment rows.
+    /// Any source other than Income reads payment rows.
     /// </summary>
     public decimal Value(IvaIntegrationSource source, IvaIntegrationField field)
-        => source == IvaIntegrationSource.Incomes ? IncomeRows.Sum(x => IncomeValue(x, field.Property)) : PaymentRows.Sum(x => PaymentValue(x, field.Property));
+        => source == IvaIntegrationSource.Income ? IncomeRows.Sum(x => IncomeValue(x, field.Property)) : PaymentRows.Sum(x => PaymentValue(x, field.Property));
     public IReadOnlyList<olstVisorSATIngresosRDetalle> IncomeDetail(IvaIntegrationField field)
         => IncomeRows.Where(x => x.TipoDeComprobante is "E" or "I" && IncomeValue(x, field.Property) != 0m).ToArray();
     public IReadOnlyList<olstVisorSATPagosRDetalle> PaymentDetail(IvaIntegrationField field)

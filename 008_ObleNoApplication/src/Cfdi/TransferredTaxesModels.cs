@@ -1,5 +1,4 @@
 using CalnoTia.Objetos.VisorSAT;
-using ObleNo.Application.Contracts;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 

@@ -69,7 +69,7 @@ public sealed class TransferredTaxesService
   if(detail.Kind!=IvaDetailKind.Concepts || !IvaIntegrationFields.All.Contains(detail.Field)) throw new WorkflowException("Selecciona un campo IVA válido.");
   var ctx=Context();
   // Transferred source is sent as "I"; any other source is sent as "P".
-  var request=new TransferredTaxesConceptRequest(ctx.Parameters.Mac,ctx.Parameters.RfcContribuyente,filter.Year,filter.Period,direction,detail.Field.Rate,detail.Source==IvaIntegrationSource.Transferred?"I":"P");
+  var request=new TransferredTaxesConceptRequest(ctx.Parameters.Mac,ctx.Parameters.RfcContribuyente,filter.Year,filter.Period,direction,detail.Field.Rate,detail.Source==IvaIntegrationSource.Income?"I":"P");
   var result=await api.IvaFieldConceptsAsync(request,detail.Field.Endpoint,ct);
   ct.ThrowIfCancellationRequested();session.RequireAccess();
   // The revision was captured before the await. If the session changed meanwhile (for example, a
@@ -82,7 +82,7 @@ public sealed class TransferredTaxesService
  {
   if(detail.Kind!=IvaDetailKind.Concepts || !IepsFields.All.Contains(detail.Field)) throw new WorkflowException("Selecciona un campo IEPS válido.");
   var ctx=Context();
-  var request=new TransferredTaxesConceptRequest(ctx.Parameters.Mac,ctx.Parameters.RfcContribuyente,filter.Year,filter.Period,direction,detail.Field.Rate,detail.Source==IepsIntegrationSource.Transferred?"I":"P");
+  var request=new TransferredTaxesConceptRequest(ctx.Parameters.Mac,ctx.Parameters.RfcContribuyente,filter.Year,filter.Period,direction,detail.Field.Rate,detail.Source==IvaIntegrationSource.Income?"I":"P");
   var result=await api.IepsFieldConceptsAsync(request,detail.Field.Endpoint,ct);
   ct.ThrowIfCancellationRequested();session.RequireAccess();
   if(ctx.Revision!=session.Revision)throw new OperationCanceledException(ct);

@@ -228,3 +228,4 @@ public sealed class SatPortalDocument
 
 public sealed class SatTimbreIdentity { public string UUID { get; set; } = ""; }
 public sealed record SatDuplicateRequest(string Mac, string RfcContribuyente, List<SatTimbreIdentity> Model, List<SatPortalDocument> lst);
+public sealed record SatProcessRequest(string Mac, string RfcContribuyente, string TipoConsulta, string Portal);

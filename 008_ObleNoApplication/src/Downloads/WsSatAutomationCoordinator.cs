@@ -16,7 +16,7 @@ public sealed class WsSatAutomationCoordinator:IAsyncDisposable
     private Task? scheduler;
     private Oobj? configuration;
     private int loadedTaxpayerId;
-    private WsSatAutomationSnapshot snapshot=new("Sin configurar","Configura la automatización WS SAT.",false);
+    private WsSatAutomationSnapshot snapshot=new("Sin configurar","Configura la automatización WS SAT.",false,null,null,0,0,Array.Empty<WsSatAutomationHistory>());
     public event Action? Changed;
     public Oobj? Configuration
     {

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Text.Json;
 using System.Security.Cryptography;
 
-using ObleNo.Contracts.Tools;
 
 namespace ObleNo.Application.Tools;
 

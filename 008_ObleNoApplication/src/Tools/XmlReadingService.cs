@@ -127,7 +127,7 @@ public sealed class XmlReadingService(
     {
         var info = await files.GetInfoAsync(path, ct);
         // Zero-length files and files over 5 MiB are rejected without being opened.
-        if (info.Length is <= 0 or > MaximumFileSize) return Invalid(path, info.FileName, "Tamaño inválido", "El XML está vacío o excede 5 MB.");
+        if (info.Length is <= 0 or > MaximumFileSize) return Invalid(path, info.Name, "Tamaño inválido", "El XML está vacío o excede 5 MB.");
         await using var stream = await files.OpenReadAsync(path, ct);
         // DTDs are prohibited and no resolver is set, so entity or external references fail the
         // load. CloseInput is false because the stream is disposed by its own await using.
@@ -136,7 +136,7 @@ public sealed class XmlReadingService(
         // Malformed XML throws out of InspectAsync. In the upload loop this becomes a per-file
         // error.
         var document = await XDocument.LoadAsync(reader, LoadOptions.None, ct);
-        return InspectDocument(document, path, info.FileName, taxpayerRfc);
+        return InspectDocument(document, path, info.Name, taxpayerRfc);
     }
 
     public static XmlReadingItem InspectDocument(XDocument document, string path, string fileName, string taxpayerRfc)

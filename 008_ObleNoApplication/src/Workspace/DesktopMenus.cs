@@ -88,8 +88,8 @@ public static class DesktopMenus
                 new("xml-sync","Sincronización XML","herramientas/sincronizacion-xml"),
                 new("special-tools","Especiales",Children:
                 [
-                    new("gardabex-organizer","Cliente Especial · Organizador XML","herramientas/super-naturista/organizador-xml"),
-                    new("gardabex-reconciliation","Cliente Especial · Conciliación Vtas/Conta/SAT","herramientas/super-naturista/conciliacion")
+                    new("gardabex-organizer","Cliente Especial · Organizador XML","herramientas/brarenor/organizador-xml"),
+                    new("gardabex-reconciliation","Cliente Especial · Conciliación Vtas/Conta/SAT","herramientas/brarenor/conciliacion")
                 ])
             ])
     ];

@@ -159,6 +159,7 @@ namespace CalnoTia.Objetos.VisorSAT
     /// </summary>
     public class olstVisorSATPagosRDetalle
     {
+        public int Id { get; set; }
         public int EjercicioCFDI { get; set; }
         public int PeriodoCFDI { get; set; }
         public int DiaCFDI { get; set; }

@@ -1,0 +1,14 @@
+namespace CalnoTia.Objetos.VisorCFDIIntegraciones
+{
+    /// <summary>
+    /// Filter input for related documents, given as year, month, invoice type and Tipo. Strings
+    /// default to empty.
+    /// </summary>
+    public class oVisorCfdiDocumentosRelacionadosP
+    {
+        public int EjercicioCFDI { get; set; }
+        public int PeriodoCFDI { get; set; }
+        public string TipoDeComprobante { get; set; } = "";
+        public string Tipo { get; set; } = "";
+    }
+}
