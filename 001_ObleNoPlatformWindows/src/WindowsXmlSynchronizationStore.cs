@@ -6,10 +6,11 @@ namespace ObleNo.Platform.Windows;
 
 /// <summary>
 /// Stores invoice XMLs under Root\RFC\portal\query type\year\period\voucher type\UUID.xml.
+/// The root defaults to C:\ObleNo; a caller may name another folder.
 /// </summary>
-public sealed class WindowsXmlSynchronizationStore(DesktopSession session) : IXmlSynchronizationStore
+public sealed class WindowsXmlSynchronizationStore(DesktopSession session, string root = WindowsXmlSynchronizationStore.Root) : IXmlSynchronizationStore
 {
-    private const string Root = @"C:\ObleNo";
+    internal const string Root = @"C:\ObleNo";
     public Task<IReadOnlyList<XmlDownloadItem>> MissingAsync(
         string portal, IReadOnlyList<XmlDownloadItem> rows, CancellationToken ct)
     {
@@ -51,16 +52,16 @@ public sealed class WindowsXmlSynchronizationStore(DesktopSession session) : IXm
         }
         return stored;
     }
-    private static string FilePath(string portal, XmlDownloadItem row)
+    private string FilePath(string portal, XmlDownloadItem row)
     {
         string[] parts = [row.RfcContribuyente, portal, row.TipoConsulta, row.EjercicioCFDI.ToString(),
             row.PeriodoCFDI.ToString(), row.TipoDeComprobante, row.UUID + ".xml"];
         // Rejects empty, dot and separator-bearing segments so API values cannot climb out of or
         // nest under the tree.
         if (parts.Any(Unsafe)) throw new WorkflowException("La API devolvió una ruta XML no válida.");
-        var path = parts.Aggregate(Root, Path.Combine);
+        var path = parts.Aggregate(root, Path.Combine);
         // Trailing separator prevents a sibling such as C:\ObleNo2 from passing the prefix check.
-        var base_ = Path.GetFullPath(Root + Path.DirectorySeparatorChar);
+        var base_ = Path.GetFullPath(root + Path.DirectorySeparatorChar);
         var full = Path.GetFullPath(path);
         // Second guard after full resolution, in case a segment still resolves outside Root.
         if (!full.StartsWith(base_, StringComparison.OrdinalIgnoreCase))
