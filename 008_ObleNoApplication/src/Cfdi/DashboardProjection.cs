@@ -476,7 +476,7 @@ public static class DashboardProjection
             new(
                 "IEPS",
                 Math.Abs(source.Sum(x =>
-                    x.IepsT - x.IepsR + x.IvaRetPag))),
+                    x.IepsT - x.IepsR))),
 
             new(
                 "ISR",

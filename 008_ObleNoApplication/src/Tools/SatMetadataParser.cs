@@ -119,7 +119,7 @@ public static class SatMetadataParser
                 CultureInfo.InvariantCulture, DateTimeStyles.None,
                 out var certification)
             || !decimal.TryParse(
-                values[8], NumberStyles.Number,
+                values[8], NumberStyles.Number & ~NumberStyles.AllowThousands,
                 CultureInfo.InvariantCulture, out var amount)
             || !int.TryParse(
                 values[10], NumberStyles.Integer,
