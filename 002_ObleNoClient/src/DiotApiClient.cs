@@ -40,9 +40,9 @@ namespace ObleNo.Client
         /// <summary>
         /// Update carries no typed payload back, so callers should rely only on the reply's status.
         /// </summary>
-        public Task<ApiReply<object?>> UpdateAsync(DiotUpdateRequest request, CancellationToken ct)
+        public Task<ApiReply<object>> UpdateAsync(DiotUpdateRequest request, CancellationToken ct)
         {
-            return _transport.SendAsync<DiotUpdateRequest, ApiReply<object?>>(HttpMethod.Post, "DIOT/DIOTu", request, ct);
+            return _transport.SendAsync<DiotUpdateRequest, ApiReply<object>>(HttpMethod.Post, "DIOT/DIOTu", request, ct);
         }
     }
 }

@@ -12,7 +12,7 @@ public sealed class IncomeApiClient(IconApiTransport transport) : IIncomeApiClie
     /// <summary>
     /// Loads filter parameters for the income viewer from the fiscal parameters request.
     /// </summary>
-    public Task<ApiReply<olstVisorSATIngresos?>> ParametersAsync(FiscalParametersRequest request, CancellationToken ct) => transport.SendAsync<FiscalParametersRequest, ApiReply<olstVisorSATIngresos?>>(HttpMethod.Post, "VisorSATIngresos/SATIngresosP", request, ct);
+    public Task<ApiReply<olstVisorSATIngresos>> ParametersAsync(FiscalParametersRequest request, CancellationToken ct) => transport.SendAsync<FiscalParametersRequest, ApiReply<olstVisorSATIngresos>>(HttpMethod.Post, "VisorSATIngresos/SATIngresosP", request, ct);
 
-    public Task<ApiReply<lstVisorSATIngresosR?>> QueryAsync(IncomeRequest request, CancellationToken ct) => transport.SendAsync<IncomeRequest, ApiReply<lstVisorSATIngresosR?>>(HttpMethod.Post, "VisorSATIngresos/SATIngresosR", request, ct);
+    public Task<ApiReply<lstVisorSATIngresosR>> QueryAsync(IncomeRequest request, CancellationToken ct) => transport.SendAsync<IncomeRequest, ApiReply<lstVisorSATIngresosR>>(HttpMethod.Post, "VisorSATIngresos/SATIngresosR", request, ct);
 }

@@ -11,11 +11,11 @@ public sealed class SatDownloadApiClient(IconApiTransport transport, HttpClient 
     /// <summary>
     /// Asks the API which portal documents are not yet stored, returning the remainder.
     /// </summary>
-    public Task<ApiReply<List<SatPortalDocument>?>> RemoveDuplicatesAsync(SatDuplicateRequest request, CancellationToken ct) => transport.SendAsync<SatDuplicateRequest, ApiReply<List<SatPortalDocument>?>>(HttpMethod.Post, "CfdiXml/ValidarNoDuplicados", request, ct);
+    public Task<ApiReply<List<SatPortalDocument>>> RemoveDuplicatesAsync(SatDuplicateRequest request, CancellationToken ct) => transport.SendAsync<SatDuplicateRequest, ApiReply<List<SatPortalDocument>>>(HttpMethod.Post, "CfdiXml/ValidarNoDuplicados", request, ct);
     /// <summary>
     /// Retention documents use the same duplicate-check endpoint as regular ones.
     /// </summary>
-    public Task<ApiReply<List<SatPortalDocument>?>> RemoveRetentionDuplicatesAsync(SatDuplicateRequest request, CancellationToken ct) => transport.SendAsync<SatDuplicateRequest, ApiReply<List<SatPortalDocument>?>>(HttpMethod.Post, "CfdiXml/ValidarNoDuplicados", request, ct);
+    public Task<ApiReply<List<SatPortalDocument>>> RemoveRetentionDuplicatesAsync(SatDuplicateRequest request, CancellationToken ct) => transport.SendAsync<SatDuplicateRequest, ApiReply<List<SatPortalDocument>>>(HttpMethod.Post, "CfdiXml/ValidarNoDuplicados", request, ct);
 
     public async Task UploadAsync(string uuid, string rfc, string direction, string portal, byte[] xml, CancellationToken ct)
     {
@@ -43,5 +43,5 @@ public sealed class SatDownloadApiClient(IconApiTransport transport, HttpClient 
     /// <summary>
     /// Asks the API to read the files already uploaded to cloud storage.
     /// </summary>
-    public Task<ApiReply<object?>> ProcessAsync(SatProcessRequest request, CancellationToken ct) => transport.SendAsync<SatProcessRequest, ApiReply<object?>>(HttpMethod.Post, "CfdiXml/LeerArchivosCloud", request, ct);
+    public Task<ApiReply<object>> ProcessAsync(SatProcessRequest request, CancellationToken ct) => transport.SendAsync<SatProcessRequest, ApiReply<object>>(HttpMethod.Post, "CfdiXml/LeerArchivosCloud", request, ct);
 }

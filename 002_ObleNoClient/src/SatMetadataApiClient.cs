@@ -8,5 +8,5 @@ public sealed class SatMetadataApiClient(IconApiTransport transport) : ISatMetad
     /// <summary>
     /// Uploads tax portal metadata; the reply body carries no typed data.
     /// </summary>
-    public Task<ApiReply<object?>> UploadAsync(SatMetadataUploadRequest request, CancellationToken ct) => transport.SendAsync<SatMetadataUploadRequest, ApiReply<object?>>(HttpMethod.Post, "MetadataSAT/MetadataSATC", request, ct);
+    public Task<ApiReply<object>> UploadAsync(SatMetadataUploadRequest request, CancellationToken ct) => transport.SendAsync<SatMetadataUploadRequest, ApiReply<object>>(HttpMethod.Post, "MetadataSAT/MetadataSATC", request, ct);
 }

@@ -9,5 +9,5 @@ public sealed class SupportApiClient(IconApiTransport transport) : ISupportApiCl
     /// <summary>
     /// Sends a support mail; the reply body carries no typed data.
     /// </summary>
-    public Task<ApiReply<object?>> SendAsync(SupportMailRequest request, CancellationToken ct) => transport.SendAsync<SupportMailRequest, ApiReply<object?>>(HttpMethod.Post, "Mail/soporte", request, ct);
+    public Task<ApiReply<object>> SendAsync(SupportMailRequest request, CancellationToken ct) => transport.SendAsync<SupportMailRequest, ApiReply<object>>(HttpMethod.Post, "Mail/soporte", request, ct);
 }

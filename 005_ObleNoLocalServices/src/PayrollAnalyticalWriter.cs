@@ -83,6 +83,8 @@ public sealed class PayrollAnalyticalWriter : IPayrollAnalyticalWriter
         workbook.Workbook.BookViews!.Elements<WorkbookView>().First().ActiveTab = 1;
         foreach (var sheetPart in workbook.WorksheetParts)
             foreach (var view in sheetPart.Worksheet.Descendants<SheetView>()) view.TabSelected = sheetPart == summarySheet;
+        // The package reaches the stream only when the document is disposed, so that comes first.
+        document.Dispose();
         return output.ToArray();
     }
     internal static string Letters(int column)

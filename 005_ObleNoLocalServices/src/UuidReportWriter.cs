@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Globalization;
 using System.Linq.Expressions;
 using System.Reflection;
+using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
 using ObleNo.Application.Cfdi;
@@ -268,7 +269,7 @@ public sealed class UuidReportWriter : IUuidReportWriter, IGridReportWriter
         string foreground,
         string background,
         double size,
-        bool money)
+        bool money = false)
     {
         var font = new Spreadsheet.Font(
             new Spreadsheet.FontSize { Val = size },

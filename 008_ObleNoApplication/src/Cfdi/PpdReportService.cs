@@ -28,7 +28,7 @@ public sealed class PpdReportService
         return await files.SaveExcelAsync($"{taxpayer.Rfc}_PPD_Analítica_{result.Filter.Direction}_{result.Filter.Year}.xlsx", bytes, ct);
     }
     /// <summary>
-    /// Grid columns are every public property name except the two ID fields CfdiIDO and CfdiIDR.
+    /// Grid columns are every public property name except the two ID fields CfdiDO and CfdiDR.
     /// </summary>
-    static IReadOnlyList<string> Columns<T>() => typeof(T).GetProperties().Where(p => p.Name is not ("CfdiIDO" or "CfdiIDR")).Select(p => p.Name).ToArray();
+    static IReadOnlyList<string> Columns<T>() => typeof(T).GetProperties().Where(p => p.Name is not ("CfdiDO" or "CfdiDR")).Select(p => p.Name).ToArray();
 }
