@@ -104,7 +104,7 @@ public class AppShell : ComponentBase, IDisposable
         __builder3.AddComponentParameter(26, "Title", (object)"Página no disponible");
         __builder3.AddComponentParameter(27, "Description", (object)"Esta sección todavía no está disponible en ObleNo Desktop.");
         __builder3.AddAttribute(28, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder4) => {
-        __builder4.AddMarkupContent(29, "<a class=\"icon-button primary\" href=\"/inicio\">Volver al inicio</a>");
+        __builder4.AddMarkupContent(29, "<a class=\"icon-button primary\" href=\"/\">Volver al inicio</a>");
         }));
         __builder3.CloseComponent();
         }));

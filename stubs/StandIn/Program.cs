@@ -51,7 +51,11 @@ public static class StandInHost
         Taxes.Map(api);
         Explorer.Map(api);
         Services.Map(api);
+        Writes.Map(api);
+        WsSatRequests.Map(api);
+        Gardabex.Map(api, app);
         Updates.Map(app);
+        Sat.SatPortal.Map(app);
         return app;
     }
 }

@@ -102,7 +102,7 @@ public class CfdiExplorerDetail : ComponentBase
         builder.AddAttribute(6, Scope);
         builder.OpenElement(7, "span");
         builder.AddAttribute(8, Scope);
-        builder.AddContent(9, Document.Kind == CfdiExplorerDocumentKind.Payroll ? "COMPROBANTE DE NÓMINA" : "COMPROBANTE FISCAL");
+        builder.AddContent(9, Document.Kind == CfdiExplorerDocumentKind.Nomina ? "COMPROBANTE DE NÓMINA" : "COMPROBANTE FISCAL");
         builder.CloseElement();
         builder.OpenElement(10, "h3");
         builder.AddAttribute(11, Scope);

@@ -1,6 +1,5 @@
 using CalnoTia.Objetos.Dash;
 using ObleNo.Application.Cfdi;
-using ObleNo.Application.Themes;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 

@@ -152,8 +152,8 @@ public class FiscalPreCloseRetainedEvidence : WorkflowComponent
         if (current is not null)
         {
             // Concept details have no source-specific list, yet the title still names the source.
-            var title = $"{(current.Kind == IvaDetailKind.Concept ? "Conceptos" : "Integración")} · {current.Field.Label} · {current.Direction} · {(current.Source == IvaIntegrationSource.Income ? "Ingresos-Egresos" : "Pagos")}";
-            if (current.Kind == IvaDetailKind.Concept)
+            var title = $"{(current.Kind == IvaDetailKind.Concepts ? "Conceptos" : "Integración")} · {current.Field.Label} · {current.Direction} · {(current.Source == IvaIntegrationSource.Income ? "Ingresos-Egresos" : "Pagos")}";
+            if (current.Kind == IvaDetailKind.Concepts)
                 RenderExplorer(builder, 52, concepts, title, ConceptDocument, CloseDetail, ConceptPreview);
             else if (current.Source == IvaIntegrationSource.Income)
                 RenderExplorer(builder, 60, incomeDetail, title, IncomeDocument, CloseDetail);
@@ -320,7 +320,7 @@ public class FiscalPreCloseRetainedEvidence : WorkflowComponent
     {
         CloseDetail();
         detail = value;
-        if (value.Kind == IvaDetailKind.Concept)
+        if (value.Kind == IvaDetailKind.Concepts)
             return RunAsync(async () => concepts = await Service.ConceptsAsync(view.Filter, value, NewRequest()));
         if (value.Source == IvaIntegrationSource.Income)
             incomeDetail = view.Incomes.Where(x => x.TipoConsulta == value.Direction && Read(x, value.Field.BaseProperty) != 0).ToArray();

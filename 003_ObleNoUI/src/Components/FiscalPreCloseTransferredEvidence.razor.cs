@@ -200,7 +200,7 @@ public class FiscalPreCloseTransferredEvidence : WorkflowComponent
         CloseIvaDetail(); ivaDetail = detail;
         // Amount breakdowns come from rows already held by the presentation; only concept
         // breakdowns call the service.
-        if (detail.Kind == IvaDetailKind.Amount)
+        if (detail.Kind == IvaDetailKind.Integration)
         {
             if (detail.Source == IvaIntegrationSource.Income) ivaIncomeDetail = ivaPresentation.IncomeDetail(detail.Field);
             else ivaPaymentDetail = ivaPresentation.PaymentDetail(detail.Field);
@@ -222,7 +222,7 @@ public class FiscalPreCloseTransferredEvidence : WorkflowComponent
         // cleared before the new request is set.
         if (iepsPresentation is null) return Task.CompletedTask;
         CloseIepsDetail(); iepsDetail = detail;
-        if (detail.Kind == IvaDetailKind.Amount)
+        if (detail.Kind == IvaDetailKind.Integration)
         {
             if (detail.Source == IvaIntegrationSource.Income) iepsIncomeDetail = iepsPresentation.IncomeDetail(detail.Field);
             else iepsPaymentDetail = iepsPresentation.PaymentDetail(detail.Field);

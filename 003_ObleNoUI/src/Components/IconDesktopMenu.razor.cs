@@ -101,8 +101,7 @@ public class IconDesktopMenu : ComponentBase, IDisposable
                 builder.OpenComponent<IconMenuItems>(42);
                 builder.AddComponentParameter(43, "Items", opened.Items);
                 builder.AddComponentParameter(44, "Selected", EventCallback.Factory.Create(this, Close));
-                // This passes the literal text "Session.LicenseType", not the session's value.
-                builder.AddComponentParameter(45, "LicenseType", "Session.LicenseType");
+                builder.AddComponentParameter(45, "LicenseType", Session.LicenseType);
                 builder.CloseComponent();
             }
             else

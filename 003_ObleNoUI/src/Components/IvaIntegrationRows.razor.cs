@@ -1,3 +1,4 @@
+using CalnoTia.Objetos.VisorSAT;
 using ObleNo.Application.Cfdi;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
@@ -21,12 +22,12 @@ public partial class IvaIntegrationRows : ComponentBase
 
     private readonly IReadOnlyList<IvaRow> Rows =
     [
-        Create("Base no objeto", nameof(TransferredIvaPresentation.TotalTrasladosBaseNoObjeto)),
-        Create("Base exento", nameof(TransferredIvaPresentation.TotalTrasladosBaseIVAExento)),
-        Create("Base IVA 0%", nameof(TransferredIvaPresentation.TotalTrasladosBaseIVA0)),
-        Create("Base IVA 8%", nameof(TransferredIvaPresentation.TotalTrasladosBaseIVA8), "Impuesto IVA 8%", nameof(TransferredIvaPresentation.TotalTrasladosImpuestoIVA8)),
-        Create("Base IVA 16%", nameof(TransferredIvaPresentation.TotalTrasladosBaseIVA16), "Impuesto IVA 16%", nameof(TransferredIvaPresentation.TotalTrasladosImpuestoIVA16)),
-        Create("Base IVA otras tasas", nameof(TransferredIvaPresentation.TotalTrasladosBaseIVAOtrasTasas), "Impuesto IVA otras tasas", nameof(TransferredIvaPresentation.TotalTrasladosImpuestoIVAOtrasTasas))
+        Create("Base no objeto", nameof(olstVisorSATIngresosRDetalle.TotalTrasladosBaseNoObjeto)),
+        Create("Base exento", nameof(olstVisorSATIngresosRDetalle.TotalTrasladosBaseIVAExento)),
+        Create("Base IVA 0%", nameof(olstVisorSATIngresosRDetalle.TotalTrasladosBaseIVA0)),
+        Create("Base IVA 8%", nameof(olstVisorSATIngresosRDetalle.TotalTrasladosBaseIVA8), "Impuesto IVA 8%", nameof(olstVisorSATIngresosRDetalle.TotalTrasladosImpuestoIVA8)),
+        Create("Base IVA 16%", nameof(olstVisorSATIngresosRDetalle.TotalTrasladosBaseIVA16), "Impuesto IVA 16%", nameof(olstVisorSATIngresosRDetalle.TotalTrasladosImpuestoIVA16)),
+        Create("Base IVA otras tasas", nameof(olstVisorSATIngresosRDetalle.TotalTrasladosBaseIVAOtrasTasas), "Impuesto IVA otras tasas", nameof(olstVisorSATIngresosRDetalle.TotalTrasladosImpuestoIVAOtrasTasas))
     ];
 
     /// <summary>

@@ -31,8 +31,8 @@ public class StartupSplash : ComponentBase, IAsyncDisposable
             return;
         }
         player = new StartupVideoInterop(JS);
-        if (await player.InitializeAsync(video, UseFallbackAsync, UseFallbackAsync))
-            await player.StartAsync();
+        // A browser that refuses to play the video gets the static splash.
+        if (!await player.StartAsync(video)) await UseFallbackAsync();
     }
     private async Task UseFallbackAsync()
     {

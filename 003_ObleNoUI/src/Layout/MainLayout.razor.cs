@@ -89,7 +89,7 @@ namespace ObleNo.UI.Layout
                 {
                     __builder3.AddMarkupContent(32, "<h1>No se pudo mostrar esta pantalla</h1>\n                        ");
                     __builder3.AddMarkupContent(33, "<p>Vuelve al inicio para continuar.</p>\n                        ");
-                    __builder3.AddMarkupContent(34, "<a class=\"icon-button\" href=\"/inicio\">Volver al inicio</a>");
+                    __builder3.AddMarkupContent(34, "<a class=\"icon-button\" href=\"/\">Volver al inicio</a>");
                 }
                 ));
                 __builder2.CloseComponent();

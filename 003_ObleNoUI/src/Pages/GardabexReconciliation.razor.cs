@@ -5,7 +5,7 @@ using Microsoft.AspNetCore.Components.Web;
 
 namespace ObleNo.UI.Pages;
 
-[Route("/herramientas/tienda-ejemplo/conciliacion")]
+[Route("/herramientas/brarenor/conciliacion")]
 public partial class GardabexReconciliation : Components.WorkflowComponent
 {
     private enum ResultView { Sales, Accounting }

@@ -151,7 +151,7 @@ public class PpdDocumentChain : WorkflowComponent
             return;
         if (!fiscalContext.TryGetValue(node.Source.UUID, out var context))
         {
-            var loaded = await Explorer.SearchAsync(CfdiExplorerSearchMode.ByUuid, node.Source.UUID, token);
+            var loaded = await Explorer.SearchAsync(CfdiExplorerSearchMode.Uuid, node.Source.UUID, token);
             // Prefer the match on both UUID and effect, because a search by UUID can return more
             // than one document with that UUID. Fall back to any document with the same UUID. The
             // result may still be null, and the null is cached too, so a missing document is not

@@ -160,7 +160,7 @@ public class Taxpayers : Components.WorkflowComponent
     {
         // The BeginEdit scope covers only the NavigateTo call and is disposed as soon as it
         // returns.
-        using (Catalog.BeginEdit())
+        using (Catalog.BeginEdit(0))
         {
             Navigation.NavigateTo("contribuyentes/nuevo");
             return Task.CompletedTask;

@@ -1,4 +1,3 @@
-using ObleNo.Application.Core;
 using ObleNo.Application.Cfdi;
 using ObleNo.Application.Access;
 using ObleNo.UI.Components;

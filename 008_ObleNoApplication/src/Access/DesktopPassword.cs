@@ -24,6 +24,17 @@ public static class DesktopPassword
         var key=Rfc2898DeriveBytes.Pbkdf2(password,salt,100_000,HashAlgorithmName.SHA256,32);
         return Convert.ToBase64String([..salt,..key]);
     }
+    /// <summary>
+    /// Up to four letters of the name, then random characters with at least one capital, small
+    /// letter, digit and symbol each, so the suggestion passes ValidateNew.
+    /// </summary>
+    public static string GenerateSuggested(string? name)
+    {
+        var letters=new string((name??"").Where(char.IsAsciiLetter).Take(4).ToArray());
+        var characters=GeneratedCharacters.AsSpan();
+        return letters+RandomNumberGenerator.GetString(characters,8)+RandomNumberGenerator.GetString(characters[..24],1)
+            +RandomNumberGenerator.GetString(characters[24..49],1)+RandomNumberGenerator.GetString(characters[49..],1)+RandomNumberGenerator.GetString("#$%&*+?@",1);
+    }
     public static void ValidateNew(string password,string confirmation)
     {
         password=password.Trim();

@@ -682,6 +682,19 @@ public static class DashboardProjection
 
    
 
+    /// <summary>
+    /// Monthly amounts of one tax in one direction: first with the fiscal-risk items, then its
+    /// SinRiesgoF twin without them. Either name of the pair may be passed.
+    /// </summary>
+    public static IReadOnlyList<DashboardSeries> TaxRiskComparison(
+        IReadOnlyList<oDashRDistribucionFiscal> rows, string field, string direction)
+    {
+        var name = field.Replace("SinRiesgoF", "");
+        decimal[] Monthly(string f) => Enumerable.Range(1, 12)
+            .Select(m => rows.Where(x => x.Periodo == m && x.Tipo == direction).Sum(x => Amount(x, f))).ToArray();
+        return [new(name, Monthly(name), "column"), new(name + "SinRiesgoF", Monthly(name + "SinRiesgoF"), "column")];
+    }
+
     private static decimal Amount<T>(T row, string field)
     {
         // The field name comes from the caller, so it is looked up by reflection at run time; a

@@ -46,7 +46,7 @@ public static class FiscalPreClosePpdDetail
     /// Reduces a type label to its letter, e.g. "i" gives "I" and "Ingreso" gives "I". Unknown text
     /// is returned trimmed, and null becomes "".
     /// </summary>
-    private static string Effect(string? value)
+    internal static string Effect(string? value)
     {
         var text = value?.Trim() ?? "";
         if (text.Length == 1) return text.ToUpperInvariant();

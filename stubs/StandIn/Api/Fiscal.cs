@@ -165,8 +165,9 @@ public static class Fiscal
         {
             estatus = rows.GroupBy(x => (x.Dir, x.R.TipoDeComprobante, x.R.Fecha.Month)).OrderBy(g => g.Key).Select(g => new oDashREstatus
             { Tipo = g.Key.Dir, EfectoComprobante = g.Key.TipoDeComprobante, Periodo = g.Key.Month, Vigentes = g.Count(x => !x.R.Cancelado), Cancelados = g.Count(x => x.R.Cancelado) }).ToList(),
+            // The dashboard's EFOS panels name the direction by counterparty: Clientes or Proveedores.
             efos = (from x in current let e = s.EfosOf(x.R.Counterparty(q.Rfc).Rfc) where e is not null group (x.R, e) by (x.Dir, e.Situacion) into g
-                    select new oDashREFOS { Tipo = g.Key.Dir, Situacion = g.Key.Situacion, nEFOS = g.Select(x => x.e.Rfc).Distinct().Count(), Monto = g.Sum(x => x.R.Total) }).ToList(),
+                    select new oDashREFOS { Tipo = g.Key.Dir == "Emitidos" ? "Clientes" : "Proveedores", Situacion = g.Key.Situacion, nEFOS = g.Select(x => x.e.Rfc).Distinct().Count(), Monto = g.Sum(x => x.R.Total) }).ToList(),
             riesgosFiscales = (from x in current from f in Findings(s, x.R) group x by (x.R.TipoDeComprobante, f.Categoria, f.Riesgo, x.R.Fecha.Month) into g
                                select new oDashRRiesgosFiscales
                                {

@@ -29,6 +29,16 @@ public sealed class Notificacion
     public bool IsFiscalAlert { get; set; } public DateTime FechaPrimera { get; set; } public DateTime FechaUltima { get; set; }
 }
 
+/// <summary>An uploaded XML waiting to be read, with the taxpayer, direction and portal it was sent for.</summary>
+public sealed record Upload(byte[] Xml, string Rfc, string Direction, string Portal);
+
+/// <summary>A retention CFDI (Retenciones 2.0) read from an upload.</summary>
+public sealed record StoredRetention(string Uuid, string EmisorRfc, string ReceptorRfc, DateTime Fecha, byte[] Xml)
+{
+    public string Direction(string rfc) => EmisorRfc.Equals(rfc, StringComparison.OrdinalIgnoreCase) ? "Emitidos"
+        : ReceptorRfc.Equals(rfc, StringComparison.OrdinalIgnoreCase) ? "Recibidos" : "";
+}
+
 /// <summary>What the XML does not carry: taxpayers, cancellations, the EFOS list, SAT metadata, notifications.</summary>
 public sealed class Estado
 {
@@ -62,6 +72,18 @@ public sealed class CfdiStore
     public Estado Estado { get; } = new();
     /// <summary>Generated DIOT per "RFC|year|period" (DIOT/DIOTc and DIOTu write it, DIOT/DIOTr reads it).</summary>
     public ConcurrentDictionary<string, List<DiotRow>> Diot { get; } = new();
+    /// <summary>XML received through Upload/uploadXmlCloud, by UUID, until CfdiXml/LeerArchivosCloud reads them.</summary>
+    public ConcurrentDictionary<string, Upload> Uploads { get; } = new(StringComparer.OrdinalIgnoreCase);
+    /// <summary>Retention CFDI read from uploads, by UUID (the records are invoices only).</summary>
+    public ConcurrentDictionary<string, StoredRetention> Retentions { get; } = new(StringComparer.OrdinalIgnoreCase);
+    /// <summary>"MAC|RFC|UUID" of each XML a desktop took through DownloadXml/DownloadXml or DownloadXmlRP.</summary>
+    public ConcurrentDictionary<string, DateTime> Downloaded { get; } = new(StringComparer.OrdinalIgnoreCase);
+    /// <summary>Support requests received through Mail/soporte.</summary>
+    public ConcurrentQueue<ObleNo.Contracts.Support.SupportMailRequest> SupportMails { get; } = new();
+    /// <summary>WS SAT bulk-download requests (WsSAT/SolicitudesC, R and V); lock the list to use it.</summary>
+    public List<Api.WsSatSolicitud> WsSat { get; } = [];
+    /// <summary>Imported Gardabex sales and ledger rows per taxpayer RFC.</summary>
+    public ConcurrentDictionary<string, Api.GardabexImport> Gardabex { get; } = new(StringComparer.OrdinalIgnoreCase);
 
     public IReadOnlyList<CfdiRecord> All { get { lock (gate) return records.Values.OrderBy(x => x.Fecha).ThenBy(x => x.Uuid).ToArray(); } }
 
