@@ -26,7 +26,7 @@ public sealed class UiTests : IAsyncDisposable
     {
         context.JSInterop.Mode = JSRuntimeMode.Loose;
         var services = context.Services;
-        services.AddSingleton(new StartupPresentationOptions());
+        services.AddSingleton(new StartupPresentationOptions { UseVideo = false });
         services.AddScoped<WorkspaceState>();
         services.AddSingleton<ArtifactWorkspace>();
         services.AddSingleton<IArtifactFileActions, WindowsArtifactFileActions>();
@@ -78,7 +78,7 @@ public sealed class UiTests : IAsyncDisposable
         navigation.NavigateTo("dash");
 
         var cut = context.Render<AppShell>();
-
+        // With the video off, the splash shows its static form and finishes after 2.5 s.
         // The splash falls back to its static form off Windows and finishes after 2.5 s.
         cut.WaitForAssertion(() => Assert.EndsWith("/acceso", navigation.Uri), TimeSpan.FromSeconds(10));
         Assert.False(cut.HasComponent<WorkspaceRouteView>());
@@ -109,8 +109,9 @@ public sealed class UiTestsOnStandIn(StandInFixture standIn) : IDisposable
         StandInFixture.SignIn(context.Services.GetRequiredService<DesktopSession>());
 
         var cut = context.Render<Income>();
+        // The filters take no edits while the page loads its years.
+        cut.WaitForAssertion(() => Assert.False(cut.Find("select[aria-label='Consulta de ingresos']").HasAttribute("disabled")), TimeSpan.FromSeconds(10));
         cut.Find("select[aria-label='Consulta de ingresos']").Change("Emitidos");
-        cut.WaitForAssertion(() => Assert.NotNull(cut.Find("select[aria-label='Ejercicio de ingresos'] option[value='2024']")), TimeSpan.FromSeconds(10));
         cut.Find("select[aria-label='Ejercicio de ingresos']").Change("2024");
         cut.FindAll("button").Single(x => x.TextContent.StartsWith("Consultar")).Click();
 

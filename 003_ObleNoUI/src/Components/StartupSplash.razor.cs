@@ -17,6 +17,7 @@ public class StartupSplash : ComponentBase, IAsyncDisposable
     private readonly CancellationTokenSource lifetime = new();
     private bool useVideo;
     private bool finished;
+    private bool fallback;
     private ElementReference video;
     private StartupVideoInterop? player;
     protected override void OnInitialized() => useVideo = Options.UseVideo;
@@ -24,8 +25,8 @@ public class StartupSplash : ComponentBase, IAsyncDisposable
     {
         // The video element reference only exists after the first render, so interop setup waits
         // for it.
-        if (!firstRender || !useVideo) return;
-        if (!OperatingSystem.IsWindows())
+        if (!firstRender) return;
+        if (!useVideo || !OperatingSystem.IsWindows())
         {
             await UseFallbackAsync();
             return;
@@ -38,7 +39,8 @@ public class StartupSplash : ComponentBase, IAsyncDisposable
     {
         // Both the player callbacks and the element's onerror can call this; the guard makes sure
         // only the first one starts the timer.
-        if (finished || !useVideo) return;
+        if (finished || fallback) return;
+        fallback = true;
         useVideo = false;
         StateHasChanged();
         try
