@@ -1,128 +1,124 @@
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using CalnoTia.Objetos.Licencias;
-using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using ObleNo.Application.Access;
 using ObleNo.Application.Cfdi;
 using ObleNo.Application.Downloads;
-using ObleNo.Application.Notifications;
-using ObleNo.Client;
 using ObleNo.Platform.Windows;
-using ObleNo.Platform.Windows.SAT;
-using StandIn;
 using StandIn.Sat;
+using StandIn.Store;
 
 namespace ObleNo.Tests;
 
 /// <summary>
 /// The SAT download jobs (J8 to J10) through SatDownloadService and SatDownloadAutomationCoordinator,
 /// joined as App.xaml.cs joins them, with WindowsSatPortalAutomation driving Chromium (standing in for
-/// Edge) against the portal stand-in and the API clients against the API stand-in, both served here
-/// on 127.0.0.1:443 (stubs/setup.sh maps the SAT host names there and trusts the certificate).
+/// Edge) against the SAT portal stand-in and the API clients against the API stand-in. Each test has a
+/// taxpayer of its own: one CFDI the API already stores and one only the SAT holds (data/portal/).
 /// </summary>
-public sealed class SatDownloadTests : IAsyncLifetime
+[Collection("StandIn")]
+public sealed class SatDownloadTests(StandInFixture standIn) : IAsyncLifetime
 {
-    private const string Rfc = "AAA010101AAA";
-    private const string DeviceId = "sat-download-tests";
-    private const string StoredReceived = "CFD10016-4E00-4000-8000-000000000016";
-    // Received 2025-02-20: the SAT lists it, but only the portal holds its XML (data/portal/).
-    private const string PortalOnly = "CFD10099-4E00-4000-8000-000000000099";
-    private WebApplication standIn = null!;
-    private ServiceProvider? services;
+    private const string Supplier = "PRV010101AA1";
+    private static readonly CancellationToken None = CancellationToken.None;
+    private readonly string root = Directory.CreateTempSubdirectory("obleno-sat-").FullName;
+    private readonly List<string> satOnly = [];
+    private ServiceProvider provider = null!;
 
-    public async Task InitializeAsync()
+    public Task InitializeAsync()
     {
-        // The portal host names fix the port at 443; another run holding it is waited for.
-        for (var attempt = 1; ; attempt++)
-        {
-            standIn = StandInHost.Build([], "https://127.0.0.1:443");
-            try { await standIn.StartAsync(); return; }
-            catch (IOException) when (attempt < 120) { await standIn.DisposeAsync(); await Task.Delay(1000); }
-        }
+        provider = StandInFixture.Build(StandInFixture.Register(root, new Dialogs(root)));
+        return Task.CompletedTask;
     }
 
     public async Task DisposeAsync()
     {
-        if (services is not null) await services.DisposeAsync();
-        await standIn.DisposeAsync();
+        satOnly.ForEach(File.Delete);
+        await provider.DisposeAsync();
+        Directory.Delete(root, true);
     }
 
-    private T Get<T>() where T : notnull => services!.GetRequiredService<T>();
+    private T Get<T>() where T : notnull => provider.GetRequiredService<T>();
 
-    /// <summary>Starts the session behind the licence with this taxpayer record, then registers the services as App.xaml.cs does.</summary>
-    private void Start(oUsuarioContribuyente taxpayer)
+    private static string Uuid(int job, int n) => $"5A7{job:00}00{n}-4E00-4000-8000-0000000000{job:00}";
+
+    /// <summary>Starts the session behind the licence with this taxpayer record.</summary>
+    private void SignIn(string rfc, oUsuarioContribuyente taxpayer)
     {
         taxpayer.ID = 1;
-        taxpayer.RFC = Rfc;
-        taxpayer.RazonSocial = "EMPRESA DEMO SA DE CV";
+        taxpayer.RFC = rfc;
+        taxpayer.RazonSocial = "RECEPTOR " + rfc;
         var instance = new oInstancia { Us = new oUs { ID = 7, TipoLicencia = "Cloud", LimiteRFCs = 2 }, lstUsuarioContribuyente = [taxpayer] };
-        var session = new DesktopSession();
-        session.Start("usuario", "Usuario", DeviceId, DateTime.Now.AddDays(30), [new Taxpayer(1, Rfc, taxpayer.RazonSocial)], instance);
+        var session = Get<DesktopSession>();
+        session.Start("usuario", "Usuario Demo", "equipo-sat", DateTime.Now.AddDays(30), [new Taxpayer(1, rfc, taxpayer.RazonSocial)], instance);
         session.SelectTaxpayer(1);
-        var collection = new ServiceCollection();
-        collection.AddSingleton(session);
-        collection.AddTransient<IncomeService>();
-        collection.AddSingleton<SatDownloadService>();
-        collection.AddSingleton<ISatDownloadAutomationStore, WindowsSatDownloadAutomationStore>();
-        collection.AddSingleton<SatDownloadAutomationCoordinator>();
-        collection.AddSingleton<NotificationService>();
-        collection.AddSingleton<OperationalAlertPublisher>();
-        collection.AddSingleton<ISatPortalAutomation, WindowsSatPortalAutomation>();
-        collection.AddObleNoClient(new IconApiOptions { BaseUrl = "https://localhost/api/" });
-        services = collection.BuildServiceProvider();
+    }
+
+    /// <summary>A received invoice the API stores and one only the SAT holds, both of the month given.</summary>
+    private string Received(int job, string rfc, int month)
+    {
+        standIn.Store.Add(Cfdi(Uuid(job, 1), new DateTime(2025, month, 5, 9, 0, 0), rfc, 1000m));
+        var path = Path.Combine(standIn.Store.DataFolder, "portal", Uuid(job, 2) + ".xml");
+        File.WriteAllBytes(path, Cfdi(Uuid(job, 2), new DateTime(2025, month, 20, 16, 30, 0), rfc, 500m));
+        satOnly.Add(path);
+        return Uuid(job, 2);
     }
 
     private async Task SignInWithCiecAsync()
     {
         var service = Get<SatDownloadService>();
-        var start = await service.StartAsync(CancellationToken.None);
+        var start = await service.StartAsync(None);
         // The code a person would read off the captcha image: the stand-in knows what it drew.
-        var login = await service.LoginWithPasswordAsync(SatSessions.CaptchaShownIn(start.Captcha!)!, CancellationToken.None);
+        var login = await service.LoginWithPasswordAsync(SatSessions.CaptchaShownIn(start.Captcha!)!, None);
         Assert.True(login.Authenticated, login.Message);
     }
 
     [Fact]
     public async Task Manual_download_by_date_range_uploads_the_missing_xml_and_income_shows_it()
     {
-        Start(new oUsuarioContribuyente { CIEC = "ciec-demo" });
+        const string rfc = "EDA080808AB8";
+        SignIn(rfc, new oUsuarioContribuyente { CIEC = "ciec-demo" });
+        var missing = Received(8, rfc, 3);
         await SignInWithCiecAsync();
-        var filter = new SatDownloadFilter("Facturas", "Recibidos", new(2025, 2, 1), new(2025, 2, 28, 23, 59, 59), "", "", "Todos", "Todos", "Todos");
+        var filter = new SatDownloadFilter("Facturas", "Recibidos", new(2025, 3, 1), new(2025, 3, 31, 23, 59, 59), "", "", "Todos", "Todos", "Todos");
 
-        var result = await Get<SatDownloadAutomationCoordinator>().ExecuteManualAsync(filter, null, CancellationToken.None);
+        var result = await Get<SatDownloadAutomationCoordinator>().ExecuteManualAsync(filter, null, None);
 
-        Assert.Equal([StoredReceived, PortalOnly], result.Found.Select(x => x.folioFiscal).Order());
+        Assert.Equal([Uuid(8, 1), missing], result.Found.Select(x => x.folioFiscal).Order());
         Assert.Equal((1, 1), (result.Pending, result.Uploaded));
         Assert.Empty(result.Issues);
         var income = Get<IncomeService>();
-        var shown = await income.QueryAsync(new IncomeFilter("Recibidos", 2025, Period: 2), await income.LoadAsync(CancellationToken.None), CancellationToken.None);
-        Assert.Contains(shown.Rows, x => x.UUID == PortalOnly);
+        var shown = await income.QueryAsync(new IncomeFilter("Recibidos", 2025, Period: 3), await income.LoadAsync(None), None);
+        Assert.Equal([Uuid(8, 1), missing], shown.Rows.Select(x => x.UUID).Order());
     }
 
     [Fact]
     public async Task Automation_schedule_is_saved_and_its_run_uploads_the_missing_xml()
     {
-        const string password = "clave-efirma";
-        var (certificate, key) = EFirma(password);
-        Start(new oUsuarioContribuyente { eFirmaCer = Convert.ToBase64String(certificate), eFirmaKey = Convert.ToBase64String(key), eFirmaPass = password });
+        const string rfc = "EDB090909AB9", password = "clave-efirma";
+        var (certificate, key) = EFirma(rfc, password);
+        SignIn(rfc, new oUsuarioContribuyente { eFirmaCer = Convert.ToBase64String(certificate), eFirmaKey = Convert.ToBase64String(key), eFirmaPass = password });
+        var missing = Received(9, rfc, 4);
         var service = Get<SatDownloadService>();
-        await service.StartForCertificateAsync(CancellationToken.None);
-        var login = await service.LoginWithCertificateAsync(CancellationToken.None);
+        await service.StartForCertificateAsync(None);
+        var login = await service.LoginWithCertificateAsync(None);
         Assert.True(login.Authenticated, login.Message);
         var coordinator = Get<SatDownloadAutomationCoordinator>();
         await coordinator.StartAsync();
 
         await coordinator.SaveAsync(new oUsuarioContribuyenteDescargaSAT
         {
-            Activo = true, IntervaloMinutos = 60, ConsultarEmitidos = true, ConsultarRecibidos = true, ConsultarVigentes = true,
-            FechaDesdeVigentes = new(2025, 2, 1), FechaHastaVigentes = new(2025, 2, 28), IncluirFacturas = true, IncluirRetenciones = true,
-            TipoComprobante = "Todos", Complemento = "Todos",
-        }, CancellationToken.None);
-        await coordinator.RunNowAsync(CancellationToken.None);
+            Activo = true, IntervaloMinutos = 60, FechaDesdeVigentes = new(2025, 4, 1), FechaHastaVigentes = new(2025, 4, 30),
+            FechaDesdeCancelados = new(2025, 4, 1), FechaHastaCancelados = new(2025, 4, 30), IncluirRetenciones = true,
+        }, None);
+        await coordinator.RunNowAsync(None);
 
         var run = coordinator.Snapshot.History[0];
         Assert.Equal(("Concluida", 2, 1), (run.Status, run.Found, run.Uploaded));
-        var saved = await new WindowsSatDownloadAutomationStore().LoadAsync(DeviceId, Rfc, 1, CancellationToken.None);
+        Assert.NotNull(standIn.Store.Find(missing));
+        var saved = await new WindowsSatDownloadAutomationStore().LoadAsync("equipo-sat", rfc, 1, None);
         Assert.True(saved!.Activo);
         Assert.True(saved.ProximaEjecucion > saved.UltimaEjecucion);
     }
@@ -130,10 +126,20 @@ public sealed class SatDownloadTests : IAsyncLifetime
     [Fact]
     public async Task Pending_xml_is_recovered_by_uuid()
     {
-        Start(new oUsuarioContribuyente { CIEC = "ciec-demo" });
+        const string rfc = "EDC101010AC1";
+        SignIn(rfc, new oUsuarioContribuyente { CIEC = "ciec-demo" });
+        var missing = Received(10, rfc, 5);
+        // The SAT's metadata lists it, so the status viewer counts it as pending download.
+        lock (standIn.Store.Estado.Metadatos)
+            standIn.Store.Estado.Metadatos.Add(new Metadato
+            {
+                UUID = missing, RfcEmisor = Supplier, NombreEmisor = "EMISOR " + Supplier, RfcReceptor = rfc, NombreReceptor = "RECEPTOR " + rfc,
+                RfcPac = "SAT970701NN3", FechaEmision = new(2025, 5, 20, 16, 30, 0), FechaCertificacionSat = new(2025, 5, 20, 16, 30, 30),
+                Monto = 580m, EfectoComprobante = "I", Estatus = "Vigente",
+            });
         await SignInWithCiecAsync();
 
-        var result = await Get<SatDownloadAutomationCoordinator>().RecoverPendingXmlAsync(null, CancellationToken.None);
+        var result = await Get<SatDownloadAutomationCoordinator>().RecoverPendingXmlAsync(null, None);
 
         Assert.Equal((1, 1, 1, 0), (result.Requested, result.Found, result.Uploaded, result.Remaining));
         Assert.Empty(result.Issues);
@@ -142,12 +148,12 @@ public sealed class SatDownloadTests : IAsyncLifetime
     [Fact]
     public async Task Wrong_captcha_is_refused_with_the_portal_message_and_a_new_captcha()
     {
-        Start(new oUsuarioContribuyente { CIEC = "ciec-demo" });
+        SignIn("EDD111111AD1", new oUsuarioContribuyente { CIEC = "ciec-demo" });
         var service = Get<SatDownloadService>();
-        var start = await service.StartAsync(CancellationToken.None);
+        var start = await service.StartAsync(None);
         var wrong = SatSessions.CaptchaShownIn(start.Captcha!) == "000000" ? "111111" : "000000";
 
-        var login = await service.LoginWithPasswordAsync(wrong, CancellationToken.None);
+        var login = await service.LoginWithPasswordAsync(wrong, None);
 
         Assert.False(login.Authenticated);
         Assert.Equal("El código de la imagen (captcha) no es correcto. Se generó un nuevo captcha.", login.Message);
@@ -155,13 +161,26 @@ public sealed class SatDownloadTests : IAsyncLifetime
         Assert.False(service.IsPortalAuthenticated);
     }
 
+    private static byte[] Cfdi(string uuid, DateTime date, string receiver, decimal subTotal) => Encoding.UTF8.GetBytes(FormattableString.Invariant($"""
+        <?xml version="1.0" encoding="UTF-8"?>
+        <cfdi:Comprobante xmlns:cfdi="http://www.sat.gob.mx/cfd/4" Version="4.0" Fecha="{date:yyyy-MM-ddTHH:mm:ss}" FormaPago="03" SubTotal="{subTotal:0.00}" Moneda="MXN" Total="{subTotal * 1.16m:0.00}" TipoDeComprobante="I" Exportacion="01" MetodoPago="PUE" LugarExpedicion="06600">
+          <cfdi:Emisor Rfc="{Supplier}" Nombre="EMISOR {Supplier}" RegimenFiscal="601"/>
+          <cfdi:Receptor Rfc="{receiver}" Nombre="RECEPTOR {receiver}" DomicilioFiscalReceptor="64000" RegimenFiscalReceptor="601" UsoCFDI="G03"/>
+          <cfdi:Conceptos>
+            <cfdi:Concepto ClaveProdServ="81111500" Cantidad="1" ClaveUnidad="E48" Descripcion="Servicio" ValorUnitario="{subTotal:0.00}" Importe="{subTotal:0.00}" ObjetoImp="02"><cfdi:Impuestos><cfdi:Traslados><cfdi:Traslado Base="{subTotal:0.00}" Impuesto="002" TipoFactor="Tasa" TasaOCuota="0.160000" Importe="{subTotal * 0.16m:0.00}"/></cfdi:Traslados></cfdi:Impuestos></cfdi:Concepto>
+          </cfdi:Conceptos>
+          <cfdi:Impuestos TotalImpuestosTrasladados="{subTotal * 0.16m:0.00}"><cfdi:Traslados><cfdi:Traslado Base="{subTotal:0.00}" Impuesto="002" TipoFactor="Tasa" TasaOCuota="0.160000" Importe="{subTotal * 0.16m:0.00}"/></cfdi:Traslados></cfdi:Impuestos>
+          <cfdi:Complemento><tfd:TimbreFiscalDigital xmlns:tfd="http://www.sat.gob.mx/TimbreFiscalDigital" Version="1.1" UUID="{uuid}" FechaTimbrado="{date.AddSeconds(30):yyyy-MM-ddTHH:mm:ss}" RfcProvCertif="SAT970701NN3"/></cfdi:Complemento>
+        </cfdi:Comprobante>
+        """));
+
     /// <summary>A self-signed e.firma: the certificate names the RFC in x500UniqueIdentifier, the key is encrypted PKCS#8.</summary>
-    private static (byte[] Certificate, byte[] Key) EFirma(string password)
+    private static (byte[] Certificate, byte[] Key) EFirma(string rfc, string password)
     {
         using var rsa = RSA.Create(2048);
         var name = new X500DistinguishedNameBuilder();
-        name.AddCommonName("EMPRESA DEMO SA DE CV");
-        name.Add("2.5.4.45", Rfc + " / XAXX010101000");
+        name.AddCommonName("RECEPTOR " + rfc);
+        name.Add("2.5.4.45", rfc + " / XAXX010101000");
         using var certificate = new CertificateRequest(name.Build(), rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
             .CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
         return (certificate.Export(X509ContentType.Cert),

@@ -7,7 +7,6 @@ using System.Collections.Concurrent;
 using System.Globalization;
 using System.Net;
 using System.Security.Cryptography;
-using System.Text;
 using StandIn.Store;
 
 namespace StandIn.Sat;
