@@ -59,9 +59,9 @@ public sealed class SatDownloadTests(StandInFixture standIn) : IAsyncLifetime
     /// <summary>A received invoice the API stores and one only the SAT holds, both of the month given.</summary>
     private string Received(int job, string rfc, int month)
     {
-        standIn.Store.Add(Cfdi(Uuid(job, 1), new DateTime(2025, month, 5, 9, 0, 0), rfc, 1000m));
+        standIn.Store.Add(StandInFixture.Invoice(Uuid(job, 1), new DateTime(2025, month, 5, 9, 0, 0), Supplier, rfc, 1000m));
         var path = Path.Combine(standIn.Store.DataFolder, "portal", Uuid(job, 2) + ".xml");
-        File.WriteAllBytes(path, Cfdi(Uuid(job, 2), new DateTime(2025, month, 20, 16, 30, 0), rfc, 500m));
+        File.WriteAllBytes(path, StandInFixture.Invoice(Uuid(job, 2), new DateTime(2025, month, 20, 16, 30, 0), Supplier, rfc, 500m));
         satOnly.Add(path);
         return Uuid(job, 2);
     }
@@ -160,19 +160,6 @@ public sealed class SatDownloadTests(StandInFixture standIn) : IAsyncLifetime
         Assert.NotNull(SatSessions.CaptchaShownIn(login.Captcha!));
         Assert.False(service.IsPortalAuthenticated);
     }
-
-    private static byte[] Cfdi(string uuid, DateTime date, string receiver, decimal subTotal) => Encoding.UTF8.GetBytes(FormattableString.Invariant($"""
-        <?xml version="1.0" encoding="UTF-8"?>
-        <cfdi:Comprobante xmlns:cfdi="http://www.sat.gob.mx/cfd/4" Version="4.0" Fecha="{date:yyyy-MM-ddTHH:mm:ss}" FormaPago="03" SubTotal="{subTotal:0.00}" Moneda="MXN" Total="{subTotal * 1.16m:0.00}" TipoDeComprobante="I" Exportacion="01" MetodoPago="PUE" LugarExpedicion="06600">
-          <cfdi:Emisor Rfc="{Supplier}" Nombre="EMISOR {Supplier}" RegimenFiscal="601"/>
-          <cfdi:Receptor Rfc="{receiver}" Nombre="RECEPTOR {receiver}" DomicilioFiscalReceptor="64000" RegimenFiscalReceptor="601" UsoCFDI="G03"/>
-          <cfdi:Conceptos>
-            <cfdi:Concepto ClaveProdServ="81111500" Cantidad="1" ClaveUnidad="E48" Descripcion="Servicio" ValorUnitario="{subTotal:0.00}" Importe="{subTotal:0.00}" ObjetoImp="02"><cfdi:Impuestos><cfdi:Traslados><cfdi:Traslado Base="{subTotal:0.00}" Impuesto="002" TipoFactor="Tasa" TasaOCuota="0.160000" Importe="{subTotal * 0.16m:0.00}"/></cfdi:Traslados></cfdi:Impuestos></cfdi:Concepto>
-          </cfdi:Conceptos>
-          <cfdi:Impuestos TotalImpuestosTrasladados="{subTotal * 0.16m:0.00}"><cfdi:Traslados><cfdi:Traslado Base="{subTotal:0.00}" Impuesto="002" TipoFactor="Tasa" TasaOCuota="0.160000" Importe="{subTotal * 0.16m:0.00}"/></cfdi:Traslados></cfdi:Impuestos>
-          <cfdi:Complemento><tfd:TimbreFiscalDigital xmlns:tfd="http://www.sat.gob.mx/TimbreFiscalDigital" Version="1.1" UUID="{uuid}" FechaTimbrado="{date.AddSeconds(30):yyyy-MM-ddTHH:mm:ss}" RfcProvCertif="SAT970701NN3"/></cfdi:Complemento>
-        </cfdi:Comprobante>
-        """));
 
     /// <summary>A self-signed e.firma: the certificate names the RFC in x500UniqueIdentifier, the key is encrypted PKCS#8.</summary>
     private static (byte[] Certificate, byte[] Key) EFirma(string rfc, string password)

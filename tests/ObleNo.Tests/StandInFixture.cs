@@ -1,3 +1,4 @@
+using System.Text;
 using CalnoTia.Objetos.Licencias;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
@@ -125,6 +126,20 @@ public sealed class StandInFixture : IAsyncLifetime
         services.AddObleNoClient(new IconApiOptions { BaseUrl = BaseUrl });
         return services;
     }
+
+    /// <summary>A CFDI 4.0 invoice paid in one payment, with 16 % VAT on its one concept.</summary>
+    public static byte[] Invoice(string uuid, DateTime date, string issuer, string receiver, decimal subTotal) => Encoding.UTF8.GetBytes(FormattableString.Invariant($"""
+        <?xml version="1.0" encoding="UTF-8"?>
+        <cfdi:Comprobante xmlns:cfdi="http://www.sat.gob.mx/cfd/4" Version="4.0" Fecha="{date:yyyy-MM-ddTHH:mm:ss}" FormaPago="03" SubTotal="{subTotal:0.00}" Moneda="MXN" Total="{subTotal * 1.16m:0.00}" TipoDeComprobante="I" Exportacion="01" MetodoPago="PUE" LugarExpedicion="06600">
+          <cfdi:Emisor Rfc="{issuer}" Nombre="EMISOR {issuer}" RegimenFiscal="601"/>
+          <cfdi:Receptor Rfc="{receiver}" Nombre="RECEPTOR {receiver}" DomicilioFiscalReceptor="64000" RegimenFiscalReceptor="601" UsoCFDI="G01"/>
+          <cfdi:Conceptos>
+            <cfdi:Concepto ClaveProdServ="50202306" Cantidad="1" ClaveUnidad="H87" Descripcion="Mercancía" ValorUnitario="{subTotal:0.00}" Importe="{subTotal:0.00}" ObjetoImp="02"><cfdi:Impuestos><cfdi:Traslados><cfdi:Traslado Base="{subTotal:0.00}" Impuesto="002" TipoFactor="Tasa" TasaOCuota="0.160000" Importe="{subTotal * 0.16m:0.00}"/></cfdi:Traslados></cfdi:Impuestos></cfdi:Concepto>
+          </cfdi:Conceptos>
+          <cfdi:Impuestos TotalImpuestosTrasladados="{subTotal * 0.16m:0.00}"><cfdi:Traslados><cfdi:Traslado Base="{subTotal:0.00}" Impuesto="002" TipoFactor="Tasa" TasaOCuota="0.160000" Importe="{subTotal * 0.16m:0.00}"/></cfdi:Traslados></cfdi:Impuestos>
+          <cfdi:Complemento><tfd:TimbreFiscalDigital xmlns:tfd="http://www.sat.gob.mx/TimbreFiscalDigital" Version="1.1" UUID="{uuid}" FechaTimbrado="{date.AddSeconds(30):yyyy-MM-ddTHH:mm:ss}" RfcProvCertif="SAT970701NN3"/></cfdi:Complemento>
+        </cfdi:Comprobante>
+        """));
 
     public static ServiceProvider Build(ServiceCollection services) =>
         services.BuildServiceProvider(new ServiceProviderOptions { ValidateScopes = true, ValidateOnBuild = true });

@@ -50,7 +50,7 @@ public sealed class ToolJobsTests(StandInFixture standIn) : IAsyncLifetime
     [Fact]
     public async Task Diot_is_generated_edited_and_exported_to_text()
     {
-        standIn.Store.Add(Cfdi(Uuid(7, 1), new DateTime(2026, 5, 10), Ddd, Bbb, 1000m));
+        standIn.Store.Add(StandInFixture.Invoice(Uuid(7, 1), new DateTime(2026, 5, 10), Ddd, Bbb, 1000m));
         SignIn(Bbb);
         var diot = Get<DiotService>();
         Assert.Contains(2026, await diot.LoadYearsAsync(None));
@@ -127,10 +127,10 @@ public sealed class ToolJobsTests(StandInFixture standIn) : IAsyncLifetime
         var folder = Directory.CreateDirectory(Path.Combine(root, "xml")).FullName;
         string Write(string name, byte[] xml) { var path = Path.Combine(folder, name); File.WriteAllBytes(path, xml); return path; }
         dialogs.Files.AddRange([
-            Write("a.xml", Cfdi(Uuid(28, 1), new DateTime(2026, 1, 10), Bbb, Ddd, 1000m)),
-            Write("b.xml", Cfdi(Uuid(28, 2), new DateTime(2026, 1, 20), Bbb, Ddd, 2000m)),
-            Write("copia-a.xml", Cfdi(Uuid(28, 1), new DateTime(2026, 1, 10), Bbb, Ddd, 1000m)),
-            Write("ajeno.xml", Cfdi(Uuid(28, 3), new DateTime(2026, 1, 12), "EEE050505EE5", Ddd, 500m))]);
+            Write("a.xml", StandInFixture.Invoice(Uuid(28, 1), new DateTime(2026, 1, 10), Bbb, Ddd, 1000m)),
+            Write("b.xml", StandInFixture.Invoice(Uuid(28, 2), new DateTime(2026, 1, 20), Bbb, Ddd, 2000m)),
+            Write("copia-a.xml", StandInFixture.Invoice(Uuid(28, 1), new DateTime(2026, 1, 10), Bbb, Ddd, 1000m)),
+            Write("ajeno.xml", StandInFixture.Invoice(Uuid(28, 3), new DateTime(2026, 1, 12), "EEE050505EE5", Ddd, 500m))]);
         var reading = Get<XmlReadingService>();
 
         var items = await reading.PickAndInspectAsync(null, None);
@@ -148,7 +148,7 @@ public sealed class ToolJobsTests(StandInFixture standIn) : IAsyncLifetime
     [Fact]
     public async Task Sat_metadata_is_read_and_sets_statuses_and_pending_downloads()
     {
-        standIn.Store.Add(Cfdi(Uuid(29, 1), new DateTime(2026, 2, 5, 10, 0, 0), Bbb, Ddd, 500m));
+        standIn.Store.Add(StandInFixture.Invoice(Uuid(29, 1), new DateTime(2026, 2, 5, 10, 0, 0), Bbb, Ddd, 500m));
         SignIn(Bbb);
         var path = Path.Combine(root, "metadata.txt");
         File.WriteAllLines(path, [
@@ -273,20 +273,6 @@ public sealed class ToolJobsTests(StandInFixture standIn) : IAsyncLifetime
         Assert.Equal("Cada imagen puede pesar como máximo 2 MB.", refused.Message);
         Assert.Equal(sent + 1, standIn.Store.SupportMails.Count);
     }
-
-    /// <summary>A CFDI 4.0 invoice paid in one payment, with 16 % VAT on its one concept.</summary>
-    private static byte[] Cfdi(string uuid, DateTime date, string issuer, string receiver, decimal subTotal) => Encoding.UTF8.GetBytes(FormattableString.Invariant($"""
-        <?xml version="1.0" encoding="UTF-8"?>
-        <cfdi:Comprobante xmlns:cfdi="http://www.sat.gob.mx/cfd/4" Version="4.0" Fecha="{date:yyyy-MM-ddTHH:mm:ss}" FormaPago="03" SubTotal="{subTotal:0.00}" Moneda="MXN" Total="{subTotal * 1.16m:0.00}" TipoDeComprobante="I" Exportacion="01" MetodoPago="PUE" LugarExpedicion="06600">
-          <cfdi:Emisor Rfc="{issuer}" Nombre="EMISOR {issuer}" RegimenFiscal="601"/>
-          <cfdi:Receptor Rfc="{receiver}" Nombre="RECEPTOR {receiver}" DomicilioFiscalReceptor="64000" RegimenFiscalReceptor="601" UsoCFDI="G01"/>
-          <cfdi:Conceptos>
-            <cfdi:Concepto ClaveProdServ="50202306" Cantidad="1" ClaveUnidad="H87" Descripcion="Mercancía" ValorUnitario="{subTotal:0.00}" Importe="{subTotal:0.00}" ObjetoImp="02"><cfdi:Impuestos><cfdi:Traslados><cfdi:Traslado Base="{subTotal:0.00}" Impuesto="002" TipoFactor="Tasa" TasaOCuota="0.160000" Importe="{subTotal * 0.16m:0.00}"/></cfdi:Traslados></cfdi:Impuestos></cfdi:Concepto>
-          </cfdi:Conceptos>
-          <cfdi:Impuestos TotalImpuestosTrasladados="{subTotal * 0.16m:0.00}"><cfdi:Traslados><cfdi:Traslado Base="{subTotal:0.00}" Impuesto="002" TipoFactor="Tasa" TasaOCuota="0.160000" Importe="{subTotal * 0.16m:0.00}"/></cfdi:Traslados></cfdi:Impuestos>
-          <cfdi:Complemento><tfd:TimbreFiscalDigital xmlns:tfd="http://www.sat.gob.mx/TimbreFiscalDigital" Version="1.1" UUID="{uuid}" FechaTimbrado="{date.AddSeconds(30):yyyy-MM-ddTHH:mm:ss}" RfcProvCertif="SAT970701NN3"/></cfdi:Complemento>
-        </cfdi:Comprobante>
-        """));
 
     /// <summary>Gives every taxpayer of the catalogue an e.firma (PFX) password, which WS SAT requests need.</summary>
     private static void GivePfx(DesktopSession session)
