@@ -117,5 +117,6 @@ public sealed class UiTestsOnStandIn(StandInFixture standIn) : IDisposable
 
         cut.WaitForAssertion(() => Assert.Equal(new[] { 11600m, 23200m, 5000m, 4640m }.Select(x => x.ToString("C2")),
             cut.FindAll("article.income-month div[data-total] dd").Take(4).Select(x => x.TextContent)), TimeSpan.FromSeconds(10));
+        Assert.Equal("enero", cut.Find("article.income-month h2").TextContent);
     }
 }
