@@ -239,6 +239,9 @@ public sealed class ViewerJobsTests : IDisposable
         // The PPD invoice's IVA counts in March, when its payment came.
         var march = await service.QueryAsync(new TransferredTaxesFilter(2024, 3), options, None);
         Assert.Equal((1600m, 1280m), (march.Amount("IVA", "Impuesto", "Emitidos"), march.Amount("IVA", "Impuesto", "Recibidos")));
+        // The IVA matrix's rate rows, beside the totals above.
+        decimal Issued(string concept) => march.Rows.Where(x => x.TipoConsulta == "Emitidos" && x.Concepto == concept).Sum(x => x.Importe);
+        Assert.Equal((5000m, 10000m, 1600m), (Issued("Base IVA 0%"), Issued("Base IVA 16%"), Issued("Impuesto IVA 16%")));
         var iva16 = IvaIntegrationFields.All.Single(x => x.Property == "TotalTrasladosImpuestoIVA16");
         var concepts = await service.IvaFieldConceptsAsync(january, "Emitidos", new IvaDetailRequest(IvaIntegrationSource.Income, IvaDetailKind.Concepts, iva16), None);
         Assert.Equal(1440m, concepts.Sum(x => x.ImporteTrasladado));
@@ -258,6 +261,7 @@ public sealed class ViewerJobsTests : IDisposable
         Assert.Equal((1000m, 1066.67m), (result.Value("Impuesto ISR", "Recibidos"), result.Value("Impuesto IVA", "Recibidos")));
         Assert.Equal(1800m, Kpi(result.Kpis, "Nómina retenida"));
         var isr10 = RetainedTaxFields.Isr.Single(x => x.BaseProperty == "TotalRetencionesBaseISR10");
+        Assert.Equal((10000m, 1000m), (result.Value(isr10.Label, "Recibidos"), result.Value(isr10.Label.Replace("Base ", "Impuesto "), "Recibidos")));
         var concepts = await service.ConceptsAsync(february, new RetainedTaxDetail(IvaIntegrationSource.Income, IvaDetailKind.Concepts, isr10, "Recibidos"), None);
         Assert.Equal(1000m, Assert.Single(concepts).ImporteRetencion);
     }

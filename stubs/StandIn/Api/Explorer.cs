@@ -145,8 +145,8 @@ public static class Explorer
         var customers = Fiscal.Efos(s, Ask("Emitidos"));
         var issuedPpd = Viewers.Ppd(s, Ask("Emitidos"));
         var receivedPpd = Viewers.Ppd(s, Ask("Recibidos"));
-        var transferred = Taxes.Transferred(s, all);
-        var retained = Taxes.Retained(s, all);
+        var transferred = Taxes.Transferred(s, all, rates: false);
+        var retained = Taxes.Retained(s, all, rates: false);
         var payroll = Viewers.Payroll(Viewers.Payrolls(s, all));
         return new FiscalPreCloseApiData
         {

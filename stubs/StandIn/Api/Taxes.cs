@@ -58,15 +58,43 @@ public static class Taxes
 
     private static bool Current(Values d) => (string)d["EstadoComprobante"] != "Cancelado";
 
-    public static lstVisorCfdiImpuestosT Transferred(CfdiStore s, Req q)
+    /// <summary>
+    /// The accumulated concepts of a row's tax block (prefix TotalTraslados or TotalRetenciones): the
+    /// totals ("Base IVA", "Impuesto ISR") and, when rates is set, one per rate as the matrices name
+    /// them ("Base IVA 16%", "Impuesto ISR 10%", "Base IVA 5.3334%", "Base IEPS Cuota", "Base No Objeto").
+    /// Rate is "" for a total.
+    /// </summary>
+    private static IEnumerable<(string Tax, string Kind, string Rate, string Concept, decimal Amount)> Concepts(Values d, string prefix, bool rates)
+    {
+        foreach (var (key, value) in d)
+        {
+            if (!key.StartsWith(prefix) || value is not decimal amount) continue;
+            var field = key[prefix.Length..];
+            var kind = field.StartsWith("Base") ? "Base" : "Impuesto";
+            // TotalRetencionesBaseeIVA53334 is spelled so in the DTOs.
+            field = field.StartsWith("Basee") ? field[5..] : field.StartsWith(kind) ? field[kind.Length..] : field;
+            if (field == "NoObjeto") { if (rates) yield return ("IVA", kind, "No Objeto", kind + " No Objeto", amount); continue; }
+            var tax = new[] { "IEPS", "ISR", "IVA" }.FirstOrDefault(field.StartsWith);
+            if (tax is null || (!rates && field != tax)) continue;
+            var rate = field[tax.Length..] switch
+            {
+                "" => "", "OtrasTasas" => "Otras Tasas", "Exento" or "Cuota" => field[tax.Length..],
+                "125" => "1.25%", "21" => "2.1%", "53334" => "5.3334%", "106667" => "10.6667%", var n => n + "%",
+            };
+            yield return (tax, kind, rate, rate == "" ? $"{kind} {tax}" : $"{kind} {tax} {rate}", amount);
+        }
+    }
+
+    /// <summary>rates: false leaves out the per-rate concepts (the pre-close adds up every "Impuesto " concept).</summary>
+    public static lstVisorCfdiImpuestosT Transferred(CfdiStore s, Req q, bool rates = true)
     {
         var (incomes, payments) = Sources(s, q, ppdToo: false);
+        // A per-rate row's TipoImpuestoImporte names the matrices' column, so Amount(tax, "Impuesto") still sums the totals alone.
         var acum = from d in incomes.Concat(payments).Where(Current)
-                   from tax in new[] { "IVA", "IEPS" }
-                   from kind in new[] { "Base", "Impuesto" }
-                   group Rows.Dec(d, $"TotalTraslados{kind}{tax}") by (Dir: (string)d["TipoConsulta"], Type: (string)d["TipoDeComprobante"], tax, kind) into g
+                   from c in Concepts(d, "TotalTraslados", rates)
+                   group c.Amount by (Dir: (string)d["TipoConsulta"], Type: (string)d["TipoDeComprobante"], c.Tax, Kind: c.Rate == "" ? c.Kind : "Tasa o cuota", c.Concept) into g
                    where g.Sum() != 0
-                   select new oVisorCfdiImpuestosT { TipoConsulta = g.Key.Dir, TipoDeComprobante = g.Key.Type, TipoImpuesto = g.Key.tax, TipoImpuestoImporte = g.Key.kind, Concepto = $"{g.Key.kind} {g.Key.tax}", Importe = g.Sum() };
+                   select new oVisorCfdiImpuestosT { TipoConsulta = g.Key.Dir, TipoDeComprobante = g.Key.Type, TipoImpuesto = g.Key.Tax, TipoImpuestoImporte = g.Key.Kind, Concepto = g.Key.Concept, Importe = g.Sum() };
         return new lstVisorCfdiImpuestosT
         {
             lstAcumulados = acum.ToList(),
@@ -77,19 +105,17 @@ public static class Taxes
 
     public const string PayrollRegime = "Suledos y Salarios";
 
-    public static lstVisorCfdiImpuestosR Retained(CfdiStore s, Req q)
+    public static lstVisorCfdiImpuestosR Retained(CfdiStore s, Req q, bool rates = true)
     {
         var (incomes, payments) = Sources(s, q, ppdToo: true);
         incomes = incomes.Where(d => Rows.Dec(d, "TotalRetencionesISR") + Rows.Dec(d, "TotalRetencionesIVA") + Rows.Dec(d, "TotalRetencionesIEPS") != 0).ToList();
         payments = payments.Where(d => Rows.Dec(d, "TotalRetencionesISR") + Rows.Dec(d, "TotalRetencionesIVA") + Rows.Dec(d, "TotalRetencionesIEPS") != 0).ToList();
         var payroll = Viewers.Payrolls(s, new Req { RfcContribuyente = q.Rfc, Ejercicio = q.Ejercicio, Periodo = q.Periodo });
         var acum = (from d in incomes.Concat(payments).Where(Current)
-                    from tax in new[] { "ISR", "IVA", "IEPS" }
-                    from kind in new[] { "Base", "Impuesto" }
-                    group Rows.Dec(d, kind == "Base" ? $"TotalRetencionesBase{tax}" : $"TotalRetenciones{tax}")
-                        by (Dir: (string)d["TipoConsulta"], Type: (string)d["TipoDeComprobante"], Regime: (string)d["EmisorRegimenFiscal"], tax, kind) into g
+                    from c in Concepts(d, "TotalRetenciones", rates)
+                    group c.Amount by (Dir: (string)d["TipoConsulta"], Type: (string)d["TipoDeComprobante"], Regime: (string)d["EmisorRegimenFiscal"], c.Tax, c.Concept) into g
                     where g.Sum() != 0
-                    select new oVisorCfdiImpuestosR { TipoConsulta = g.Key.Dir, TipoDeComprobante = g.Key.Type, RegimenFiscal = g.Key.Regime, TipoImpuesto = g.Key.tax, Concepto = $"{g.Key.kind} {g.Key.tax}", Importe = g.Sum() }).ToList();
+                    select new oVisorCfdiImpuestosR { TipoConsulta = g.Key.Dir, TipoDeComprobante = g.Key.Type, RegimenFiscal = g.Key.Regime, TipoImpuesto = g.Key.Tax, Concepto = g.Key.Concept, Importe = g.Sum() }).ToList();
         // ISR withheld in payroll (deduction 002), under the regime name the client's payroll card looks for.
         acum.AddRange(payroll.Where(x => !x.R.Cancelado).GroupBy(x => x.Dir).Select(g => new oVisorCfdiImpuestosR
         {
