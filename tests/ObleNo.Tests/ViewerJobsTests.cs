@@ -177,8 +177,11 @@ public sealed class ViewerJobsTests : IDisposable
 
         var rows = await related.QueryAsync(new RelatedDocumentsFilter("Emitidos", 2024), options, None);
 
-        var row = Assert.Single(rows);
+        var row = Assert.Single(rows, x => x.UUIDRelacion != "");
         Assert.Equal((Uuid(2), "01", Uuid(1), "Sí"), (row.UUID, row.TipoRelacion, row.UUIDRelacion, row.UuidEnRelacion));
+        // The map's origin is the invoice's own row.
+        var chain = Assert.Single(RelatedDocumentChainProjector.Build(rows));
+        Assert.Equal((Uuid(1), true, 11600m), (chain.Key, chain.HasOriginData, chain.Origin.Total));
         await Assert.ThrowsAsync<WorkflowException>(() => related.QueryAsync(new RelatedDocumentsFilter("Emitidos", 2024, 7), options, None));
     }
 

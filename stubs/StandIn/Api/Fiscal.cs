@@ -142,17 +142,28 @@ public static class Fiscal
          let d = Rows.Values(x.R, x.Dir)
          select Rows.Fill(new oVisorCFDINoConformesGuiaSATR { Categoria = f.Categoria, RiesgoFiscal = f.Riesgo }, d)).ToList();
 
-    public static List<oVisorCfdiDocumentosRelacionados> Related(CfdiStore s, Req q) =>
-        (from x in Viewers.Scope(s, q).Where(x => Wanted(q, x.R))
-         from rel in x.R.Relacionados
-         let target = s.Find(rel.Uuid)
-         select new oVisorCfdiDocumentosRelacionados
-         {
-             UUID = x.R.Uuid, TipoRelacion = rel.TipoRelacion, UUIDRelacion = rel.Uuid, EstadoComprobanteRelacion = target?.Estatus ?? "",
-             UuidEnRelacion = target is null ? "No" : "Sí", EstadoComprobante = x.R.Estatus, TipoDeComprobante = x.R.TipoDeComprobante,
-             FechaCFDI = Rows.Date(x.R.Fecha), EjercicioCFDI = x.R.Fecha.Year, PeriodoCFDI = x.R.Fecha.Month, EmisorRFC = x.R.EmisorRfc,
-             ReceptorRFC = x.R.ReceptorRfc, Total = x.R.Total,
-         }).ToList();
+    /// <summary>
+    /// One row per relation of a CFDI of the scope, then one row (no UUIDRelacion) per CFDI of the scope
+    /// that another CFDI relates to, so the map shows the origin's own data.
+    /// </summary>
+    public static List<oVisorCfdiDocumentosRelacionados> Related(CfdiStore s, Req q)
+    {
+        var scope = Viewers.Scope(s, q).Where(x => Wanted(q, x.R)).ToList();
+        oVisorCfdiDocumentosRelacionados Row(CfdiRecord r, string tipo, string uuid, CfdiRecord? target, string found) => new()
+        {
+            UUID = r.Uuid, TipoRelacion = tipo, UUIDRelacion = uuid, EstadoComprobanteRelacion = target?.Estatus ?? "",
+            UuidEnRelacion = found, EstadoComprobante = r.Estatus, TipoDeComprobante = r.TipoDeComprobante,
+            FechaCFDI = Rows.Date(r.Fecha), EjercicioCFDI = r.Fecha.Year, PeriodoCFDI = r.Fecha.Month, EmisorRFC = r.EmisorRfc,
+            ReceptorRFC = r.ReceptorRfc, Total = r.Total,
+        };
+        var related = s.All.SelectMany(x => x.Relacionados.Select(y => y.Uuid)).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var rows = (from x in scope
+                    from rel in x.R.Relacionados
+                    let target = s.Find(rel.Uuid)
+                    select Row(x.R, rel.TipoRelacion, rel.Uuid, target, target is null ? "No" : "Sí")).ToList();
+        rows.AddRange(scope.Where(x => related.Contains(x.R.Uuid)).Select(x => Row(x.R, "", "", null, "")));
+        return rows;
+    }
 
     /// <summary>A CFDI is at risk when it has a finding or its counterparty is on the EFOS list.</summary>
     private static bool Risky(CfdiStore s, CfdiRecord r, string rfc) => Findings(s, r).Any() || s.EfosOf(r.Counterparty(rfc).Rfc) is not null;
