@@ -184,10 +184,10 @@ public sealed class ToolJobsTests(StandInFixture standIn) : IAsyncLifetime
         Assert.Equal(path, workspace.Preview!.Path);
         Assert.Equal(standIn.Store.Find(uuid)!.Xml, File.ReadAllBytes(path));
         Assert.Equal("cfdi:Comprobante", workspace.Preview.Xml!.Name);
-        // The stand-in keeps no printed form, so the PDF is refused with its message.
+        // The PDF is saved beside it and previewed from its bytes.
         await documents.OpenAsync(row, ".pdf", None);
-        Assert.Equal((false, null), (workspace.Preparation!.Busy, workspace.Preview));
-        Assert.Contains("representación impresa (PDF)", workspace.Preparation.Message);
+        Assert.Equal(Path.ChangeExtension(path, ".pdf"), workspace.Preview!.Path);
+        Assert.StartsWith("%PDF", System.Text.Encoding.Latin1.GetString(workspace.Preview.Pdf!));
     }
 
     [Fact]

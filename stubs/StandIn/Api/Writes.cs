@@ -1,6 +1,7 @@
 // Stand-in for the vendor's HTTPS API (see Program.cs): XML upload and reading, SAT metadata,
-// single-file download and DIOT generation/editing.
+// single-file download (XML, or a plain PDF standing in for the printed form) and DIOT generation/editing.
 using System.Globalization;
+using System.Text;
 using System.Xml.Linq;
 using ObleNo.Contracts;
 using StandIn.Store;
@@ -10,11 +11,45 @@ namespace StandIn.Api;
 /// <summary>
 /// Routes that change the CFDI store or hand out its files: uploaded XML wait until
 /// CfdiXml/LeerArchivosCloud reads them into records, SAT metadata sets statuses (or lists the
-/// CFDI still to download), DownloadFile returns a stored XML, and the DIOT is generated from the
+/// CFDI still to download), DownloadFile returns a stored XML (or a plain PDF of it), and the DIOT is generated from the
 /// received CFDI and kept with the user's edits.
 /// </summary>
 public static class Writes
 {
+    /// <summary>
+    /// Stands in for the printed representation: a plain one-page PDF naming the CFDI's UUID, issuer,
+    /// receiver, date and total (Helvetica, WinAnsi text, one content stream).
+    /// </summary>
+    public static byte[] Pdf(CfdiRecord r)
+    {
+        string[] lines =
+        [
+            $"CFDI {r.Uuid}", $"Emisor: {r.EmisorRfc} {r.EmisorNombre}", $"Receptor: {r.ReceptorRfc} {r.ReceptorNombre}",
+            $"Fecha: {Rows.Date(r.Fecha)}", $"Total: {r.Total.ToString("N2", CultureInfo.InvariantCulture)} {r.Moneda}",
+        ];
+        var text = "BT /F1 12 Tf 72 720 Td 18 TL " + string.Concat(lines.Select(x => "(" + x.Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)") + ") Tj T* ")) + "ET";
+        string[] objects =
+        [
+            "<< /Type /Catalog /Pages 2 0 R >>",
+            "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Resources << /Font << /F1 4 0 R >> >> /Contents 5 0 R >>",
+            "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>",
+            $"<< /Length {Encoding.Latin1.GetByteCount(text)} >>\nstream\n{text}\nendstream",
+        ];
+        var pdf = new StringBuilder("%PDF-1.4\n");
+        var offsets = new List<int>();
+        for (var i = 0; i < objects.Length; i++)
+        {
+            offsets.Add(Encoding.Latin1.GetByteCount(pdf.ToString()));
+            pdf.Append($"{i + 1} 0 obj\n{objects[i]}\nendobj\n");
+        }
+        var xref = Encoding.Latin1.GetByteCount(pdf.ToString());
+        pdf.Append($"xref\n0 {objects.Length + 1}\n0000000000 65535 f \n");
+        foreach (var offset in offsets) pdf.Append($"{offset:D10} 00000 n \n");
+        pdf.Append($"trailer\n<< /Size {objects.Length + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
+        return Encoding.Latin1.GetBytes(pdf.ToString());
+    }
+
     public static void Map(RouteGroupBuilder api)
     {
         api.MapPost("Upload/uploadXmlCloud", async (HttpRequest http, string? UUID, string? rfcContribuyente, string? tipoConsulta, string? portal, CfdiStore s) =>
@@ -33,9 +68,11 @@ public static class Writes
         api.MapPost("MetadataSAT/MetadataSATC", (MetadataUpload q, CfdiStore s) => Metadata(s, q));
         api.MapPost("DownloadXml/DownloadFile", (DocumentRequest q, CfdiStore s) =>
         {
-            if (q.ExtArchivo == ".pdf")
-                return new DocumentReply { Exito = 0, Mensaje = "ObleNo no conserva la representación impresa (PDF) de este CFDI; abre su XML." };
             var rfc = q.RfcContribuyente ?? "";
+            if (q.ExtArchivo == ".pdf")
+                return q.Portal != "Retenciones" && s.Find(q.NombreArchivo ?? "") is { } cfdi && cfdi.Direction(rfc) != ""
+                    ? new DocumentReply { Exito = 1, ZipXml = Pdf(cfdi) }
+                    : new DocumentReply { Exito = 0, Mensaje = $"El CFDI {q.NombreArchivo} no está almacenado para {q.RfcContribuyente}." };
             var xml = q.Portal == "Retenciones"
                 ? s.Retentions.GetValueOrDefault(q.NombreArchivo ?? "") is { } retention && retention.Direction(rfc) != "" ? retention.Xml : null
                 : s.Find(q.NombreArchivo ?? "") is { } r && r.Direction(rfc) != "" ? r.Xml : null;
