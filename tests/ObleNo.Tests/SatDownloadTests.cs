@@ -6,6 +6,7 @@ using Microsoft.Extensions.DependencyInjection;
 using ObleNo.Application.Access;
 using ObleNo.Application.Cfdi;
 using ObleNo.Application.Downloads;
+using ObleNo.Application.Tools;
 using ObleNo.Platform.Windows;
 using StandIn.Sat;
 using StandIn.Store;
@@ -92,6 +93,17 @@ public sealed class SatDownloadTests(StandInFixture standIn) : IAsyncLifetime
         var income = Get<IncomeService>();
         var shown = await income.QueryAsync(new IncomeFilter("Recibidos", 2025, Period: 3), await income.LoadAsync(None), None);
         Assert.Equal([Uuid(8, 1), missing], shown.Rows.Select(x => x.UUID).Order());
+
+        // The retentions portal, by dates: the retention CFDI AAA issued (data/portal/) is found and
+        // uploaded, and XML synchronization saves it under Retenciones.
+        const string retention = "CFD10100-4E00-4000-8000-000000000100";
+        SignIn("AAA010101AAA", new oUsuarioContribuyente { CIEC = "ciec-demo" });
+        await SignInWithCiecAsync();
+        var retentions = await Get<SatDownloadAutomationCoordinator>().ExecuteManualAsync(
+            filter with { Portal = "Retenciones e inf. de pagos", Direction = "Emitidos", From = new(2025, 3, 1) }, null, None);
+        Assert.Equal((retention, 1), (Assert.Single(retentions.Found).folioFiscal, retentions.Uploaded));
+        await Get<XmlSynchronizationService>().SynchronizeAsync(null, None);
+        Assert.True(File.Exists(Path.Combine(root, "AAA010101AAA", "Retenciones", "Emitidos", "2025", "3", "R", retention + ".xml")));
     }
 
     [Fact]
