@@ -18,7 +18,8 @@ public static class Writes
 {
     /// <summary>
     /// Stands in for the printed representation: a plain one-page PDF naming the CFDI's UUID, issuer,
-    /// receiver, date and total (Helvetica, WinAnsi text, one content stream).
+    /// receiver, date and total (Helvetica, WinAnsi text, one content stream). Latin-1 gives one byte a
+    /// character, so lengths and offsets are counted in characters.
     /// </summary>
     public static byte[] Pdf(CfdiRecord r)
     {
@@ -34,16 +35,16 @@ public static class Writes
             "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
             "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Resources << /Font << /F1 4 0 R >> >> /Contents 5 0 R >>",
             "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>",
-            $"<< /Length {Encoding.Latin1.GetByteCount(text)} >>\nstream\n{text}\nendstream",
+            $"<< /Length {text.Length} >>\nstream\n{text}\nendstream",
         ];
         var pdf = new StringBuilder("%PDF-1.4\n");
         var offsets = new List<int>();
         for (var i = 0; i < objects.Length; i++)
         {
-            offsets.Add(Encoding.Latin1.GetByteCount(pdf.ToString()));
+            offsets.Add(pdf.Length);
             pdf.Append($"{i + 1} 0 obj\n{objects[i]}\nendobj\n");
         }
-        var xref = Encoding.Latin1.GetByteCount(pdf.ToString());
+        var xref = pdf.Length;
         pdf.Append($"xref\n0 {objects.Length + 1}\n0000000000 65535 f \n");
         foreach (var offset in offsets) pdf.Append($"{offset:D10} 00000 n \n");
         pdf.Append($"trailer\n<< /Size {objects.Length + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
@@ -69,13 +70,14 @@ public static class Writes
         api.MapPost("DownloadXml/DownloadFile", (DocumentRequest q, CfdiStore s) =>
         {
             var rfc = q.RfcContribuyente ?? "";
+            var cfdi = q.Portal != "Retenciones" && s.Find(q.NombreArchivo ?? "") is { } r && r.Direction(rfc) != "" ? r : null;
             if (q.ExtArchivo == ".pdf")
-                return q.Portal != "Retenciones" && s.Find(q.NombreArchivo ?? "") is { } cfdi && cfdi.Direction(rfc) != ""
+                return cfdi is not null
                     ? new DocumentReply { Exito = 1, ZipXml = Pdf(cfdi) }
                     : new DocumentReply { Exito = 0, Mensaje = $"El CFDI {q.NombreArchivo} no está almacenado para {q.RfcContribuyente}." };
             var xml = q.Portal == "Retenciones"
                 ? s.Retentions.GetValueOrDefault(q.NombreArchivo ?? "") is { } retention && retention.Direction(rfc) != "" ? retention.Xml : null
-                : s.Find(q.NombreArchivo ?? "") is { } r && r.Direction(rfc) != "" ? r.Xml : null;
+                : cfdi?.Xml;
             return xml is not null
                 ? new DocumentReply { Exito = 1, ZipXml = xml }
                 : new DocumentReply { Exito = 0, Mensaje = $"El XML {q.NombreArchivo} no está almacenado para {q.RfcContribuyente}." };
