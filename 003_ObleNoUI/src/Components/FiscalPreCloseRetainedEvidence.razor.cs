@@ -519,8 +519,8 @@ public class FiscalPreCloseRetainedEvidence : WorkflowComponent
             selection?.Tax ?? "Retención",
             selection?.Direction ?? "",
             source == IvaIntegrationSource.Income
-                ? view.Incomes.Cast<object>().ToArray()
-                : view.Payments.Cast<object>().ToArray());
+                ? view.Incomes.Where(x => x.TipoConsulta == selection?.Direction).Cast<object>().ToArray()
+                : view.Payments.Where(x => x.TipoConsulta == selection?.Direction).Cast<object>().ToArray());
 
     private Task ExportIeps(IvaIntegrationSource source) =>
         Export(source,
