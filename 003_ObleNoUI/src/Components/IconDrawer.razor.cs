@@ -21,6 +21,8 @@ public class IconDrawer : ComponentBase
 
     private bool closing;
 
+    private ElementReference closeButton;
+
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         builder.OpenElement(0, "div");
@@ -56,7 +58,8 @@ public class IconDrawer : ComponentBase
         // Focus starts on the close button so Escape and keyboard use work at once.
         builder.AddAttribute(23, "autofocus");
         builder.AddAttribute(24, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Close));
-        builder.AddContent(25, "Cerrar detalle");
+        builder.AddElementReferenceCapture(25, element => closeButton = element);
+        builder.AddContent(26, "Cerrar detalle");
         builder.CloseElement();
         builder.CloseElement();
 
@@ -67,6 +70,14 @@ public class IconDrawer : ComponentBase
 
         builder.CloseElement();
         builder.CloseElement();
+    }
+
+    protected override async Task OnAfterRenderAsync(bool firstRender)
+    {
+        if (firstRender)
+        {
+            await closeButton.FocusAsync();
+        }
     }
 
     private async Task Close()
