@@ -40,7 +40,7 @@ public class IconGlyph : ComponentBase
                 builder.AddMarkupContent(12, "<path d=\"M16 21v-2a4 4 0 0 0-4-4H6a4 4 0 0 0-4 4v2m20 0v-2a4 4 0 0 0-3-3.9M15 3.2a4 4 0 0 1 0 7.6\"></path><circle cx=\"9\" cy=\"7\" r=\"4\"></circle>");
                 break;
             case "cloud":
-                builder.AddMarkupContent(13, "<path d=\"M7 18H6a4 4 0 0 1-.8-7.9A7 7 0 0 1 18.5 8 5 5 0 0 1 .5 10h-2m-5-6v9m-3-3 3 3 3-3\"></path>");
+                builder.AddMarkupContent(13, "<path d=\"M7 18H6a4 4 0 0 1-.8-7.9A7 7 0 0 1 18.5 8a5 5 0 0 1 .5 10h-2m-5-6v9m-3-3 3 3 3-3\"></path>");
                 break;
             case "download":
                 builder.AddMarkupContent(14, "<path d=\"M12 3v12m-5-5 5 5 5-5M4 20h16\"></path>");
