@@ -235,7 +235,7 @@ public class IconGrid<TItem> : ComponentBase
             builder.SetKey(row);
             builder.AddAttribute(20, "class", RowSelected.HasDelegate ? "grid-selectable" : null);
             // Passing null omits the attribute entirely when rows cannot be selected.
-            builder.AddAttribute(21, "aria-selected", RowSelected.HasDelegate ? (object?)IsSelected(row) : null);
+            builder.AddAttribute(21, "aria-selected", RowSelected.HasDelegate ? (IsSelected(row) ? "true" : "false") : null);
             // Rows are focusable only when selection is handled. Click and Enter/Space handlers
             // are attached anyway and do nothing without a delegate.
             builder.AddAttribute(22, "tabindex", RowSelected.HasDelegate ? 0 : -1);
