@@ -15,7 +15,7 @@ public class IconMultiSelect : ComponentBase
         __builder.AddAttribute(3, "type", "button");
         __builder.AddAttribute(4, "class", "icon-button");
         __builder.AddAttribute(5, "disabled", Disabled);
-        __builder.AddAttribute(6, "aria-expanded", open);
+        __builder.AddAttribute(6, "aria-expanded", open ? "true" : "false");
         __builder.AddAttribute(7, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, Open));
         __builder.AddContent(8, Label);
         __builder.AddMarkupContent(9, " · ");
