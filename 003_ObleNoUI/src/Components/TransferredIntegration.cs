@@ -19,6 +19,8 @@ public class TransferredIntegration : ComponentBase
     /// </summary>
     private string? Mode;
 
+    private TransferredTaxSelection? LastSelection;
+
     [Parameter, EditorRequired]
     public TransferredTaxSelection Selection { get; set; } = null!;
 
@@ -98,9 +100,13 @@ public class TransferredIntegration : ComponentBase
 
     protected override void OnParametersSet()
     {
-        // The mode is set only while it is null, so a user's choice survives new parameters. A
-        // later non-local selection on the same instance still keeps the earlier mode.
-        Mode ??= Selection.Tax.Contains("Local", StringComparison.OrdinalIgnoreCase) ? null : "integration";
+        // The mode is reset only when the selection changes, so a user's choice survives other new
+        // parameters while a new selection starts from its own default mode.
+        if (!Equals(Selection, LastSelection))
+        {
+            LastSelection = Selection;
+            Mode = Selection.Tax.Contains("Local", StringComparison.OrdinalIgnoreCase) ? null : "integration";
+        }
     }
 
     private async Task ShowIntegration()
