@@ -21,6 +21,7 @@ namespace ObleNo.UI.Layout
     {
         private bool launchingUpdate;
         private string? updateError;
+        private ErrorBoundary? errorBoundary;
 
         [Inject] private IServiceProvider Services { get; set; } = null!;
         [Inject] private NavigationManager Navigation { get; set; } = null!;
@@ -95,6 +96,7 @@ namespace ObleNo.UI.Layout
                 __builder2.CloseComponent();
             }
             ));
+            __builder.AddComponentReferenceCapture(39, (__value) => errorBoundary = (ErrorBoundary)__value);
             __builder.CloseComponent();
             __builder.CloseElement();
             __builder.AddMarkupContent(
@@ -116,6 +118,11 @@ namespace ObleNo.UI.Layout
         protected override void OnInitialized()
         {
             Session.Changed += SessionChanged;
+        }
+
+        protected override void OnParametersSet()
+        {
+            errorBoundary?.Recover();
         }
 
         /// <summary>
