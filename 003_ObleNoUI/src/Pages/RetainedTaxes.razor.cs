@@ -269,9 +269,9 @@ public partial class RetainedTaxes : WorkflowComponent
     Task OpenPaymentConcepts(string complement) => RunAsync(async () =>
     {
         paymentConcept = complement;
-        // Uses the live filter rather than result.Filter, so this reflects the selectors' current
-        // year and period.
-        paymentConceptRows = await Service.PaymentConceptsAsync(filter, paymentDirection ?? "", complement, NewRequest());
+        // Uses result.Filter rather than the live filter, so this matches the queried year and
+        // period even if the selectors changed since.
+        paymentConceptRows = await Service.PaymentConceptsAsync(result!.Filter, paymentDirection ?? "", complement, NewRequest());
     });
 
     void ClosePaymentComplement()
