@@ -71,11 +71,11 @@ public class WsSat : WorkflowComponent
         .OrderByDescending(x => x)];
     /// <summary>
     /// "Pendientes" always comes first because it is a virtual filter (see Filtered), not a stored
-    /// status. If a row also carries that exact text as its status, it appears again in the list.
+    /// status. If a row also carries that exact text as its status, it is not listed a second time.
     /// </summary>
     private IReadOnlyList<string> Statuses => ["Pendientes", .. rows
         .Select(x => x.WsSatEstadoSolicitud)
-        .Where(x => !string.IsNullOrWhiteSpace(x))
+        .Where(x => !string.IsNullOrWhiteSpace(x) && x != PendingStatus)
         .Distinct()
         .Order()];
     private IReadOnlyList<WsSatRequestRow> Filtered => [.. rows
