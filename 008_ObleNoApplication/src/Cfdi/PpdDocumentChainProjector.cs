@@ -69,7 +69,7 @@ public static class PpdDocumentChainProjector
     {
         var type = row.TipoDeComprobante;
         var typeName = type switch { "I" => "Factura PPD", "E" => "Nota de crédito", "P" => "Complemento de pago", _ => "CFDI relacionado" };
-        var number = string.IsNullOrWhiteSpace(row.Serie) && string.IsNullOrWhiteSpace(row.Folio) ? Short(row.UUID)
+        var number = string.IsNullOrWhiteSpace(row.Serie) && string.IsNullOrWhiteSpace(row.Folio) ? Short(row.UUID ?? string.Empty)
             : (row.Serie + " " + row.Folio).Trim();
         // Index keeps the node id unique within the chain even when type and UUID repeat.
         return new(type + "-" + row.UUID + "-" + index, rootUuid, type, typeName, number, row.Total,
