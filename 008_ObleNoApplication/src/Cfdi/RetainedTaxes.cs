@@ -59,9 +59,9 @@ public sealed class RetainedTaxesService(IRetainedTaxesApiClient api,DesktopSess
     // Only these complement names map to an endpoint; any other text, including case or accent
     // variants, is rejected.
     var endpoint=complement switch{"Arrendamiento en fideicomiso"=>"CfdiRetencionesPagosArrendamientoenfideicomiso","Derivados"=>"CfdiRetencionesPagosDerivados","Dividendos"=>"CfdiRetencionesPagosDividendos","Enajenacion de Acciones"=>"CfdiRetencionesPagosEnajenaciondeAcciones","Fideicomiso no Empresarial"=>"CfdiRetencionesPagosFideicomisonoEmpresarial","Intereses"=>"CfdiRetencionesPagosIntereses","Intereses Hipotecarios"=>"CfdiRetencionesPagosInteresesHipotecarios","Pagos a Extranjeros"=>"CfdiRetencionesPagosPagosaExtranjeros","Planes de Retiro"=>"CfdiRetencionesPagosPlanesdeRetiro","Premios"=>"CfdiRetencionesPagosPremios","Sector Financiero"=>"CfdiRetencionesSectorFinanciero","Plataformas Tecnologicas"=>"CfdiRetencionesPagosPlataformasTecnologicas",_=>throw new WorkflowException("Complemento de retenciones no admitido.")};
-    // Unlike the other detail queries, this result is returned without the revision or access
+    // Like the other detail queries, this result is returned only after the revision and access
     // recheck.
-    var c=Context();return await api.PaymentConceptsAsync(new(c.Request.Mac,c.Request.RfcContribuyente,filter.Year,filter.Period,direction,0,"I",""),endpoint,ct);}
+    var c=Context();var rows=await api.PaymentConceptsAsync(new(c.Request.Mac,c.Request.RfcContribuyente,filter.Year,filter.Period,direction,0,"I",""),endpoint,ct);ct.ThrowIfCancellationRequested();session.RequireAccess();return c.Revision!=session.Revision?throw new OperationCanceledException(ct):rows;}
 }
 public sealed class RetainedTaxesResult(lstVisorCfdiImpuestosR data,RetainedTaxesFilter filter)
 {
