@@ -205,6 +205,15 @@ public sealed class SatDownloadAutomationCoordinator : IAsyncDisposable
                 await ExecuteScheduleAsync(config, ct);
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { return; }
+            catch (OperationCanceledException)
+            {
+                lock (sync)
+                {
+                    if (configuration is not null) configuration.ProximaEjecucion = NextRun(configuration, DateTime.Now);
+                    snapshot = snapshot with { Status = "Cancelado", Message = "Automatización cancelada.", IsRunning = false, Progress = null, NextRun = configuration?.ProximaEjecucion };
+                }
+                Notify();
+            }
             catch (Exception exception)
             {
                 var message = exception is WorkflowException ? exception.Message : "La automatización SAT no pudo ejecutarse.";
@@ -252,9 +261,12 @@ public sealed class SatDownloadAutomationCoordinator : IAsyncDisposable
         }, "Automatización programada", null, ct);
         // The next run is counted from when this run finished, not from the previous schedule.
         // With a 60-minute interval and a run ending at 10:07, the next run is 11:07.
-        config.UltimaEjecucion = DateTime.Now;
-        config.ProximaEjecucion = NextRun(config, config.UltimaEjecucion.Value);
-        await store.SaveAsync(config, ct);
+        var finished = DateTime.Now;
+        oUsuarioContribuyenteDescargaSAT latest;
+        lock (sync) latest = configuration is not null && configuration.UsuarioContribuyenteID == config.UsuarioContribuyenteID ? Clone(configuration) : config;
+        latest.UltimaEjecucion = finished;
+        latest.ProximaEjecucion = latest.Activo ? NextRun(latest, finished) : null;
+        await store.SaveAsync(latest, ct);
         var status = failures.Count == 0 ? "Concluida" : "Con incidencias";
         var message = failures.Count == 0
             ? $"{completed:N0} consultas procesadas."
@@ -265,8 +277,8 @@ public sealed class SatDownloadAutomationCoordinator : IAsyncDisposable
         {
             // A clone is stored so later changes by the caller to config cannot alter the cached
             // configuration.
-            configuration = Clone(config);
-            snapshot = new SatAutomationSnapshot(failures.Count == 0 ? "Esperando" : "Con incidencias", message, false, config.ProximaEjecucion, null, history);
+            configuration = Clone(latest);
+            snapshot = new SatAutomationSnapshot(failures.Count == 0 ? "Esperando" : "Con incidencias", message, false, latest.ProximaEjecucion, null, history);
         }
         Notify();
         await alerts.TryPublishAsync(
@@ -433,6 +445,7 @@ public sealed class SatDownloadAutomationCoordinator : IAsyncDisposable
         if (value.ConsultarVigentes && value.FechaDesdeVigentes.Date > value.FechaHastaVigentes.Date) throw new WorkflowException("La fecha Desde de vigentes no puede ser posterior a la fecha Hasta.");
         if (value.ConsultarCancelados && value.FechaDesdeCancelados.Date > value.FechaHastaCancelados.Date) throw new WorkflowException("La fecha Desde de cancelados no puede ser posterior a la fecha Hasta.");
         if (!value.IncluirFacturas && !value.IncluirRetenciones) throw new WorkflowException("Selecciona al menos un portal SAT.");
+        if (!value.IncluirFacturas && value.ConsultarCancelados && !value.ConsultarVigentes) throw new WorkflowException("Los CFDI cancelados solo pueden consultarse en el portal de Facturas.");
     }
 
     private void SetProgress(SatDownloadProgress value)
