@@ -22,10 +22,13 @@ public sealed class WsSatRequestRow
     public string TipoDeConsulta { get; set; } = "";
 
     /// <summary>
-    /// Direction comes only from RfcEmisor: any non-blank issuer RFC means Emitidos, and an empty
-    /// or whitespace one means Recibidos.
+    /// Direction comes from RfcEmisor: a non-blank issuer RFC that is the taxpayer's own RFC (or with
+    /// no taxpayer RFC stored) means Emitidos; an empty one or a counterparty's RFC means Recibidos.
     /// </summary>
-    public string Direction => !string.IsNullOrWhiteSpace(RfcEmisor) ? "Emitidos" : "Recibidos";
+    public string Direction => !string.IsNullOrWhiteSpace(RfcEmisor)
+        && (string.IsNullOrWhiteSpace(RfcContribuyente)
+            || string.Equals(RfcEmisor.Trim(), RfcContribuyente.Trim(), StringComparison.OrdinalIgnoreCase))
+        ? "Emitidos" : "Recibidos";
     /// <summary>
     /// Terminada still counts as pending until a package is downloaded. Status and message are
     /// matched exactly and case-sensitively, so any other message means the request is not pending.
