@@ -71,7 +71,7 @@ public class DesktopPasswordTests
 public class SatMetadataParserTests
 {
     const string Rfc = "AAA010101AAA";
-    const string Header = "Uuid~RfcEmisor~NombreEmisor~RfcReceptor~NombreReceptor~PacCertifico~FechaEmision~FechaCertificacionSat~Monto~EfectoComprobante~Estatus~FechaCancelacion";
+    const string Header = "Uuid~RfcEmisor~NombreEmisor~RfcReceptor~NombreReceptor~RfcPac~FechaEmision~FechaCertificacionSat~Monto~EfectoComprobante~Estatus~FechaCancelacion";
 
     static string Row(string uuid, string issuer, string receiver, string amount = "1160.50", string cancelled = "") =>
         $"{uuid}~{issuer}~Emisor~{receiver}~Receptor~PAC010101AAA~2025-03-01 10:00:00~2025-03-01 10:05:00~{amount}~I~1~{cancelled}";
@@ -106,7 +106,7 @@ public class SatMetadataParserTests
     [Theory]
     [InlineData("vacío")]
     [InlineData("encabezados", "Uuid~RfcEmisor~NombreEmisor", "U1~AAA010101AAA~X")]
-    [InlineData("encabezados", "RfcEmisor~Uuid~NombreEmisor~RfcReceptor~NombreReceptor~PacCertifico~FechaEmision~FechaCertificacionSat~Monto~EfectoComprobante~Estatus~FechaCancelacion")]
+    [InlineData("encabezados", "RfcEmisor~Uuid~NombreEmisor~RfcReceptor~NombreReceptor~RfcPac~FechaEmision~FechaCertificacionSat~Monto~EfectoComprobante~Estatus~FechaCancelacion")]
     [InlineData("registros", Header, "U1~AAA010101AAA~Emisor~BBB020202BBB~Receptor~PAC~01/03/2025~2025-03-01 10:05:00~10~I~1~")]
     [InlineData("no corresponde al RFC", Header, "U1~BBB020202BBB~Emisor~CCC030303CCC~Receptor~PAC~2025-03-01 10:00:00~2025-03-01 10:05:00~10~I~1~")]
     [InlineData("no corresponde al RFC", Header, "U1~AAA010101AAA~Emisor~AAA010101AAA~Receptor~PAC~2025-03-01 10:00:00~2025-03-01 10:05:00~10~I~1~")]

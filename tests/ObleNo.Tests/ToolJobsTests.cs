@@ -152,7 +152,7 @@ public sealed class ToolJobsTests(StandInFixture standIn) : IAsyncLifetime
         SignIn(Bbb);
         var path = Path.Combine(root, "metadata.txt");
         File.WriteAllLines(path, [
-            "Uuid~RfcEmisor~NombreEmisor~RfcReceptor~NombreReceptor~PacCertifico~FechaEmision~FechaCertificacionSat~Monto~EfectoComprobante~Estatus~FechaCancelacion",
+            "Uuid~RfcEmisor~NombreEmisor~RfcReceptor~NombreReceptor~RfcPac~FechaEmision~FechaCertificacionSat~Monto~EfectoComprobante~Estatus~FechaCancelacion",
             $"{Uuid(29, 1)}~{Bbb}~BETA~{Ddd}~DELTA~SAT970701NN3~2026-02-05 10:00:00~2026-02-05 10:00:30~580.00~I~0~2026-02-20 12:00:00",
             $"{Uuid(29, 2)}~{Bbb}~BETA~{Ddd}~DELTA~SAT970701NN3~2026-02-12 09:00:00~2026-02-12 09:00:30~1160.00~I~1~",
             $"{Uuid(29, 3)}~{Bbb}~BETA~{Ddd}~DELTA~SAT970701NN3~2026-02-13 09:00:00~2026-02-13 09:00:30~1,160.00~I~1~"]);

@@ -18,7 +18,7 @@ public static class SatMetadataParser
     private static readonly string[] ExpectedHeaders =
     {
         "Uuid", "RfcEmisor", "NombreEmisor", "RfcReceptor", "NombreReceptor",
-        "PacCertifico", "FechaEmision", "FechaCertificacionSat", "Monto",
+        "RfcPac", "FechaEmision", "FechaCertificacionSat", "Monto",
         "EfectoComprobante", "Estatus", "FechaCancelacion"
     };
 
