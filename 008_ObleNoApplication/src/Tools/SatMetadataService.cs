@@ -1,6 +1,7 @@
 using ObleNo.Application.Access;
 using ObleNo.Application.Files;
 using ObleNo.Contracts;
+using System.Runtime.CompilerServices;
 
 namespace ObleNo.Application.Tools;
 
@@ -13,6 +14,7 @@ public sealed class SatMetadataService
     private readonly DesktopSession session;
     private readonly IFilePickerService picker;
     private readonly IFileService files;
+    private readonly ConditionalWeakTable<SatMetadataDocument, string> parsedFor = new();
 
     public SatMetadataService(
         ISatMetadataApiClient api,
@@ -56,6 +58,10 @@ public sealed class SatMetadataService
             // If the session revision changed while parsing, the result belongs to an old context
             // and is dropped as a cancellation.
             ValidateContext(context.Revision, ct);
+            if (document is not null)
+            {
+                parsedFor.AddOrUpdate(document, context.TaxpayerRfc);
+            }
             return document;
         }
         finally
@@ -70,6 +76,11 @@ public sealed class SatMetadataService
     public async Task<string> UploadAsync(SatMetadataDocument document, CancellationToken ct)
     {
         var context = Context();
+
+        if (parsedFor.TryGetValue(document, out var parsedRfc) && parsedRfc != context.TaxpayerRfc)
+        {
+            throw new WorkflowException("El archivo se leyó para otro contribuyente; vuelve a seleccionarlo.");
+        }
 
         // The direction sent is the one decided at parse time, while the RFC comes from the
         // session now.
