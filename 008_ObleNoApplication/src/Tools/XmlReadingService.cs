@@ -34,7 +34,10 @@ public sealed class XmlReadingService(
         {
             ct.ThrowIfCancellationRequested();
             progress?.Report(new XmlReadingProgress("inspect", "Analizando " + Path.GetFileName(paths[index]), index + 1, paths.Count));
-            var item = await InspectAsync(paths[index], context.RfcUsuario, ct);
+            XmlReadingItem item;
+            try { item = await InspectAsync(paths[index], context.RfcUsuario, ct); }
+            catch (OperationCanceledException) { throw; }
+            catch (Exception exception) { item = Invalid(paths[index], Path.GetFileName(paths[index]), "XML inválido", exception.Message); }
             // The first file with a given UUID stays processable and later copies become
             // "Duplicado". UUIDs are already upper-cased, and the set also ignores case.
             if (item.CanProcess && !seen.Add(item.Uuid)) item = item with { CanProcess = false, Status = "Duplicado", Message = "El UUID ya está incluido en esta selección." };
