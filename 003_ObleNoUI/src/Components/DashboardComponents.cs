@@ -173,7 +173,7 @@ public class DashboardCartesian : ComponentBase
             __builder.SetKey(series.Label);
             __builder.OpenElement(5, "button");
             __builder.AddAttribute(6, "type", "button");
-            __builder.AddAttribute(7, "aria-pressed", !hidden.Contains(series.Label));
+            __builder.AddAttribute(7, "aria-pressed", !hidden.Contains(series.Label) ? "true" : "false");
             __builder.AddAttribute<MouseEventArgs>(8, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Toggle(series.Label)));
             __builder.OpenElement(9, "span");
             __builder.AddAttribute(10, "class", "chart-swatch");

@@ -214,7 +214,7 @@ public class DemoEnrollmentDialog : ComponentBase
         builder.AddAttribute(9, "title", visible ? hideText : showText);
         builder.AddAttribute(10, "aria-label", visible ? hideText : showText);
         // aria-pressed tells assistive tools whether the password is shown.
-        builder.AddAttribute(11, "aria-pressed", visible);
+        builder.AddAttribute(11, "aria-pressed", visible ? "true" : "false");
         builder.AddAttribute(12, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, toggle));
         builder.OpenComponent<IconGlyph>(13);
         builder.AddComponentParameter(14, "Name", visible ? "eye-off" : "eye");

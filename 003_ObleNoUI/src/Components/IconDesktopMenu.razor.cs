@@ -52,7 +52,7 @@ public class IconDesktopMenu : ComponentBase, IDisposable
             builder.AddAttribute(17, "class", "desktop-menu-trigger");
             // Compared by Id rather than by reference, because Groups is rebuilt each time and
             // yields new group instances.
-            builder.AddAttribute(18, "aria-expanded", opened?.Id == group.Id);
+            builder.AddAttribute(18, "aria-expanded", opened?.Id == group.Id ? "true" : "false");
             builder.AddAttribute(19, "title", group.Title);
             builder.AddAttribute(20, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Toggle(group)));
             // Keyed by group Id so the diff keeps each trigger button paired with its group when

@@ -29,7 +29,7 @@ public class IconDocumentActions : ComponentBase
         // Busy disables the trigger and both options, so no second request starts while one is
         // running.
         builder.AddAttribute(6, "disabled", Busy);
-        builder.AddAttribute(7, "aria-expanded", opened);
+        builder.AddAttribute(7, "aria-expanded", opened ? "true" : "false");
         builder.AddAttribute(8, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { opened = !opened; }));
         builder.AddContent(9, "Archivos ");
         builder.AddMarkupContent(10, "<span aria-hidden=\"true\">▾</span>");

@@ -60,7 +60,7 @@ public class IconGrid<TItem> : ComponentBase
     {
         builder.OpenElement(0, "div");
         builder.AddAttribute(1, "class", "icon-grid");
-        builder.AddAttribute(2, "aria-busy", Busy);
+        builder.AddAttribute(2, "aria-busy", Busy ? "true" : "false");
 
         // Each region gets its own sequence numbering, so the helper methods can restart at 0
         // without clashing.

@@ -30,7 +30,7 @@ public class PpdChainNode : ComponentBase
         // "true"/"false", so selectors should test for presence.
         builder.AddAttribute(4, "data-selected", Selected);
         builder.AddAttribute(5, "data-risk", HasFiscalRisk);
-        builder.AddAttribute(6, "aria-pressed", Selected);
+        builder.AddAttribute(6, "aria-pressed", Selected ? "true" : "false");
         builder.AddAttribute(7, "title", $"{Node.Title} · {Node.Subtitle}");
         builder.AddAttribute(8, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OnSelect.InvokeAsync(Node)));
 

@@ -37,7 +37,7 @@ public class XmlPreviewTree : ComponentBase
         builder.OpenElement(2, "button");
         builder.AddAttribute(3, "type", "button");
         builder.AddAttribute(4, "class", "xml-node-heading");
-        builder.AddAttribute(5, "aria-expanded", open);
+        builder.AddAttribute(5, "aria-expanded", open ? "true" : "false");
         builder.AddAttribute(6, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { expanded = !expanded; }));
         builder.OpenElement(7, "strong");
         builder.AddContent(8, open ? "▾" : "▸");
