@@ -106,7 +106,16 @@ public sealed class WsSatAutomationCoordinator:IAsyncDisposable
                     await ExecuteExclusiveAsync(token=>TrackAsync(current,token),"Consultando y descargando solicitudes WS SAT",ct);
             }
             catch(OperationCanceledException)when(ct.IsCancellationRequested){return;}
-            catch(OperationCanceledException){}
+            catch(OperationCanceledException)
+            {
+                // A cancelled run waits for its next turn instead of starting again on the next tick.
+                lock(sync)
+                {
+                    if(configuration is not null&&configuration.Activo){configuration.ProximaGeneracion=NextGeneration(configuration,DateTime.Now);configuration.ProximoSeguimiento=DateTime.Now.AddMinutes(Math.Clamp(configuration.IntervaloSeguimientoMinutos,5,1440));}
+                    snapshot=snapshot with{Message="Automatización WS SAT cancelada.",NextGeneration=configuration?.ProximaGeneracion,NextTracking=configuration?.ProximoSeguimiento};
+                }
+                Notify();
+            }
             catch(Exception ex)
             {
                 // Only WorkflowException messages are meant for the user; other exceptions show a
@@ -210,11 +219,16 @@ public sealed class WsSatAutomationCoordinator:IAsyncDisposable
     }
     private async Task PersistRuntimeAsync(Oobj config,CancellationToken ct)
     {
-        await store.SaveAsync(config,ct);
+        // Settings saved while the run went on are kept; the run adds only its own times.
+        Oobj latest;
+        lock(sync)latest=configuration is not null&&configuration.UsuarioContribuyenteID==config.UsuarioContribuyenteID?Clone(configuration):config;
+        latest.UltimaGeneracion=config.UltimaGeneracion;latest.UltimoSeguimiento=config.UltimoSeguimiento;
+        latest.ProximaGeneracion=latest.Activo?config.ProximaGeneracion:null;latest.ProximoSeguimiento=latest.Activo?config.ProximoSeguimiento:null;
+        await store.SaveAsync(latest,ct);
         lock(sync)
         {
-            configuration=Clone(config);
-            snapshot=snapshot with{NextGeneration=config.ProximaGeneracion,NextTracking=config.ProximoSeguimiento};
+            configuration=Clone(latest);
+            snapshot=snapshot with{NextGeneration=latest.ProximaGeneracion,NextTracking=latest.ProximoSeguimiento};
         }
         Notify();
     }
