@@ -93,6 +93,10 @@ public sealed class ToolJobsTests(StandInFixture standIn) : IAsyncLifetime
         await automation.ProcessManualAsync(row, None);
         row = (await service.LoadAsync(None))[0];
         Assert.Equal((1, false, false), (row.NPaquetesDescargados, row.CanDownload, row.IsPending));
+
+        // A received request from one issuer stores that issuer's RFC, and still reads as received.
+        await automation.CreateManualAsync(new WsSatNewRequest("Recibidos", new DateTime(2024, 1, 1), TimeSpan.Zero, new DateTime(2024, 3, 31), new TimeSpan(23, 59, 59), Bbb), None);
+        Assert.Equal("Recibidos", Assert.Single(await service.LoadAsync(None), x => x.RfcEmisor == Bbb).Direction);
     }
 
     [Fact]
@@ -130,11 +134,12 @@ public sealed class ToolJobsTests(StandInFixture standIn) : IAsyncLifetime
             Write("a.xml", StandInFixture.Invoice(Uuid(28, 1), new DateTime(2026, 1, 10), Bbb, Ddd, 1000m)),
             Write("b.xml", StandInFixture.Invoice(Uuid(28, 2), new DateTime(2026, 1, 20), Bbb, Ddd, 2000m)),
             Write("copia-a.xml", StandInFixture.Invoice(Uuid(28, 1), new DateTime(2026, 1, 10), Bbb, Ddd, 1000m)),
-            Write("ajeno.xml", StandInFixture.Invoice(Uuid(28, 3), new DateTime(2026, 1, 12), "EEE050505EE5", Ddd, 500m))]);
+            Write("ajeno.xml", StandInFixture.Invoice(Uuid(28, 3), new DateTime(2026, 1, 12), "EEE050505EE5", Ddd, 500m)),
+            Write("roto.xml", "<cfdi:Comprobante"u8.ToArray())]);
         var reading = Get<XmlReadingService>();
 
         var items = await reading.PickAndInspectAsync(null, None);
-        Assert.Equal(["Listo", "Listo", "Duplicado", "RFC ajeno"], items.Select(x => x.Status));
+        Assert.Equal(["Listo", "Listo", "Duplicado", "RFC ajeno", "XML inválido"], items.Select(x => x.Status));
         var result = await reading.UploadAndReadAsync(items, null, None);
 
         Assert.Equal((2, 1), (result.Uploaded, result.ProcessedGroups));
