@@ -83,6 +83,23 @@ public sealed class UiTests : IAsyncDisposable
         cut.WaitForAssertion(() => Assert.EndsWith("/acceso", navigation.Uri), TimeSpan.FromSeconds(10));
         Assert.False(cut.HasComponent<WorkspaceRouteView>());
     }
+
+    [Fact]
+    public void MainLayout_shows_the_next_page_after_one_that_failed()
+    {
+        SignIn("Cloud");
+        var cut = context.Render<MainLayout>(p => p.Add(x => x.Body, b => { b.OpenComponent<FailingPage>(0); b.CloseComponent(); }));
+        Assert.Contains("No se pudo mostrar esta pantalla", cut.Markup);
+
+        cut.Render(p => p.Add(x => x.Body, b => b.AddContent(0, "Página siguiente")));
+
+        Assert.Contains("Página siguiente", cut.Markup);
+    }
+
+    private sealed class FailingPage : ComponentBase
+    {
+        protected override void OnInitialized() => throw new InvalidOperationException("Falla de prueba");
+    }
 }
 
 /// <summary>
