@@ -12,7 +12,7 @@ using StandIn.Api;
 namespace ObleNo.Tests;
 
 /// <summary>
-/// The access jobs (J1–J5, J37, J38) and the desktop start (issue 6) through the services and pages
+/// The access jobs (sign-in, sign-out, home, taxpayers, manual, theme) and the desktop start through the services and pages
 /// joined as App.xaml.cs joins them, behind the licence stand-in that refuses every Licencias/ route.
 /// </summary>
 [Collection("StandIn")]
@@ -48,7 +48,7 @@ public sealed class AccessJobsTests(StandInFixture standIn) : IAsyncLifetime
     }
 
     [Fact]
-    public async Task J1_sign_in_is_refused_by_the_licence_and_offers_the_demo()
+    public async Task sign_in_is_refused_by_the_licence_and_offers_the_demo()
     {
         var access = Get<DesktopAccessService>();
 
@@ -66,7 +66,7 @@ public sealed class AccessJobsTests(StandInFixture standIn) : IAsyncLifetime
     }
 
     [Fact]
-    public async Task J2_sign_out_clears_the_session_even_when_the_licence_refuses()
+    public async Task sign_out_clears_the_session_even_when_the_licence_refuses()
     {
         var session = StandInFixture.SignIn(Get<DesktopSession>());
         var changed = 0;
@@ -80,7 +80,7 @@ public sealed class AccessJobsTests(StandInFixture standIn) : IAsyncLifetime
     }
 
     [Fact]
-    public async Task J3_home_shows_the_selected_taxpayer()
+    public async Task home_shows_the_selected_taxpayer()
     {
         await using var context = Pages();
         StandInFixture.SignIn(context.Services.GetRequiredService<DesktopSession>(), rfc: "BBB020202BBB");
@@ -92,7 +92,7 @@ public sealed class AccessJobsTests(StandInFixture standIn) : IAsyncLifetime
     }
 
     [Fact]
-    public async Task J4_choosing_a_taxpayer_card_selects_it_and_opens_the_dashboard()
+    public async Task choosing_a_taxpayer_card_selects_it_and_opens_the_dashboard()
     {
         await using var context = Pages();
         var session = StandInFixture.SignIn(context.Services.GetRequiredService<DesktopSession>());
@@ -107,7 +107,7 @@ public sealed class AccessJobsTests(StandInFixture standIn) : IAsyncLifetime
     }
 
     [Fact]
-    public async Task J5_taxpayer_editor_checks_certificates_then_reaches_the_licence_refusal()
+    public async Task taxpayer_editor_checks_certificates_then_reaches_the_licence_refusal()
     {
         var session = StandInFixture.SignIn(Get<DesktopSession>());
         var catalogue = session.Taxpayers;
@@ -131,7 +131,7 @@ public sealed class AccessJobsTests(StandInFixture standIn) : IAsyncLifetime
     }
 
     [Fact]
-    public async Task J37_manual_page_frames_the_manual()
+    public async Task manual_page_frames_the_manual()
     {
         await using var context = Pages();
 
@@ -143,7 +143,7 @@ public sealed class AccessJobsTests(StandInFixture standIn) : IAsyncLifetime
     }
 
     [Fact]
-    public void J38_theme_is_kept_for_a_new_workspace_state()
+    public void theme_is_kept_for_a_new_workspace_state()
     {
         var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ObleNo", "Hybrid", "workspace-preferences.json");
         var previous = File.Exists(file) ? File.ReadAllBytes(file) : null;

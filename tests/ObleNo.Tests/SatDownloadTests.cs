@@ -14,7 +14,7 @@ using StandIn.Store;
 namespace ObleNo.Tests;
 
 /// <summary>
-/// The SAT download jobs (J8 to J10) through SatDownloadService and SatDownloadAutomationCoordinator,
+/// The SAT download jobs through SatDownloadService and SatDownloadAutomationCoordinator,
 /// joined as App.xaml.cs joins them, with WindowsSatPortalAutomation driving Chromium (standing in for
 /// Edge) against the SAT portal stand-in and the API clients against the API stand-in. Each test has a
 /// taxpayer of its own: one CFDI the API already stores and one only the SAT holds (data/portal/).

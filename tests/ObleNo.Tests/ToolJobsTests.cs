@@ -15,7 +15,7 @@ using ObleNo.Application.Tools;
 namespace ObleNo.Tests;
 
 /// <summary>
-/// The tool jobs (J7, J11, J12, J28–J31, J33, J35, J36) through the services their pages call,
+/// The tool jobs through the services their pages call,
 /// joined as App.xaml.cs joins them, against the vendor API stand-in. Jobs that add CFDI use
 /// taxpayer BBB020202BBB, year 2026 and counterparty DDD040404DD4, which no viewer figure counts.
 /// </summary>
@@ -245,9 +245,9 @@ public sealed class ToolJobsTests(StandInFixture standIn) : IAsyncLifetime
     {
         SignIn(Aaa);
         var notifications = Get<NotificationService>();
-        Assert.True(await Get<OperationalAlertPublisher>().TryPublishAsync("PRUEBA", "INFO", "Pruebas", "Alerta de prueba", "Alerta publicada por la prueba.", "/", "prueba:J35", new { }, None));
+        Assert.True(await Get<OperationalAlertPublisher>().TryPublishAsync("PRUEBA", "INFO", "Pruebas", "Alerta de prueba", "Alerta publicada por la prueba.", "/", "prueba:alerta", new { }, None));
         NotificationItem Notice() => notifications.Items.Single(x => x.Titulo == "Declaración mensual");
-        NotificationItem Alert() => notifications.Items.Single(x => x.ClaveDeduplicacion == "prueba:J35");
+        NotificationItem Alert() => notifications.Items.Single(x => x.ClaveDeduplicacion == "prueba:alerta");
         var pending = notifications.PendingCount;
         Assert.True(Notice().IsPending && Alert().IsPending);
 

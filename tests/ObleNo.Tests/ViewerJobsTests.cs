@@ -5,7 +5,7 @@ using ObleNo.Application.Cfdi;
 namespace ObleNo.Tests;
 
 /// <summary>
-/// The viewer jobs (J6, J7, J13–J27) through the services their pages call, joined as App.xaml.cs
+/// The viewer jobs through the services their pages call, joined as App.xaml.cs
 /// joins them, against the vendor API stand-in and its data set (taxpayer AAA010101AAA, Cloud).
 /// </summary>
 [Collection("StandIn")]
