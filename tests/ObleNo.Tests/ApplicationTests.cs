@@ -7,7 +7,7 @@ using ObleNo.Contracts;
 
 namespace ObleNo.Tests;
 
-// Rules of ObleNo.Application (008) that the jobs rest on: licence routes, passwords, SAT metadata,
+// Rules of ObleNo.Application that the jobs rest on: licence routes, passwords, SAT metadata,
 // DIOT amounts and the dashboard projections.
 public class LicenseAccessPolicyTests
 {

@@ -13,7 +13,7 @@ using ObleNo.LocalServices;
 namespace ObleNo.Tests;
 
 /// <summary>
-/// The Excel writers of 005 behind the report services of 008, joined as App.xaml.cs joins them.
+/// The Excel writers of ObleNo.LocalServices behind the report services of ObleNo.Application, joined as App.xaml.cs joins them.
 /// Only the save dialog (WindowsReportFileService, WPF) is replaced: saves go to a temp folder.
 /// </summary>
 public sealed class LocalServicesTests : IDisposable
@@ -206,7 +206,7 @@ public sealed class LocalServicesTests : IDisposable
     }
 
     /// <summary>
-    /// Stands in for WindowsReportFileService (009, a WPF save dialog): saves with the project's
+    /// Stands in for WindowsReportFileService (ObleNo, a WPF save dialog): saves with the project's
     /// ReportFileStore into the test's folder.
     /// </summary>
     private sealed class TempReportFiles(string folder) : IReportFileService

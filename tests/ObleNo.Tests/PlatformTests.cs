@@ -10,7 +10,7 @@ using ObleNo.Platform.Windows;
 namespace ObleNo.Tests;
 
 /// <summary>
-/// The Windows platform classes of 001 on folders each test makes. The automation stores write
+/// The Windows platform classes of ObleNo.Platform.Windows on folders each test makes. The automation stores write
 /// their files under the user's local application data, keyed by a machine id only these tests use.
 /// </summary>
 public sealed class PlatformTests : IDisposable

@@ -24,7 +24,7 @@ namespace ObleNo.Tests;
 /// <summary>
 /// The vendor API and SAT portal stand-in, started once on this machine's port 443 (the host names
 /// the code uses are mapped here by stubs/setup.sh), and the program's services joined as
-/// App.xaml.cs joins them. Only the dialog-bound classes of 009 are replaced (Dialogs).
+/// App.xaml.cs joins them. Only the dialog-bound classes of ObleNo are replaced (Dialogs).
 /// </summary>
 public sealed class StandInFixture : IAsyncLifetime
 {
@@ -149,7 +149,7 @@ public sealed class StandInFixture : IAsyncLifetime
 public sealed class StandInCollection : ICollectionFixture<StandInFixture>;
 
 /// <summary>
-/// Stands in for the WPF dialogs of 009 (pickers and the report save dialog): it answers with what
+/// Stands in for the WPF dialogs of ObleNo (pickers and the report save dialog): it answers with what
 /// the test set and saves reports into the test's folder.
 /// </summary>
 public sealed class Dialogs(string folder) : ICertificateFilePickerService, ILogoFilePickerService, IFilePickerService,

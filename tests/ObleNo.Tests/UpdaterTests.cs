@@ -8,7 +8,7 @@ using StandIn;
 namespace ObleNo.Tests;
 
 /// <summary>
-/// The update job: the updater (007) downloads a package that the API stand-in serves over
+/// The update job: the updater (ObleNo.Updater) downloads a package that the API stand-in serves over
 /// HTTPS from its data folder (updates/), installs it, and the next start archives what it dropped.
 /// The new ObleNo.exe is a shell script, so these run where the tests run, not on Windows.
 /// </summary>

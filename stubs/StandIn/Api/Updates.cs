@@ -1,5 +1,5 @@
 // Stands in for the vendor's update host: serves the update packages kept in the data folder's
-// updates/ and records the acknowledgements the updater (007, ObleNo.Maintenance) posts.
+// updates/ and records the acknowledgements the updater (ObleNo.Updater, ObleNo.Maintenance) posts.
 using StandIn.Store;
 
 namespace StandIn.Api;

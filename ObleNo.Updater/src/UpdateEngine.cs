@@ -9,7 +9,7 @@ namespace ObleNo.Updater;
 /// <summary>Goes through the UpdateSteps for the arguments the desktop's update launcher passes.</summary>
 public static class UpdateEngine
 {
-    // Same names as InstallationMaintenance (009), which reads both inventories at the next start.
+    // Same names as InstallationMaintenance (ObleNo), which reads both inventories at the next start.
     private const string ManifestName = "obleno-install-files.json";
     private const string LegacyManifestName = "obleno-legacy-files.json";
 
