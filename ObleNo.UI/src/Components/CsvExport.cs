@@ -5,7 +5,7 @@ namespace ObleNo.UI.Components;
 /// <summary>Exportación verificable de datos filtrados o seleccionados.</summary>
 public sealed record GridExport<T>(IReadOnlyList<T> Rows, IReadOnlyList<string> Columns);
 
-/// <summary>Columna visible y verificable de <see cref="GridTable{T}"/>.</summary>
+/// <summary>Columna visible y verificable de <see cref="IconGrid{TItem}"/>.</summary>
 public sealed record GridColumn<T>(string Key, string Title, Func<T, IComparable> Value)
 {
     /// <summary>Texto exportado y mostrado: mismos valores, control nativo propio.</summary>
@@ -21,13 +21,13 @@ public sealed record GridColumn<T>(string Key, string Title, Func<T, IComparable
                 ? value.ToString("C2", CultureInfo.CurrentCulture)
                 : value.ToString("#,##0.00##########################", CultureInfo.CurrentCulture);
         }
-        else if (current is double value64 && FiscalGridColumns.IsCurrency(Key))
+        else if (current is double doubleValue && FiscalGridColumns.IsCurrency(Key))
         {
-            text = value64.ToString("C2", CultureInfo.CurrentCulture);
+            text = doubleValue.ToString("C2", CultureInfo.CurrentCulture);
         }
-        else if (current is float valueSingle && FiscalGridColumns.IsCurrency(Key))
+        else if (current is float floatValue && FiscalGridColumns.IsCurrency(Key))
         {
-            text = valueSingle.ToString("C2", CultureInfo.CurrentCulture);
+            text = floatValue.ToString("C2", CultureInfo.CurrentCulture);
         }
         else
         {

@@ -239,7 +239,7 @@ public class DashboardDonut : ComponentBase
         (__builder).AddAttribute(7, "role", "img");
         (__builder).AddAttribute(8, "aria-label", Title);
         (__builder).AddMarkupContent(9, "<circle cx=\"100\" cy=\"100\" r=\"72\" class=\"donut-track\"></circle>");
-        foreach (var e in segments)
+        foreach (var segment in segments)
         {
             (__builder).OpenElement(10, "circle");
             (__builder).AddAttribute(11, "cx", "100");
@@ -247,21 +247,19 @@ public class DashboardDonut : ComponentBase
             (__builder).AddAttribute(13, "r", "72");
             (__builder).AddAttribute(14, "pathLength", "100");
             (__builder).AddAttribute(15, "class", "donut-segment");
-            (__builder).AddAttribute(16, "data-tone", DashboardPalette.Tone(e.Item.Label, e.Index));
-            (__builder).AddAttribute(17, "stroke-dasharray", F(e.Share) + " " + F(100 - e.Share));
-            (__builder).AddAttribute(18, "stroke-dashoffset", F(-e.Offset));
+            (__builder).AddAttribute(16, "data-tone", DashboardPalette.Tone(segment.Item.Label, segment.Index));
+            (__builder).AddAttribute(17, "stroke-dasharray", F(segment.Share) + " " + F(100 - segment.Share));
+            (__builder).AddAttribute(18, "stroke-dashoffset", F(-segment.Offset));
             (__builder).AddAttribute(19, "transform", "rotate(-90 100 100)");
-            (__builder).SetKey(e.Index);
+            (__builder).SetKey(segment.Index);
             (__builder).OpenElement(20, "title");
-            (__builder).AddContent(21, DashboardPalette.Label(e.Item.Label));
+            (__builder).AddContent(21, DashboardPalette.Label(segment.Item.Label));
             (__builder).AddContent(22, ": ");
-            var __value = e.Item.Value.ToString(Money ? "C2" : "N0");
-            (__builder).AddContent(23, __value);
+            (__builder).AddContent(23, segment.Item.Value.ToString(Money ? "C2" : "N0"));
             (__builder).AddContent(24, " (");
             // Share is stored on a 0–100 scale, while P1 expects a fraction. A share of 75 becomes
             // 0.75 and displays as 75.0 with the culture's percent sign.
-            var __value0 = (e.Share / 100).ToString("P1");
-            (__builder).AddContent(25, __value0);
+            (__builder).AddContent(25, (segment.Share / 100).ToString("P1"));
             (__builder).AddContent(26, ")");
             (__builder).CloseElement();
             (__builder).CloseElement();
@@ -286,20 +284,19 @@ public class DashboardDonut : ComponentBase
         (__builder).AddMarkupContent(40, "\n    ");
         (__builder).OpenElement(41, "ul");
         (__builder).AddAttribute(42, "class", "chart-legend");
-        foreach (var e in segments)
+        foreach (var segment in segments)
         {
             (__builder).OpenElement(43, "li");
-            (__builder).SetKey(e.Index);
+            (__builder).SetKey(segment.Index);
             (__builder).OpenElement(44, "span");
             (__builder).AddAttribute(45, "class", "chart-swatch");
-            (__builder).AddAttribute(46, "data-tone", DashboardPalette.Tone(e.Item.Label, e.Index));
+            (__builder).AddAttribute(46, "data-tone", DashboardPalette.Tone(segment.Item.Label, segment.Index));
             (__builder).CloseElement();
             (__builder).OpenElement(47, "span");
-            (__builder).AddContent(48, DashboardPalette.Label(e.Item.Label));
+            (__builder).AddContent(48, DashboardPalette.Label(segment.Item.Label));
             (__builder).CloseElement();
             (__builder).OpenElement(49, "strong");
-            var __value1 = e.Item.Value.ToString(Money ? "C2" : "N0");
-            (__builder).AddContent(50, __value1);
+            (__builder).AddContent(50, segment.Item.Value.ToString(Money ? "C2" : "N0"));
             (__builder).CloseElement();
             (__builder).CloseElement();
         }

@@ -61,15 +61,15 @@ public class DashboardComparisonFilters : ComponentBase {
         __builder.AddAttribute(10, "b-suo16qm0e5");
         __builder.AddMarkupContent(11, "Ejercicio\n            ");
         __builder.OpenElement(12, "select");
-        __builder.AddAttribute(13, "value", (object?)draft.BaseYear);
+        __builder.AddAttribute(13, "value", draft.BaseYear);
         __builder.AddAttribute(14, "disabled", Busy);
         __builder.AddAttribute(15, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, ChangeBaseYear));
         __builder.AddAttribute(16, "b-suo16qm0e5");
-        foreach (var e in Years) {
+        foreach (var year in Years) {
             __builder.OpenElement(17, "option");
-            __builder.AddAttribute(18, "value", e);
+            __builder.AddAttribute(18, "value", year);
             __builder.AddAttribute(19, "b-suo16qm0e5");
-            __builder.AddContent(20, e);
+            __builder.AddContent(20, year);
             __builder.CloseElement();
         }
         __builder.CloseElement();
@@ -80,7 +80,7 @@ public class DashboardComparisonFilters : ComponentBase {
         __builder.AddAttribute(24, "b-suo16qm0e5");
         __builder.AddMarkupContent(25, "Mes\n            ");
         __builder.OpenElement(26, "select");
-        __builder.AddAttribute(27, "value", (object?)draft.BasePeriod);
+        __builder.AddAttribute(27, "value", draft.BasePeriod);
         __builder.AddAttribute(28, "disabled", Busy);
         __builder.AddAttribute(29, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, ChangeBasePeriod));
         __builder.AddAttribute(30, "b-suo16qm0e5");
@@ -105,15 +105,15 @@ public class DashboardComparisonFilters : ComponentBase {
         __builder.AddAttribute(43, "b-suo16qm0e5");
         __builder.AddMarkupContent(44, "Ejercicio\n            ");
         __builder.OpenElement(45, "select");
-        __builder.AddAttribute(46, "value", (object?)draft.ComparedYear);
+        __builder.AddAttribute(46, "value", draft.ComparedYear);
         __builder.AddAttribute(47, "disabled", Busy);
         __builder.AddAttribute(48, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, ChangeComparedYear));
         __builder.AddAttribute(49, "b-suo16qm0e5");
-        foreach (var m in Years) {
+        foreach (var year in Years) {
             __builder.OpenElement(50, "option");
-            __builder.AddAttribute(51, "value", m);
+            __builder.AddAttribute(51, "value", year);
             __builder.AddAttribute(52, "b-suo16qm0e5");
-            __builder.AddContent(53, m);
+            __builder.AddContent(53, year);
             __builder.CloseElement();
         }
         __builder.CloseElement();
@@ -124,7 +124,7 @@ public class DashboardComparisonFilters : ComponentBase {
         __builder.AddAttribute(57, "b-suo16qm0e5");
         __builder.AddMarkupContent(58, "Mes\n            ");
         __builder.OpenElement(59, "select");
-        __builder.AddAttribute(60, "value", (object?)draft.ComparedPeriod);
+        __builder.AddAttribute(60, "value", draft.ComparedPeriod);
         __builder.AddAttribute(61, "disabled", Busy);
         __builder.AddAttribute(62, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, ChangeComparedPeriod));
         __builder.AddAttribute(63, "b-suo16qm0e5");

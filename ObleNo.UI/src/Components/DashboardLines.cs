@@ -36,34 +36,31 @@ __builder.CloseElement();
             // drawn and never index past the month names.
             for (int i = 0; i < Math.Min(12, series.Values.Count); i++)
             {
-                // Copy of the loop variable kept for each iteration's render frames.
-                int index = i;
 __builder.OpenElement(27, "circle");
-                __builder.AddAttribute(28, "cx", 110 + index * 74);
-                __builder.AddAttribute(29, "cy", F(Y(series.Values[index])));
+                __builder.AddAttribute(28, "cx", 110 + i * 74);
+                __builder.AddAttribute(29, "cy", F(Y(series.Values[i])));
                 __builder.AddAttribute(30, "r", "4");
                 __builder.AddAttribute(31, "class", "dashboard-point");
                 __builder.AddAttribute(32, "data-tone", Tone(series));
 __builder.OpenElement(33, "title");
-                __builder.AddContent(34, months[index]);
+                __builder.AddContent(34, months[i]);
                 __builder.AddMarkupContent(35, " · ");
                 __builder.AddContent(36, DashboardPalette.Label(series.Label));
                 __builder.AddContent(37, ": ");
-                __builder.AddContent(38, series.Values[index].ToString(Money ? "C2" : "N0"));
+                __builder.AddContent(38, series.Values[i].ToString(Money ? "C2" : "N0"));
 __builder.CloseElement();
 __builder.CloseElement();
             }
         }
         for (int i = 0; i < 12; i++)
         {
-            int index = i;
             __builder.OpenElement(39, "g");
             __builder.OpenElement(40, "text");
             __builder.AddAttribute(41, "x", 110 + i * 74);
             __builder.AddAttribute(42, "y", "325");
             __builder.AddAttribute(43, "text-anchor", "middle");
             __builder.AddAttribute(44, "class", "chart-axis");
-            __builder.AddContent(45, months[index]);
+            __builder.AddContent(45, months[i]);
             __builder.CloseElement();
             __builder.CloseElement();
         }

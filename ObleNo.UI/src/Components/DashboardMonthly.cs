@@ -57,17 +57,15 @@ public class DashboardMonthly : ComponentBase
 
         for (int month = 1; month <= 12; month++)
         {
-            int currentMonth = month;
-
             foreach (string direction in new[] { "Ingresos", "Gastos" })
             {
                 // Metrics are found by labels shaped like "03 · Ingresos"; a month without a
                 // matching label is drawn as zero, and if a label repeats only the first match is
                 // used.
-                decimal value = Items.FirstOrDefault(x => x.Label == $"{currentMonth:00} · {direction}")?.Value ?? 0m;
+                decimal value = Items.FirstOrDefault(x => x.Label == $"{month:00} · {direction}")?.Value ?? 0m;
                 // Each month takes a 69-unit slot from x = 110, with expenses offset 24 units to
                 // the right of income; with bars 21 wide this leaves a 3-unit gap between them.
-                int x = 110 + ((currentMonth - 1) * 69) + (direction == "Ingresos" ? 0 : 24);
+                int x = 110 + ((month - 1) * 69) + (direction == "Ingresos" ? 0 : 24);
 
                 __builder.OpenElement(29, "rect");
                 __builder.AddAttribute(30, "x", x);
@@ -84,7 +82,7 @@ public class DashboardMonthly : ComponentBase
                 __builder.AddAttribute(36, "data-tone", DashboardPalette.Tone(direction, 0));
 
                 __builder.OpenElement(37, "title");
-                __builder.AddContent(38, months[currentMonth - 1]);
+                __builder.AddContent(38, months[month - 1]);
                 __builder.AddMarkupContent(39, " · ");
                 __builder.AddContent(40, direction);
                 __builder.AddContent(41, ": ");
@@ -98,11 +96,11 @@ public class DashboardMonthly : ComponentBase
 
             __builder.OpenElement(44, "text");
             // The month label is centred on the pair of bars: 110 + 22 within each slot.
-            __builder.AddAttribute(45, "x", 132 + ((currentMonth - 1) * 69));
+            __builder.AddAttribute(45, "x", 132 + ((month - 1) * 69));
             __builder.AddAttribute(46, "y", "325");
             __builder.AddAttribute(47, "text-anchor", "middle");
             __builder.AddAttribute(48, "class", "chart-axis");
-            __builder.AddContent(49, months[currentMonth - 1]);
+            __builder.AddContent(49, months[month - 1]);
             __builder.CloseElement();
 
             __builder.CloseElement();

@@ -279,8 +279,7 @@ public class DemoEnrollmentDialog : ComponentBase
     private void GeneratePassword()
     {
         // The suggestion is based on the entered name, which may be null or empty.
-        var generated = DesktopPassword.GenerateSuggested(draft.Name);
-        draft.Password = draft.Confirmation = generated;
+        draft.Password = draft.Confirmation = DesktopPassword.GenerateSuggested(draft.Name);
         // Both fields are shown so the user can see and copy the generated password that was put
         // into both.
         showPassword = showConfirmation = true;

@@ -178,7 +178,7 @@ public class FiscalPreCloseEvidenceView : WorkflowComponent
     /// PPD row; sources of other types are silently dropped.
     /// </summary>
     private IReadOnlyList<CalnoTia.Objetos.VisorCFDIIntegraciones.olstVisorSATInresosPPDR> PpdEvidence(string direction)
-        => Check.Evidence.Where(x => x.Direction.Equals(direction, StringComparison.OrdinalIgnoreCase)).Select(x => (object)x.Source)
+        => Check.Evidence.Where(x => x.Direction.Equals(direction, StringComparison.OrdinalIgnoreCase)).Select(x => x.Source)
             .OfType<CalnoTia.Objetos.VisorCFDIIntegraciones.olstVisorSATInresosPPDR>().ToArray();
     private IReadOnlyList<CalnoTia.Objetos.VisorCFDIIntegraciones.olstVisorSATInresosPPDR> PpdChainRows(string direction,
         IReadOnlyList<CalnoTia.Objetos.VisorCFDIIntegraciones.olstVisorSATInresosPPDR> source)

@@ -136,8 +136,8 @@ public class FiscalPreCloseRetainedEvidence : WorkflowComponent
                 content.AddComponentParameter(45, "Direction", selected.Direction);
                 // Filtered on every render. Both lists hold only the rows for the selected
                 // direction.
-                content.AddComponentParameter(46, "Incomes", (IReadOnlyList<olstVisorSATIngresosRDetalle>)view.Incomes.Where(x => x.TipoConsulta == selected.Direction).ToArray());
-                content.AddComponentParameter(47, "Payments", (IReadOnlyList<olstVisorSATPagosRDetalle>)view.Payments.Where(x => x.TipoConsulta == selected.Direction).ToArray());
+                content.AddComponentParameter(46, "Incomes", view.Incomes.Where(x => x.TipoConsulta == selected.Direction).ToArray());
+                content.AddComponentParameter(47, "Payments", view.Payments.Where(x => x.TipoConsulta == selected.Direction).ToArray());
                 // Any tax other than ISR uses the IVA fields.
                 content.AddComponentParameter(48, "Fields", selected.Tax == "ISR" ? RetainedTaxFields.Isr : RetainedTaxFields.Iva);
                 content.AddComponentParameter(49, "Busy", Busy);

@@ -47,10 +47,9 @@ public class PpdFilters : ComponentBase
         // Changing direction resets Year and Period to 0. The year list comes from
         // Options.Years(Direction), so a year kept from the other direction might not be among the
         // new options.
-        __builder.AddAttribute<Microsoft.AspNetCore.Components.ChangeEventArgs>(9, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.ChangeEventArgs>((object)this, (Microsoft.AspNetCore.Components.ChangeEventArgs e) =>
+        __builder.AddAttribute<Microsoft.AspNetCore.Components.ChangeEventArgs>(9, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.ChangeEventArgs>(this, (Microsoft.AspNetCore.Components.ChangeEventArgs e) =>
             {
-                Microsoft.AspNetCore.Components.EventCallback<PpdFilter> n = Changed;
-                return n.InvokeAsync(Filter with
+                return Changed.InvokeAsync(Filter with
                 {
                     Direction = e.Value?.ToString() ?? string.Empty,
                     Year = 0,
@@ -80,7 +79,7 @@ public class PpdFilters : ComponentBase
         __builder.AddAttribute(23, "value", Filter.Year);
         __builder.AddAttribute(24, "disabled", Busy);
         // The 0 option is the placeholder. While Year is 0 the Consult button stays disabled.
-        __builder.AddAttribute<Microsoft.AspNetCore.Components.ChangeEventArgs>(25, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.ChangeEventArgs>((object)this, YearChanged));
+        __builder.AddAttribute<Microsoft.AspNetCore.Components.ChangeEventArgs>(25, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.ChangeEventArgs>(this, YearChanged));
         __builder.OpenElement(26, "option");
         __builder.AddAttribute(27, "value", "0");
         __builder.AddContent(28, "Selecciona");
@@ -106,7 +105,7 @@ public class PpdFilters : ComponentBase
         __builder.AddAttribute(38, "value", Filter.Period);
         __builder.AddAttribute(39, "disabled", Busy);
         // Period 0 means the whole fiscal year. Values 1 to 12 are months.
-        __builder.AddAttribute<Microsoft.AspNetCore.Components.ChangeEventArgs>(40, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.ChangeEventArgs>((object)this, PeriodChanged));
+        __builder.AddAttribute<Microsoft.AspNetCore.Components.ChangeEventArgs>(40, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.ChangeEventArgs>(this, PeriodChanged));
         __builder.OpenElement(41, "option");
         __builder.AddAttribute(42, "value", "0");
         __builder.AddContent(43, "Todo el ejercicio");
@@ -131,10 +130,9 @@ public class PpdFilters : ComponentBase
         __builder.AddAttribute(55, "placeholder", "Filtrar RFC…");
         // oninput fires on every keystroke, so Changed is raised per character rather than when
         // the field loses focus.
-        __builder.AddAttribute<Microsoft.AspNetCore.Components.ChangeEventArgs>(56, "oninput", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.ChangeEventArgs>((object)this, (Microsoft.AspNetCore.Components.ChangeEventArgs e) =>
+        __builder.AddAttribute<Microsoft.AspNetCore.Components.ChangeEventArgs>(56, "oninput", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.ChangeEventArgs>(this, (Microsoft.AspNetCore.Components.ChangeEventArgs e) =>
             {
-                Microsoft.AspNetCore.Components.EventCallback<PpdFilter> p = Changed;
-                return p.InvokeAsync(Filter with
+                return Changed.InvokeAsync(Filter with
                 {
                     Rfc = e.Value?.ToString() ?? string.Empty
                 });
@@ -149,10 +147,9 @@ public class PpdFilters : ComponentBase
         // null list and a full list look the same in the control.
         __builder.AddComponentParameter(61, "Selected", (Filter.Uses ?? this.uses));
         __builder.AddComponentParameter(62, "Disabled", Busy);
-        __builder.AddComponentParameter(63, "Changed", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<System.Collections.Generic.IReadOnlyList<string>>((object)this, (System.Func<System.Collections.Generic.IReadOnlyList<string>, System.Threading.Tasks.Task>)((IReadOnlyList<string> x) =>
+        __builder.AddComponentParameter(63, "Changed", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<System.Collections.Generic.IReadOnlyList<string>>(this, (System.Func<System.Collections.Generic.IReadOnlyList<string>, System.Threading.Tasks.Task>)((IReadOnlyList<string> x) =>
             {
-                Microsoft.AspNetCore.Components.EventCallback<PpdFilter> q = Changed;
-                return q.InvokeAsync(Filter with
+                return Changed.InvokeAsync(Filter with
         {
             Uses = x
         });
@@ -165,10 +162,9 @@ public class PpdFilters : ComponentBase
         // Same rule as for uses: a null Regimes shows every regime as selected.
         __builder.AddComponentParameter(68, "Selected", Filter.Regimes ?? regimes);
         __builder.AddComponentParameter(69, "Disabled", Busy);
-        __builder.AddComponentParameter(70, "Changed", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<System.Collections.Generic.IReadOnlyList<string>>((object)this, (System.Func<System.Collections.Generic.IReadOnlyList<string>, System.Threading.Tasks.Task>)((IReadOnlyList<string> x) =>
+        __builder.AddComponentParameter(70, "Changed", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<System.Collections.Generic.IReadOnlyList<string>>(this, (System.Func<System.Collections.Generic.IReadOnlyList<string>, System.Threading.Tasks.Task>)((IReadOnlyList<string> x) =>
             {
-                Microsoft.AspNetCore.Components.EventCallback<PpdFilter> s = Changed;
-                return s.InvokeAsync(Filter with
+                return Changed.InvokeAsync(Filter with
         {
             Regimes = x
         });
@@ -178,7 +174,7 @@ public class PpdFilters : ComponentBase
         __builder.OpenComponent<IconButton>(72);
         // Consulting needs a concrete year. Year 0 is the "Selecciona" placeholder.
         __builder.AddComponentParameter(73, "Disabled", (Busy || Filter.Year == 0));
-        __builder.AddComponentParameter(74, "OnClick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, Consult));
+        __builder.AddComponentParameter(74, "OnClick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, Consult));
         __builder.AddAttribute(75, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) =>
         {
             __builder2.AddMarkupContent(76, "Consultar · F12");
@@ -258,10 +254,9 @@ public class PayrollFilters : ComponentBase
         __builder.AddAttribute(8, "disabled", Busy);
         // A new direction resets Year and Period to 0, because the year list depends on the
         // direction.
-        __builder.AddAttribute<Microsoft.AspNetCore.Components.ChangeEventArgs>(9, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.ChangeEventArgs>((object)this, (Microsoft.AspNetCore.Components.ChangeEventArgs e) =>
+        __builder.AddAttribute<Microsoft.AspNetCore.Components.ChangeEventArgs>(9, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.ChangeEventArgs>(this, (Microsoft.AspNetCore.Components.ChangeEventArgs e) =>
             {
-                Microsoft.AspNetCore.Components.EventCallback<PayrollFilter> n = Changed;
-                return n.InvokeAsync(Filter with
+                return Changed.InvokeAsync(Filter with
                 {
                     Direction = e.Value?.ToString() ?? string.Empty,
                     Year = 0,
@@ -288,7 +283,7 @@ public class PayrollFilters : ComponentBase
         __builder.AddAttribute(22, "aria-label", "Ejercicio de nómina");
         __builder.AddAttribute(23, "value", Filter.Year);
         __builder.AddAttribute(24, "disabled", Busy);
-        __builder.AddAttribute<Microsoft.AspNetCore.Components.ChangeEventArgs>(25, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.ChangeEventArgs>((object)this, YearChanged));
+        __builder.AddAttribute<Microsoft.AspNetCore.Components.ChangeEventArgs>(25, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.ChangeEventArgs>(this, YearChanged));
         __builder.OpenElement(26, "option");
         __builder.AddAttribute(27, "value", "0");
         __builder.AddContent(28, "Selecciona");
@@ -313,7 +308,7 @@ public class PayrollFilters : ComponentBase
         __builder.AddAttribute(37, "aria-label", "Periodo de nómina");
         __builder.AddAttribute(38, "value", Filter.Period);
         __builder.AddAttribute(39, "disabled", Busy);
-        __builder.AddAttribute<Microsoft.AspNetCore.Components.ChangeEventArgs>(40, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.ChangeEventArgs>((object)this, PeriodChanged));
+        __builder.AddAttribute<Microsoft.AspNetCore.Components.ChangeEventArgs>(40, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.ChangeEventArgs>(this, PeriodChanged));
         __builder.OpenElement(41, "option");
         __builder.AddAttribute(42, "value", "0");
         __builder.AddContent(43, "Todo el ejercicio");
@@ -331,7 +326,7 @@ public class PayrollFilters : ComponentBase
         __builder.OpenComponent<IconButton>(48);
         // Consulting needs a real year. Year 0 is the placeholder option.
         __builder.AddComponentParameter(49, "Disabled", (Busy || Filter.Year == 0));
-        __builder.AddComponentParameter(50, "OnClick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, Consult));
+        __builder.AddComponentParameter(50, "OnClick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, Consult));
         __builder.AddAttribute(51, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) =>
         {
             __builder2.AddMarkupContent(52, "Consultar · F12");
@@ -410,19 +405,19 @@ public class PayrollMonthCard : ComponentBase
         __builder.AddAttribute(15, "class", "income-figures");
         // Figure rows are keyed by CampoOriginal, so each CampoOriginal must appear only once
         // within Month.Figures.
-        foreach (FiscalAmountLine i in Month.Figures)
+        foreach (FiscalAmountLine line in Month.Figures)
         {
             __builder.OpenElement(16, "div");
-            __builder.SetKey(i.CampoOriginal);
+            __builder.SetKey(line.CampoOriginal);
             __builder.OpenElement(17, "dt");
-            __builder.AddContent(18, i.Concepto);
+            __builder.AddContent(18, line.Concepto);
             __builder.CloseElement();
             __builder.OpenElement(19, "dd");
             // The CSS class depends on both the field and the amount. This lets the value's
             // styling change with its sign or kind.
-            __builder.AddAttribute(20, "class", GridValuePresentation.Css(i.CampoOriginal, i.Importe));
+            __builder.AddAttribute(20, "class", GridValuePresentation.Css(line.CampoOriginal, line.Importe));
             // C2 formats with the current culture's currency symbol and two decimals.
-            __builder.AddContent(21, i.Importe.ToString("C2"));
+            __builder.AddContent(21, line.Importe.ToString("C2"));
             __builder.CloseElement();
             __builder.CloseElement();
         }
@@ -431,7 +426,7 @@ public class PayrollMonthCard : ComponentBase
         __builder.OpenElement(23, "footer");
         __builder.OpenComponent<IconButton>(24);
         __builder.AddComponentParameter(25, "Disabled", Busy);
-        __builder.AddComponentParameter(26, "OnClick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this,
+        __builder.AddComponentParameter(26, "OnClick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this,
                 () => Detail.InvokeAsync(Month.Number)));
         __builder.AddAttribute(27, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) =>
         {
@@ -440,7 +435,7 @@ public class PayrollMonthCard : ComponentBase
         __builder.CloseComponent();
         __builder.OpenComponent<IconButton>(29);
         __builder.AddComponentParameter(30, "Disabled", Busy);
-        __builder.AddComponentParameter(31, "OnClick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this,
+        __builder.AddComponentParameter(31, "OnClick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this,
                 () => Breakdown.InvokeAsync(Month.Number)));
         __builder.AddAttribute(32, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) =>
         {
@@ -451,7 +446,7 @@ public class PayrollMonthCard : ComponentBase
         // The analytical export is unavailable for a month with no receipts. The other two actions
         // stay enabled.
         __builder.AddComponentParameter(35, "Disabled", (Busy || Month.Receipts == 0));
-        __builder.AddComponentParameter(36, "OnClick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this,
+        __builder.AddComponentParameter(36, "OnClick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this,
                 () => Analytical.InvokeAsync(Month.Number)));
         __builder.AddAttribute(37, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder2) =>
         {

@@ -247,14 +247,14 @@ public class IconGrid<TItem> : ComponentBase
                 builder.AddContent(26, RowActions(row));
                 builder.CloseElement();
             }
-            foreach (var value in Columns.Where(x => !hidden.Contains(x.Key)))
+            foreach (var column in Columns.Where(x => !hidden.Contains(x.Key)))
             {
                 builder.OpenElement(27, "td");
-                builder.AddAttribute(28, "class", GridValuePresentation.Css(value.Key, value.Value(row)));
-                builder.AddAttribute(29, "title", value.Display(row));
+                builder.AddAttribute(28, "class", GridValuePresentation.Css(column.Key, column.Value(row)));
+                builder.AddAttribute(29, "title", column.Display(row));
                 builder.OpenElement(30, "span");
                 builder.AddAttribute(31, "class", "grid-cell-value");
-                builder.AddContent(32, value.Display(row));
+                builder.AddContent(32, column.Display(row));
                 builder.CloseElement();
                 builder.CloseElement();
             }

@@ -112,7 +112,7 @@ public class RetainedTaxViewer : ComponentBase
         builder.OpenComponent<RetainedTaxRows>(37);
         builder.AddComponentParameter(38, "Direction", Direction);
         // The list receives every income row, not only the filtered ones that are counted.
-        builder.AddComponentParameter(39, "Rows", (IReadOnlyList<object>)Incomes.Cast<object>().ToArray());
+        builder.AddComponentParameter(39, "Rows", Incomes.Cast<object>().ToArray());
         builder.AddComponentParameter(40, "Fields", Fields);
         builder.AddComponentParameter(41, "Source", IvaIntegrationSource.Income);
         builder.AddComponentParameter(42, "Busy", Busy);
@@ -158,7 +158,7 @@ public class RetainedTaxViewer : ComponentBase
         builder.CloseElement();
         builder.OpenComponent<RetainedTaxRows>(68);
         builder.AddComponentParameter(69, "Direction", Direction);
-        builder.AddComponentParameter(70, "Rows", (IReadOnlyList<object>)Payments.Cast<object>().ToArray());
+        builder.AddComponentParameter(70, "Rows", Payments.Cast<object>().ToArray());
         builder.AddComponentParameter(71, "Fields", Fields);
         builder.AddComponentParameter(72, "Source", IvaIntegrationSource.Payment);
         builder.AddComponentParameter(73, "Busy", Busy);
