@@ -3,7 +3,7 @@ using CalnoTia.VisorCFDI;
 namespace ObleNo.Application.Cfdi;
 
 /// <summary>
-/// Resultado del flujo E3.3 y su resumen de negocio para la capa de presentacion.
+/// Resultado de la búsqueda del explorador CFDI y su resumen de negocio para la capa de presentacion.
 /// </summary>
 public sealed class CfdiExplorerResult
 {

@@ -1,7 +1,7 @@
 using System.Text.Json;
 using ObleNo.Application.Access;
 using ObleNo.Application.Notifications;
-using Oobj = CalnoTia.Objetos.Licencias.oUsuarioContribuyenteDescargaWsSAT;
+using CalnoTia.Objetos.Licencias;
 namespace ObleNo.Application.Downloads;
 public sealed class WsSatAutomationCoordinator:IAsyncDisposable
 {
@@ -14,11 +14,11 @@ public sealed class WsSatAutomationCoordinator:IAsyncDisposable
     private readonly object sync=new();
     private CancellationTokenSource? activeExecution;
     private Task? scheduler;
-    private Oobj? configuration;
+    private oUsuarioContribuyenteDescargaWsSAT? configuration;
     private int loadedTaxpayerId;
     private WsSatAutomationSnapshot snapshot=new("Sin configurar","Configura la automatización WS SAT.",false,null,null,0,0,Array.Empty<WsSatAutomationHistory>());
     public event Action? Changed;
-    public Oobj? Configuration
+    public oUsuarioContribuyenteDescargaWsSAT? Configuration
     {
         // A clone is returned so callers cannot change the shared configuration outside the lock.
         get{lock(sync)return configuration is null?null:Clone(configuration);}
@@ -48,7 +48,7 @@ public sealed class WsSatAutomationCoordinator:IAsyncDisposable
         }
     }
 
-    public async Task SaveAsync(Oobj value,CancellationToken ct)
+    public async Task SaveAsync(oUsuarioContribuyenteDescargaWsSAT value,CancellationToken ct)
     {
         var taxpayer=RequireTaxpayer();
         Validate(value);
@@ -127,7 +127,7 @@ public sealed class WsSatAutomationCoordinator:IAsyncDisposable
         }
     }
 
-    private async Task<int> GenerateAsync(Oobj config,CancellationToken ct)
+    private async Task<int> GenerateAsync(oUsuarioContribuyenteDescargaWsSAT config,CancellationToken ct)
     {
         // Dates come from today at generation time, so MesActual covers the first of the month up
         // to today, for example the 1st to the 17th when run on the 17th.
@@ -164,7 +164,7 @@ public sealed class WsSatAutomationCoordinator:IAsyncDisposable
         await alerts.TryPublishAsync("WS_SAT_AUTOMATIZACION_GENERACION","INFO","Descarga XML WS SAT","Solicitudes WS SAT generadas",$"Se crearon {directions.Length:N0} solicitudes programadas de tipo {config.TipoConsulta}.","/descargas/ws-sat","ws-sat-generacion:"+config.RFCContribuyente,new{desde=from,hasta=to,cantidad=directions.Length,tipoConsulta=config.TipoConsulta},ct);
         return directions.Length;
     }
-    private async Task<int> TrackAsync(Oobj config,CancellationToken ct)
+    private async Task<int> TrackAsync(oUsuarioContribuyenteDescargaWsSAT config,CancellationToken ct)
     {
         var loaded=await service.LoadAsync(ct);
         // Only rows that can still be refreshed or downloaded and match this configuration's query
@@ -217,10 +217,10 @@ public sealed class WsSatAutomationCoordinator:IAsyncDisposable
             Notify();
         }
     }
-    private async Task PersistRuntimeAsync(Oobj config,CancellationToken ct)
+    private async Task PersistRuntimeAsync(oUsuarioContribuyenteDescargaWsSAT config,CancellationToken ct)
     {
         // Settings saved while the run went on are kept; the run adds only its own times.
-        Oobj latest;
+        oUsuarioContribuyenteDescargaWsSAT latest;
         lock(sync)latest=configuration is not null&&configuration.UsuarioContribuyenteID==config.UsuarioContribuyenteID?Clone(configuration):config;
         latest.UltimaGeneracion=config.UltimaGeneracion;latest.UltimoSeguimiento=config.UltimoSeguimiento;
         latest.ProximaGeneracion=latest.Activo?config.ProximaGeneracion:null;latest.ProximoSeguimiento=latest.Activo?config.ProximoSeguimiento:null;
@@ -256,7 +256,7 @@ public sealed class WsSatAutomationCoordinator:IAsyncDisposable
         if(loadedTaxpayerId==taxpayer.Id)return;
         // With nothing stored, an inactive default is built for this taxpayer and device, with the
         // RFC trimmed and upper-cased as SaveAsync does.
-        var loaded=await store.LoadAsync(session.DeviceId,taxpayer.Rfc,taxpayer.Id,ct)??new Oobj{UsuarioContribuyenteID=taxpayer.Id,MAC=session.DeviceId,RFCContribuyente=taxpayer.Rfc.Trim().ToUpperInvariant()};
+        var loaded=await store.LoadAsync(session.DeviceId,taxpayer.Rfc,taxpayer.Id,ct)??new oUsuarioContribuyenteDescargaWsSAT{UsuarioContribuyenteID=taxpayer.Id,MAC=session.DeviceId,RFCContribuyente=taxpayer.Rfc.Trim().ToUpperInvariant()};
         if(loaded.Activo)
         {
             // Only missing times are filled in; stored times in the past stay as they are, so the
@@ -284,19 +284,19 @@ public sealed class WsSatAutomationCoordinator:IAsyncDisposable
         return session.SelectedTaxpayer??throw new WorkflowException("Selecciona un contribuyente.");
     }
 
-    private static IEnumerable<string> Directions(Oobj value)
+    private static IEnumerable<string> Directions(oUsuarioContribuyenteDescargaWsSAT value)
     {
         if(value.GenerarEmitidos)yield return "Emitidos";
         if(value.GenerarRecibidos)yield return "Recibidos";
     }
 
-    private static(DateTime From,DateTime To)ResolveRange(Oobj value,DateTime today)=>value.ModoRango switch
+    private static(DateTime From,DateTime To)ResolveRange(oUsuarioContribuyenteDescargaWsSAT value,DateTime today)=>value.ModoRango switch
     {
         "MesActual"=>(new DateTime(today.Year,today.Month,1),today),
         "Personalizado"=>(value.FechaDesde.Date,value.FechaHasta.Date),
         _=>(today.Date,today.Date)
     };
-    private static DateTime NextGeneration(Oobj value,DateTime basis)
+    private static DateTime NextGeneration(oUsuarioContribuyenteDescargaWsSAT value,DateTime basis)
     {
         // Offsets 0 to 7 cover eight days, so even when the only enabled weekday is today and its
         // hour has passed, the same weekday next week is still found.
@@ -312,7 +312,7 @@ public sealed class WsSatAutomationCoordinator:IAsyncDisposable
         // a configuration loaded from the store is not validated.
         throw new WorkflowException("Selecciona al menos un día para generar solicitudes WS SAT.");
     }
-    private static bool IsEnabledDay(Oobj value,DayOfWeek day)=>day switch
+    private static bool IsEnabledDay(oUsuarioContribuyenteDescargaWsSAT value,DayOfWeek day)=>day switch
     {
         DayOfWeek.Monday=>value.Lunes,
         DayOfWeek.Tuesday=>value.Martes,
@@ -323,7 +323,7 @@ public sealed class WsSatAutomationCoordinator:IAsyncDisposable
         DayOfWeek.Sunday=>value.Domingo,
         _=>false
     };
-    private static void Validate(Oobj value)
+    private static void Validate(oUsuarioContribuyenteDescargaWsSAT value)
     {
         if(!Directions(value).Any())throw new WorkflowException("Selecciona Emitidos, Recibidos o ambos.");
         if(!value.Lunes&&!value.Martes&&!value.Miercoles&&!value.Jueves&&!value.Viernes&&!value.Sabado&&!value.Domingo)throw new WorkflowException("Selecciona al menos un día de generación.");
@@ -339,7 +339,7 @@ public sealed class WsSatAutomationCoordinator:IAsyncDisposable
     private void AddHistory(string action,string message,int processed){lock(sync)snapshot=snapshot with{Message=message,History=snapshot.History.Prepend(new WsSatAutomationHistory(DateTime.Now,action,message,processed)).Take(8).ToArray()};Notify();}
     private void SetIdle(string status,string message){lock(sync)snapshot=snapshot with{Status=status,Message=message,IsRunning=false,Current=0,Total=0};Notify();}
     private void Notify()=>Changed?.Invoke();
-    private static Oobj Clone(Oobj x)=>new()
+    private static oUsuarioContribuyenteDescargaWsSAT Clone(oUsuarioContribuyenteDescargaWsSAT x)=>new()
     {
         ID=x.ID,UsuarioContribuyenteID=x.UsuarioContribuyenteID,MAC=x.MAC,RFCContribuyente=x.RFCContribuyente,
         Activo=x.Activo,Lunes=x.Lunes,Martes=x.Martes,Miercoles=x.Miercoles,Jueves=x.Jueves,Viernes=x.Viernes,
