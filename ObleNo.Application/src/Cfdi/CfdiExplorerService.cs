@@ -46,7 +46,7 @@ public sealed partial class CfdiExplorerService
             // Runs after every await; a stale reply is discarded as a cancellation rather than
             // shown against the wrong taxpayer.
             Verify(revision, ct);
-            if (reply.Exito != 1)
+            if (reply.Exito != APISTATUS.OK)
                 throw new WorkflowException(string.IsNullOrWhiteSpace(reply.Mensaje)
                     ? "La API no pudo completar la búsqueda fiscal por UUID."
                     : reply.Mensaje);
@@ -64,7 +64,7 @@ public sealed partial class CfdiExplorerService
                     to.Date.AddDays(1).AddTicks(-1)),
                 ct);
             Verify(revision, ct);
-            if (reply.Exito != 1)
+            if (reply.Exito != APISTATUS.OK)
                 throw new WorkflowException(string.IsNullOrWhiteSpace(reply.Mensaje)
                     ? "La API no pudo completar el historial fiscal por RFC."
                     : reply.Mensaje);

@@ -22,7 +22,7 @@ public sealed class CfdiStatusService
         var context = Context();
         var r = await api.ParametersAsync(new CfdiStatusParametersRequest(session.DeviceId, context.Rfc), ct);
         Verify(context.Revision, ct);
-        if (r.Exito != 1) throw new WorkflowException("No se pudieron cargar los ejercicios del contribuyente.");
+        if (r.Exito != APISTATUS.OK) throw new WorkflowException("No se pudieron cargar los ejercicios del contribuyente.");
         // Years may repeat across entries; duplicates are removed, and a missing payload yields an
         // empty list.
         return r.Dato?.lstEjercicioCFDI?.Select(x => x.Ejercicio).Distinct().ToArray() ?? Array.Empty<int>();
@@ -38,7 +38,7 @@ public sealed class CfdiStatusService
         if (string.IsNullOrWhiteSpace(filter.Process)) throw new WorkflowException("Selecciona el proceso de cancelación.");
         var r = await api.QueryAsync(new CfdiStatusRequest(session.DeviceId, context.Rfc, filter.Year, filter.Status, filter.Process, filter.Period), ct);
         Verify(context.Revision, ct);
-        if (r.Exito != 1) throw new WorkflowException("La API no pudo completar la consulta de estatus.");
+        if (r.Exito != APISTATUS.OK) throw new WorkflowException("La API no pudo completar la consulta de estatus.");
         return new CfdiStatusResult(r.Dato ?? [], filter);
     }
 
@@ -49,7 +49,7 @@ public sealed class CfdiStatusService
         // Pending XML is always queried as current invoices across all processes with period 0.
         var reply = await api.QueryPendientesAsync(new CfdiStatusRequest(session.DeviceId, context.Rfc, year, "Vigentes", "Todos", 0), ct);
         Verify(context.Revision, ct);
-        if (reply.Exito != 1) throw new WorkflowException("La API no pudo completar la consulta de XML pendientes.");
+        if (reply.Exito != APISTATUS.OK) throw new WorkflowException("La API no pudo completar la consulta de XML pendientes.");
         return reply.Dato ?? [];
     }
 

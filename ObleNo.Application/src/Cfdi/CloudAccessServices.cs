@@ -1,5 +1,6 @@
 using System.Text.Json.Serialization;
 using CalnoTia.VisorCFDI;
+using ObleNo.Contracts;
 
 namespace ObleNo.Application.Cfdi;
 
@@ -17,7 +18,7 @@ public sealed class UuidSearchService(ICfdiApiClient api, Access.DesktopSession 
         // another taxpayer's data.
         if (revision != session.Revision) throw new OperationCanceledException("El contexto de la consulta cambió.", ct);
         // Only Exito equal to 1 counts as success; a null Dato then yields an empty list.
-        if (reply.Exito != 1) throw new Access.WorkflowException("La API no pudo completar la búsqueda. Verifica tu licencia e intenta nuevamente.");
+        if (reply.Exito != APISTATUS.OK) throw new Access.WorkflowException("La API no pudo completar la búsqueda. Verifica tu licencia e intenta nuevamente.");
         return reply.Dato ?? [];
     }
 }

@@ -26,7 +26,7 @@ public sealed class TransferredTaxesResult
     /// <summary>
     /// Exact, case-sensitive match on all three keys; returns 0 when nothing matches.
     /// </summary>
-    public decimal Amount(string tax, string amount, string direction) => Rows.Where(x => x.TipoImpuesto == tax && x.TipoImpuestoImporte == amount && x.TipoConsulta == direction).Sum(x => x.Importe);
+    public decimal Amount(string tax, string kind, string direction) => Rows.Where(x => x.TipoImpuesto == tax && x.TipoImpuestoImporte == kind && x.TipoConsulta == direction).Sum(x => x.Importe);
     /// <summary>
     /// Rows with a direction other than "Emitidos" or "Recibidos" still form a line but add to
     /// neither column.

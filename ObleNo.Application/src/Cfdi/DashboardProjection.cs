@@ -590,18 +590,18 @@ public static class DashboardProjection
         IReadOnlyList<oDashREstatus> rows,
         string direction)
     {
-        var direccion = rows
+        var directionRows = rows
             .Where(x => x.Tipo == direction &&
                         x.Periodo is >= 1 and <= 12)
             .ToArray();
 
-        var vigentes = direccion.Sum(x => x.Vigentes);
+        var vigentes = directionRows.Sum(x => x.Vigentes);
 
         // This returns zero instead of dividing when there are no current invoices. The rate is
         // cancelled over current, not over all invoices, so it can go above 100%.
         return vigentes <= 0
             ? 0m
-            : (decimal)direccion.Sum(x => x.Cancelados) / vigentes;
+            : (decimal)directionRows.Sum(x => x.Cancelados) / vigentes;
     }
 
     public static IReadOnlyList<DashboardMetric> StatusEffects(

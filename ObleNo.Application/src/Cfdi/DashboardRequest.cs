@@ -28,7 +28,7 @@ public sealed class DashboardService
         ApiReply<lstVisorDashP> response = await api.ParametersAsync(new FiscalParametersRequest(session.DeviceId, taxpayer.Rfc), ct);
         // Checked after the await so a stale or cancelled reply is never returned.
         Verify(revision, ct);
-        if (response.Exito != 1) throw new WorkflowException("No se pudieron cargar los ejercicios de Dash.");
+        if (response.Exito != APISTATUS.OK) throw new WorkflowException("No se pudieron cargar los ejercicios de Dash.");
         // A successful reply without data yields an empty list rather than null.
         return response.Dato?.lstPeriodicidad ?? new List<oDashP>();
     }

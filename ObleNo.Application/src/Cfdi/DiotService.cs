@@ -106,7 +106,7 @@ public sealed class DiotService(IDiotApiClient api, DesktopSession session)
         var (rfc, revision) = Context();
         var response = await api.ParametersAsync(new CfdiStatusParametersRequest(session.DeviceId, rfc), ct);
         Verify(revision, ct);
-        if (response.Exito != 1) throw new WorkflowException("No se pudieron cargar los ejercicios disponibles para la DIOT.");
+        if (response.Exito != APISTATUS.OK) throw new WorkflowException("No se pudieron cargar los ejercicios disponibles para la DIOT.");
 
         var currentYear = System.DateTime.Today.Year;
         var calendarYears = currentYear >= 2025 ? Enumerable.Range(2025, currentYear - 2025 + 1) : System.Array.Empty<int>();
@@ -123,7 +123,7 @@ public sealed class DiotService(IDiotApiClient api, DesktopSession session)
         var (rfc, revision) = Context();
         var response = await api.QueryAsync(new DiotRequest(session.DeviceId, rfc, filter.Year, filter.Period), ct);
         Verify(revision, ct);
-        if (response.Exito != 1) throw new WorkflowException("La API no pudo consultar la información de la DIOT.");
+        if (response.Exito != APISTATUS.OK) throw new WorkflowException("La API no pudo consultar la información de la DIOT.");
         return new DiotResult(filter.Year, filter.Period, response.Dato ?? []);
     }
 
@@ -133,7 +133,7 @@ public sealed class DiotService(IDiotApiClient api, DesktopSession session)
         var (rfc, revision) = Context();
         var response = await api.GenerateAsync(new DiotGenerateRequest(session.DeviceId, rfc, filter.Year, filter.Period, regenerate ? 1 : 0), ct);
         Verify(revision, ct);
-        if (response.Exito != 1) throw new WorkflowException(regenerate ? "La API no pudo regenerar la DIOT." : "La API no pudo generar la DIOT.");
+        if (response.Exito != APISTATUS.OK) throw new WorkflowException(regenerate ? "La API no pudo regenerar la DIOT." : "La API no pudo generar la DIOT.");
         return new DiotResult(filter.Year, filter.Period, response.Dato ?? []);
     }
 
@@ -146,7 +146,7 @@ public sealed class DiotService(IDiotApiClient api, DesktopSession session)
         var (rfc, revision) = Context();
         var response = await api.UpdateAsync(new DiotUpdateRequest(session.DeviceId, rfc, result.Year, result.Period, result.Rows.ToList()), ct);
         Verify(revision, ct);
-        if (response.Exito != 1) throw new WorkflowException("La API no pudo guardar los cambios de la DIOT.");
+        if (response.Exito != APISTATUS.OK) throw new WorkflowException("La API no pudo guardar los cambios de la DIOT.");
 
         // Prefers the API's own message when it returns one.
         return string.IsNullOrWhiteSpace(response.Mensaje) ? "Cambios de la DIOT guardados correctamente." : response.Mensaje;

@@ -18,14 +18,14 @@ public sealed class DocumentService(IDocumentApiClient api, IWindowsDocumentServ
     public static (DocumentRequest Request, string Path) Describe(oVisorCfdiCancelados row, string rfc, string mac, string extension)
     {
         if (extension is not ".xml" and not ".pdf") throw new WorkflowException("Formato no permitido.");
-        var issued = row.EfectoComprobante == "R" ? "Retenciones" : "Facturas";
-        var request = new DocumentRequest(mac, rfc, issued, row.Tipo, row.Ejercicio, row.Periodo, row.UUID, extension);
+        var portal = row.EfectoComprobante == "R" ? "Retenciones" : "Facturas";
+        var request = new DocumentRequest(mac, rfc, portal, row.Tipo, row.Ejercicio, row.Periodo, row.UUID, extension);
         // Each segment becomes a directory or file name, so separators, reserved characters, dot
         // names, trailing dots and control characters are rejected. Year and period are integers
         // and need no check.
-        foreach (var part in new[] { rfc, issued, row.Tipo, row.EfectoComprobante, row.UUID })
+        foreach (var part in new[] { rfc, portal, row.Tipo, row.EfectoComprobante, row.UUID })
             if (string.IsNullOrWhiteSpace(part) || part.IndexOfAny(['/', '\\', ':', '<', '>', '"', '|', '?', '*']) >= 0 || part is "." or ".." || part.EndsWith('.') || part.Any(char.IsControl)) throw new WorkflowException("El comprobante no contiene una ruta de archivo válida.");
-        return (request, Path.Combine(rfc, issued, row.Tipo, row.Ejercicio.ToString(), row.Periodo.ToString(), row.EfectoComprobante, row.UUID + extension));
+        return (request, Path.Combine(rfc, portal, row.Tipo, row.Ejercicio.ToString(), row.Periodo.ToString(), row.EfectoComprobante, row.UUID + extension));
     }
 
     public async Task OpenAsync(oVisorCfdiCancelados row, string extension, CancellationToken ct)

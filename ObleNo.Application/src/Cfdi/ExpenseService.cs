@@ -33,7 +33,7 @@ public sealed class ExpenseService(IExpenseApiClient api,DesktopSession session)
     /// awaited is treated as cancellation, so a reply meant for a previously selected taxpayer or
     /// session is dropped rather than shown.
     /// </summary>
-    private T Result<T>(ApiReply<T> reply,long revision,CancellationToken ct)where T:new(){ct.ThrowIfCancellationRequested();session.RequireAccess();if(revision!=session.Revision)throw new OperationCanceledException(ct);if(reply.Exito!=1)throw new WorkflowException("La API no pudo completar la consulta de egresos.");return reply.Dato??new T();}
+    private T Result<T>(ApiReply<T> reply,long revision,CancellationToken ct)where T:new(){ct.ThrowIfCancellationRequested();session.RequireAccess();if(revision!=session.Revision)throw new OperationCanceledException(ct);if(reply.Exito!=APISTATUS.OK)throw new WorkflowException("La API no pudo completar la consulta de egresos.");return reply.Dato??new T();}
     public async Task<ExpenseOptions> LoadAsync(CancellationToken ct){var (request,revision)=Context();var response=await api.ParametersAsync(request,ct);return new(Result(response,revision,ct));}
     /// <summary>
     /// The filter is validated by Select before the request is sent, so an unavailable year fails

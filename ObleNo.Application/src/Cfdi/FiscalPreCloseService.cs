@@ -13,7 +13,7 @@ public sealed class FiscalPreCloseService(IFiscalPreCloseApiClient api, DesktopS
         // Checked right after the await: the session may have changed taxpayer or lost access
         // while the request ran, and the response must not be applied to the new context.
         Verify(context.Revision, ct);
-        if (response.Exito != 1) throw new WorkflowException("No se pudieron cargar los ejercicios disponibles para el cierre fiscal.");
+        if (response.Exito != APISTATUS.OK) throw new WorkflowException("No se pudieron cargar los ejercicios disponibles para el cierre fiscal.");
         // Years of zero or less are discarded, then duplicates are removed and the list is sorted
         // newest first. A missing Dato or list yields an empty array rather than an error.
         return response.Dato?.lstEjercicioCFDI?.Select(x => x.Ejercicio).Where(x => x > 0).Distinct().OrderDescending().ToArray() ?? Array.Empty<int>();
@@ -27,7 +27,7 @@ public sealed class FiscalPreCloseService(IFiscalPreCloseApiClient api, DesktopS
         var context = Context();
         var response = await api.QueryAsync(new(session.DeviceId, context.Rfc, year, period), ct);
         Verify(context.Revision, ct);
-        if (response.Exito != 1) throw new WorkflowException("La API no pudo consolidar el control de cierre fiscal.");
+        if (response.Exito != APISTATUS.OK) throw new WorkflowException("La API no pudo consolidar el control de cierre fiscal.");
         // A successful response with no payload is graded as an empty period, so every check comes
         // out Compliant or Information rather than failing.
         var data = response.Dato ?? new();

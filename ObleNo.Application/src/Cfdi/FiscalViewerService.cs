@@ -23,7 +23,7 @@ public sealed class FiscalViewerService
     /// A revision mismatch is reported as cancellation rather than an error, so a stale reply is
     /// dropped silently; a null payload on success becomes an empty instance.
     /// </summary>
-    private T Result<T>(ApiReply<T> reply, long revision, CancellationToken ct) where T : new() { ct.ThrowIfCancellationRequested(); _session.RequireAccess(); if (revision != _session.Revision) throw new OperationCanceledException(ct); if (reply.Exito != 1) throw new WorkflowException("La API no pudo completar la consulta del visor."); return reply.Dato ?? new T(); }
+    private T Result<T>(ApiReply<T> reply, long revision, CancellationToken ct) where T : new() { ct.ThrowIfCancellationRequested(); _session.RequireAccess(); if (revision != _session.Revision) throw new OperationCanceledException(ct); if (reply.Exito != APISTATUS.OK) throw new WorkflowException("La API no pudo completar la consulta del visor."); return reply.Dato ?? new T(); }
     public async Task<IReadOnlyList<oVisorDuplicadosP>> DuplicateParametersAsync(CancellationToken ct) { var (request, revision) = Context(); var reply = await _api.DuplicateParametersAsync(request, ct); return Result(reply, revision, ct); }
     public async Task<lstVisorDuplicados> DuplicatesAsync(int year, int month, CancellationToken ct)
     {

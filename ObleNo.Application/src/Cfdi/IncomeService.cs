@@ -15,7 +15,7 @@ public sealed class IncomeService {
  /// shown for the wrong taxpayer. Only Exito equal to 1 counts as success. A missing Dato becomes
  /// an empty object.
  /// </summary>
- private T Result<T>(ApiReply<T> reply,long revision,CancellationToken ct) where T:new(){ct.ThrowIfCancellationRequested();session.RequireAccess();if(revision!=session.Revision)throw new OperationCanceledException(ct);if(reply.Exito!=1)throw new WorkflowException("La API no pudo completar la consulta de ingresos.");return reply.Dato??new();}
+ private T Result<T>(ApiReply<T> reply,long revision,CancellationToken ct) where T:new(){ct.ThrowIfCancellationRequested();session.RequireAccess();if(revision!=session.Revision)throw new OperationCanceledException(ct);if(reply.Exito!=APISTATUS.OK)throw new WorkflowException("La API no pudo completar la consulta de ingresos.");return reply.Dato??new();}
  public async Task<IncomeOptions> LoadAsync(CancellationToken ct){var c=Context();var r=await api.ParametersAsync(c.Request,ct);return new(Result(r,c.Revision,ct));}
  /// <summary>
  /// Select runs before the call, so an invalid direction or year fails without reaching the API.

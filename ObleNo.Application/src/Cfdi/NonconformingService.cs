@@ -1,5 +1,6 @@
 using CalnoTia.Objetos.VisorCFDIIntegraciones;
 using CalnoTia.VisorCFDI;
+using ObleNo.Contracts;
 namespace ObleNo.Application.Cfdi;
 
 /// <summary>
@@ -30,7 +31,7 @@ public sealed class NonconformingService(INonconformingApiClient api, ObleNo.App
     /// If the session revision changed while awaiting, the reply belongs to a stale context and is
     /// dropped as a cancellation instead of being shown; a null payload becomes an empty list.
     /// </summary>
-    private IReadOnlyList<T> Result<T>(ObleNo.Contracts.ApiReply<List<T>> reply, long revision, CancellationToken ct) { ct.ThrowIfCancellationRequested(); session.RequireAccess(); if (revision != session.Revision) throw new OperationCanceledException(ct); if (reply.Exito != 1) throw new ObleNo.Application.Access.WorkflowException("La API no pudo completar la consulta de CFDI no conformes."); return reply.Dato ?? []; }
+    private IReadOnlyList<T> Result<T>(ObleNo.Contracts.ApiReply<List<T>> reply, long revision, CancellationToken ct) { ct.ThrowIfCancellationRequested(); session.RequireAccess(); if (revision != session.Revision) throw new OperationCanceledException(ct); if (reply.Exito != APISTATUS.OK) throw new ObleNo.Application.Access.WorkflowException("La API no pudo completar la consulta de CFDI no conformes."); return reply.Dato ?? []; }
     public async Task<NonconformingOptions> LoadAsync(CancellationToken ct) { var c = Context(); return new(Result(await api.ParametersAsync(c.Request, ct), c.Revision, ct)); }
     public async Task<IReadOnlyList<oVisorCFDINoConformesGuiaSATR>> QueryAsync(NonconformingFilter filter, NonconformingOptions options, CancellationToken ct) {
         var c = Context(); options.Validate(filter); var effects = filter.Effect == "Todos" ? new[] { "I", "E", "P", "N" } : new[] { filter.Effect };

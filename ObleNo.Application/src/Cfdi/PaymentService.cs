@@ -49,7 +49,7 @@ public sealed class PaymentService(IPaymentApiClient api, Access.DesktopSession 
         // a reply started under the old revision is dropped as a cancellation rather than shown
         // against the wrong taxpayer.
         if (revision != session.Revision) throw new OperationCanceledException(ct);
-        if (reply.Exito != 1) throw new Access.WorkflowException("La API no pudo completar la consulta de pagos.");
+        if (reply.Exito != APISTATUS.OK) throw new Access.WorkflowException("La API no pudo completar la consulta de pagos.");
         // A successful reply with no data yields an empty instance, so callers never receive null.
         return reply.Dato ?? new T();
     }

@@ -40,7 +40,7 @@ public sealed class PayrollService(IPayrollApiClient api, DesktopSession session
             throw new OperationCanceledException(ct);
         }
         // Exito must be exactly 1; any other value fails.
-        if (reply.Exito != 1)
+        if (reply.Exito != APISTATUS.OK)
         {
             throw new WorkflowException("La API no pudo completar la consulta de nómina.");
         }

@@ -55,8 +55,8 @@ public static class PpdTaxPresentation
     => typeof(CalnoTia.Objetos.VisorCFDIIntegraciones.olstVisorSATInresosPPDTipoR).GetProperties().Where(p => p.PropertyType == typeof(decimal)).Select(p =>
     {
       decimal Amount(string effect) { var row = rows.FirstOrDefault(x => x.TipoDeComprobante == effect); return row is null ? 0m : (decimal)p.GetValue(row)!; }
-      var I = Amount("I"); var E = Amount("E"); var P = Amount("P");
-      return new PpdTaxLine(Label(p.Name), I, E, P, I + E + P, p.Name);
+      var income = Amount("I"); var credits = Amount("E"); var payments = Amount("P");
+      return new PpdTaxLine(Label(p.Name), income, credits, payments, income + credits + payments, p.Name);
     }).ToArray();
 
   static string Label(string key) => key switch

@@ -40,24 +40,24 @@ public static class PpdDocumentChainProjector
     {
         // Repeated rows with the same type and UUID keep only the first, so duplicated rows are
         // not summed twice. Order is invoices, credit notes, payments, other, then date text.
-        var duplicate = group.GroupBy(x => x.TipoDeComprobante + "|" + x.UUID, StringComparer.OrdinalIgnoreCase)
+        var distinctRows = group.GroupBy(x => x.TipoDeComprobante + "|" + x.UUID, StringComparer.OrdinalIgnoreCase)
             .Select(x => x.First())
             .OrderBy(x => EffectOrder(x.TipoDeComprobante))
             .ThenBy(x => x.FechaCFDI, StringComparer.OrdinalIgnoreCase)
             .ToArray();
-        var nodes = duplicate.Select((row, index) => Node(row, group.Key, index)).ToArray();
-        var invoice = duplicate.Where(x => x.TipoDeComprobante == "I").Sum(x => x.Total);
-        var credit = duplicate.Where(x => x.TipoDeComprobante == "E").Sum(x => x.Total);
-        var payment = duplicate.Where(x => x.TipoDeComprobante == "P").Sum(x => x.Total);
+        var nodes = distinctRows.Select((row, index) => Node(row, group.Key, index)).ToArray();
+        var invoice = distinctRows.Where(x => x.TipoDeComprobante == "I").Sum(x => x.Total);
+        var credit = distinctRows.Where(x => x.TipoDeComprobante == "E").Sum(x => x.Total);
+        var payment = distinctRows.Where(x => x.TipoDeComprobante == "P").Sum(x => x.Total);
         // Amounts are summed with the sign each row carries, so credits and payments offset the
         // invoice when they arrive negative; e.g. 1000 + -200 + -800 = 0.
         var balance = invoice + credit + payment;
         // Tolerance of one unit: a balance of 1.00 passes, 1.01 flags the chain, as does any row
         // whose own validation difference exceeds one.
-        var incident = Math.Abs(balance) > 1 || duplicate.Any(x => Math.Abs(x.DiferenciaValidacion) > 1);
+        var incident = Math.Abs(balance) > 1 || distinctRows.Any(x => Math.Abs(x.DiferenciaValidacion) > 1);
         // The first invoice is the root; without one, the first row in effect order stands in. The
         // group is never empty here.
-        var root = duplicate.FirstOrDefault(x => x.TipoDeComprobante == "I") ?? duplicate[0];
+        var root = distinctRows.FirstOrDefault(x => x.TipoDeComprobante == "I") ?? distinctRows[0];
         var rootNumber = string.IsNullOrWhiteSpace(root.Serie) && string.IsNullOrWhiteSpace(root.Folio) ? Short(group.Key)
             : (root.Serie + " " + root.Folio).Trim();
         // Credit and payment totals are reported as magnitudes while the balance keeps the signed

@@ -30,14 +30,14 @@ public sealed class PpdOptions(olstVisorSATIngresosPpdP data)
         // direction, so a stale or typed year is rejected before any request is built.
         if (filter.Direction is not ("Emitidos" or "Recibidos") || !Years(filter.Direction).Contains(filter.Year))
             throw new WorkflowException("Selecciona tipo de consulta y ejercicio disponibles.");
-        var x = new olstVisorSATIngresosPpdP
+        var selection = new olstVisorSATIngresosPpdP
         {
             lstSATusoCFDI = [.. Uses.Where(x => filter.Uses is not { Count: > 0 } || filter.Uses.Contains(x.Filtro))],
             lstSATRegimenFiscal = [.. Regimes.Where(x => filter.Regimes is not { Count: > 0 } || filter.Regimes.Contains(x.Filtro))]
         };
         // The placeholder text counts as no RFC filter, which sends an empty list.
-        x.lstVisorIngresosRfc = string.IsNullOrEmpty(filter.Rfc) || filter.Rfc == "Filtrar RFC…" ? [] : [new() { Rfc = filter.Rfc }];
-        return x;
+        selection.lstVisorIngresosRfc = string.IsNullOrEmpty(filter.Rfc) || filter.Rfc == "Filtrar RFC…" ? [] : [new() { Rfc = filter.Rfc }];
+        return selection;
     }
 }
 
@@ -49,7 +49,7 @@ public sealed class PpdService(IPpdApiClient api, DesktopSession session)
         session.RequireAccess();
         LicenseAccessPolicy.RequireCloud(session, "Integración PPD");
         var device = session.DeviceId;
-        var taxpayer = session.SelectedTaxpayer?.Rfc ?? throw new WorkflowException("Selecciona un contribuyente."); return (new(device, taxpayer), session.Revision);
+        var rfc = session.SelectedTaxpayer?.Rfc ?? throw new WorkflowException("Selecciona un contribuyente."); return (new(device, rfc), session.Revision);
     }
     T Result<T>(ApiReply<T> reply, long revision, CancellationToken ct) where T : new()
     {

@@ -29,7 +29,7 @@ public static class RelatedDocumentChainProjector
     {
         // When several rows carry the root UUID, an income row wins over others, and among those a
         // non-cancelled row wins, so the shown root prefers a live income document.
-        var index = rows.Where(row =>
+        var rootRow = rows.Where(row =>
                 Normalize(row.UUID).Equals(root, StringComparison.OrdinalIgnoreCase))
             .OrderByDescending(row => IsIncome(row.TipoDeComprobante))
             .ThenByDescending(row => !IsCancelled(row.EstadoComprobante))
@@ -49,9 +49,9 @@ public static class RelatedDocumentChainProjector
         // stands in and the flag marks it as unavailable.
         return new RelatedDocumentChain(
             root,
-            index ?? Placeholder(root, relations.FirstOrDefault()),
+            rootRow ?? Placeholder(root, relations.FirstOrDefault()),
             relations,
-            index is not null);
+            rootRow is not null);
     }
 
     /// <summary>

@@ -13,14 +13,14 @@ public sealed class RelatedDocumentsService
     /// The revision is captured before the call so a later session change can be detected when the
     /// reply arrives.
     /// </summary>
-    private (FiscalParametersRequest Request, long Revision) Context() { _session.RequireAccess(); ObleNo.Application.Access.LicenseAccessPolicy.RequireCloud(_session, "Documentos relacionados"); var device = _session.DeviceId; var contributor = _session.SelectedTaxpayer?.Rfc ?? throw new Access.WorkflowException("Selecciona un contribuyente."); return (new FiscalParametersRequest(device, contributor), _session.Revision); }
+    private (FiscalParametersRequest Request, long Revision) Context() { _session.RequireAccess(); ObleNo.Application.Access.LicenseAccessPolicy.RequireCloud(_session, "Documentos relacionados"); var device = _session.DeviceId; var rfc = _session.SelectedTaxpayer?.Rfc ?? throw new Access.WorkflowException("Selecciona un contribuyente."); return (new FiscalParametersRequest(device, rfc), _session.Revision); }
     private IReadOnlyList<T> Result<T>(ApiReply<List<T>> reply, long revision, CancellationToken ct)
     {
         ct.ThrowIfCancellationRequested(); _session.RequireAccess();
         // A session change during the await makes the reply stale, so it is reported as
         // cancellation rather than returned.
         if (revision != _session.Revision) throw new OperationCanceledException(ct);
-        if (reply.Exito != 1) throw new Access.WorkflowException("La API no pudo completar la consulta de documentos relacionados.");
+        if (reply.Exito != APISTATUS.OK) throw new Access.WorkflowException("La API no pudo completar la consulta de documentos relacionados.");
         // A successful reply with null data yields an empty list.
         return reply.Dato ?? new List<T>();
     }

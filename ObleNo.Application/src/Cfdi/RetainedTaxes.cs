@@ -54,7 +54,7 @@ public sealed class RetainedTaxesService(IRetainedTaxesApiClient api,DesktopSess
   /// Order matters: cancellation and access are checked before the revision, and only a current,
   /// successful reply is used; a success with no data yields an empty object.
   /// </summary>
-  private T Check<T>(ApiReply<T> reply,long revision,CancellationToken ct)where T:new(){ct.ThrowIfCancellationRequested();session.RequireAccess();if(revision!=session.Revision)throw new OperationCanceledException(ct);return reply.Exito==1?reply.Dato??new():throw new WorkflowException("La API no pudo completar la consulta de retenciones.");}
+  private T Check<T>(ApiReply<T> reply,long revision,CancellationToken ct)where T:new(){ct.ThrowIfCancellationRequested();session.RequireAccess();if(revision!=session.Revision)throw new OperationCanceledException(ct);return reply.Exito==APISTATUS.OK?reply.Dato??new():throw new WorkflowException("La API no pudo completar la consulta de retenciones.");}
   public async Task<IReadOnlyList<oVisorConceptosImpuestosR>> PaymentConceptsAsync(RetainedTaxesFilter filter,string direction,string complement,CancellationToken ct){
     // Only these complement names map to an endpoint; any other text, including case or accent
     // variants, is rejected.

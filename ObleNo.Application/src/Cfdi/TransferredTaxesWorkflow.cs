@@ -97,5 +97,5 @@ public sealed class TransferredTaxesService
  /// then the API flag. A stale reply is therefore never reported as an API failure. Exito must be
  /// exactly 1, and a null Dato becomes an empty new T().
  /// </summary>
- private T Check<T>(ApiReply<T> reply,long revision,CancellationToken ct) where T:new(){ct.ThrowIfCancellationRequested();session.RequireAccess();if(revision!=session.Revision)throw new OperationCanceledException(ct);if(reply.Exito is not 1)throw new WorkflowException("La API no pudo completar la consulta de impuestos trasladados.");return reply.Dato ?? new T();}
+ private T Check<T>(ApiReply<T> reply,long revision,CancellationToken ct) where T:new(){ct.ThrowIfCancellationRequested();session.RequireAccess();if(revision!=session.Revision)throw new OperationCanceledException(ct);if(reply.Exito is not APISTATUS.OK)throw new WorkflowException("La API no pudo completar la consulta de impuestos trasladados.");return reply.Dato ?? new T();}
 }

@@ -3,6 +3,7 @@ using ObleNo.Application.Access;
 using ObleNo.Application.Cfdi;
 using ObleNo.Application.Notifications;
 using System.Linq;
+using ObleNo.Contracts;
 
 namespace ObleNo.Application.Downloads;
 
@@ -99,7 +100,7 @@ public sealed class SatDownloadAutomationCoordinator : IAsyncDisposable
                 throw new WorkflowException("Inicia sesión en el SAT para recuperar los XML pendientes.");
             progress?.Report(new SatDownloadProgress("pending", "Consultando UUID pendientes de lectura…", 0, 0, ""));
             var pending = await cfdiStatusApi.QueryPendientesAsync(new(session.DeviceId, taxpayer.Rfc, 0, "Vigentes", "Todos", 0), token);
-            if (pending.Exito != 1) throw new WorkflowException(string.IsNullOrWhiteSpace(pending.Mensaje) ? "No fue posible consultar los XML pendientes desde el visor de estatus." : pending.Mensaje);
+            if (pending.Exito != APISTATUS.OK) throw new WorkflowException(string.IsNullOrWhiteSpace(pending.Mensaje) ? "No fue posible consultar los XML pendientes desde el visor de estatus." : pending.Mensaje);
             // Duplicate UUIDs are dropped case-insensitively after trimming, keeping the first
             // row, so rows.Length counts distinct UUIDs.
             var rows = (pending.Dato ?? []).Where(x => !string.IsNullOrWhiteSpace(x.UUID)).GroupBy(x => x.UUID.Trim(), StringComparer.OrdinalIgnoreCase).Select(x => x.First()).ToArray();
@@ -118,11 +119,11 @@ public sealed class SatDownloadAutomationCoordinator : IAsyncDisposable
                     // The block's date window runs from the first day of the earliest period to
                     // the last second of the latest period's month. For periods 2023-03 and
                     // 2023-05, the window is 2023-03-01 00:00:00 to 2023-05-31 23:59:59.
-                    var by = uuidChunk.Min(x => SafeDate(x.Ejercicio, x.Periodo));
+                    var from = uuidChunk.Min(x => SafeDate(x.Ejercicio, x.Periodo));
                     var to = uuidChunk.Max(x => SafeDate(x.Ejercicio, x.Periodo).AddMonths(1).AddSeconds(-1));
                     try
                     {
-                        var result = await service.ExecutePendingRecoveryAsync(new("Facturas", directionGroup.Key, by, to, "", "", "Todos", "Vigente", "Todos", requested), progress, token);
+                        var result = await service.ExecutePendingRecoveryAsync(new("Facturas", directionGroup.Key, from, to, "", "", "Todos", "Vigente", "Todos", requested), progress, token);
                         found += result.Found.Count; uploaded += result.Uploaded;
                         if (result.Uploaded > 0) uploadedDirections.Add(directionGroup.Key);
                         issues.AddRange(result.Issues);
@@ -144,7 +145,7 @@ public sealed class SatDownloadAutomationCoordinator : IAsyncDisposable
             var verification = await cfdiStatusApi.QueryPendientesAsync(new(session.DeviceId, taxpayer.Rfc, 0, "Vigentes", "Todos", 0), token);
             // If the verification query fails, nothing is treated as still pending, so remaining
             // becomes 0.
-            var current = verification.Exito == 1 ? verification.Dato ?? [] : [];
+            var current = verification.Exito == APISTATUS.OK ? verification.Dato ?? [] : [];
             var remaining = current.Select(x => x.UUID).Where(x => !string.IsNullOrWhiteSpace(x)).Distinct(StringComparer.OrdinalIgnoreCase).Count();
             // A second read is tried only for directions where something was uploaded. The short
             // delay gives the upload time to be processed before it is read again.
@@ -166,7 +167,7 @@ public sealed class SatDownloadAutomationCoordinator : IAsyncDisposable
                 }
                 progress?.Report(new SatDownloadProgress("pending", "Verificando pendientes después del segundo intento de lectura…", 0, 0, ""));
                 verification = await cfdiStatusApi.QueryPendientesAsync(new(session.DeviceId, taxpayer.Rfc, 0, "Vigentes", "Todos", 0), token);
-                current = verification.Exito == 1 ? verification.Dato ?? [] : [];
+                current = verification.Exito == APISTATUS.OK ? verification.Dato ?? [] : [];
                 remaining = current.Select(x => x.UUID).Where(x => !string.IsNullOrWhiteSpace(x)).Distinct(StringComparer.OrdinalIgnoreCase).Count();
             }
             // Success needs both no UUIDs still pending and no issues recorded anywhere in the

@@ -1,3 +1,4 @@
+using ObleNo.Contracts;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using CalnoTia.Objetos.Licencias;
@@ -468,7 +469,7 @@ public sealed class SatDownloadService
         activeRevision = 0;
     }
 
-    private (SatPortalCredentials Credentials, string DeviceId, long SessionRevision) Credentials()
+    private (SatPortalCredentials Credentials, string Account, long SessionRevision) Credentials()
     {
         var context = Context();
         var taxpayer = session.CopyTaxpayer(session.SelectedTaxpayer!.Id);
@@ -565,7 +566,7 @@ public sealed class SatDownloadService
     {
         // The API signals success only with 1. Any other value fails, using the API message or the
         // fallback when that message is blank.
-        if (success != 1)
+        if (success != APISTATUS.OK)
             throw new WorkflowException(string.IsNullOrWhiteSpace(message) ? fallback : message);
     }
 }

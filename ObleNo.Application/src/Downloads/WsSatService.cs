@@ -188,7 +188,7 @@ public sealed class WsSatService(
 
         // The API reports success as the integer 1; any other value is a failure, shown with the
         // server message or the fallback when that is blank.
-        if (success != 1)
+        if (success != APISTATUS.OK)
         {
             throw new WorkflowException(
                 string.IsNullOrWhiteSpace(message)

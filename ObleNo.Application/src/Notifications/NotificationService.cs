@@ -42,7 +42,7 @@ public sealed class NotificationService(INotificationApiClient api, DesktopSessi
         // A session change during the await makes the reply stale; this throws before anything is
         // stored.
         Verify(revision, ct);
-        if (reply.Exito != 1)
+        if (reply.Exito != APISTATUS.OK)
             throw new WorkflowException(string.IsNullOrWhiteSpace(reply.Mensaje)
                 ? "No se pudieron consultar las notificaciones."
                 : reply.Mensaje);
@@ -54,7 +54,7 @@ public sealed class NotificationService(INotificationApiClient api, DesktopSessi
         {
             var fiscalReply = await api.QueryFiscalAsync(request, ct);
             Verify(revision, ct);
-            if (fiscalReply.Exito == 1)
+            if (fiscalReply.Exito == APISTATUS.OK)
             {
                 foreach (var item in fiscalReply.Dato ?? []) item.IsFiscalAlert = true;
                 fiscalItems = fiscalReply.Dato ?? [];
@@ -113,7 +113,7 @@ public sealed class NotificationService(INotificationApiClient api, DesktopSessi
             : await api.UpdateAsync(new NotificationUpdate(
                 deviceId, item.ID, item.Titulo, item.Mensaje, item.Fecha, status, rfc), ct);
         Verify(revision, ct);
-        if (reply.Exito != 1)
+        if (reply.Exito != APISTATUS.OK)
             throw new WorkflowException(string.IsNullOrWhiteSpace(reply.Mensaje)
                 ? "No se pudo actualizar la notificación."
                 : reply.Mensaje);

@@ -1,5 +1,6 @@
 using ObleNo.Application.Access;
 using System.Text.Json;
+using ObleNo.Contracts;
 
 namespace ObleNo.Application.Notifications;
 
@@ -14,7 +15,7 @@ public sealed class OperationalAlertPublisher(INotificationApiClient api, Deskto
     public async Task<bool> TryPublishAsync(string type, string severity, string module,
         string title, string message, string route, string deduplicationKey, object context, CancellationToken ct)
     {
-        try { session.RequireAccess(); var rfc = session.SelectedTaxpayer?.Rfc ?? throw new WorkflowException("Selecciona un contribuyente."); var accepted = rfc; if ((await api.UpsertFiscalAsync(new(session.DeviceId, accepted, type, severity, module, title, message, route, JsonSerializer.Serialize(context ?? new { }), deduplicationKey), ct)).Exito != 1) return false; await notifications.LoadAsync(ct); return true; }
+        try { session.RequireAccess(); var rfc = session.SelectedTaxpayer?.Rfc ?? throw new WorkflowException("Selecciona un contribuyente."); if ((await api.UpsertFiscalAsync(new(session.DeviceId, rfc, type, severity, module, title, message, route, JsonSerializer.Serialize(context ?? new { }), deduplicationKey), ct)).Exito != APISTATUS.OK) return false; await notifications.LoadAsync(ct); return true; }
         catch (OperationCanceledException) { throw; } catch { return false; }
     }
 }

@@ -46,7 +46,7 @@ public sealed class SupportService
             throw new OperationCanceledException(ct);
         }
 
-        if (result.Exito != 1)
+        if (result.Exito != APISTATUS.OK)
         {
             throw new WorkflowException("No fue posible enviar la solicitud de soporte. Intenta nuevamente.");
         }
@@ -85,7 +85,7 @@ public sealed class SupportService
         var result = await api.SendAsync(request, ct);
         ct.ThrowIfCancellationRequested();
 
-        if (result.Exito != 1)
+        if (result.Exito != APISTATUS.OK)
         {
             throw new WorkflowException("No fue posible enviar la solicitud de soporte. Intenta nuevamente.");
         }

@@ -114,7 +114,7 @@ public sealed class TaxpayerService
             throw new OperationCanceledException(ct);
         }
 
-        if (reply.Exito != 1)
+        if (reply.Exito != APISTATUS.OK)
         {
             return new TaxpayerSaveResult(
                 false,

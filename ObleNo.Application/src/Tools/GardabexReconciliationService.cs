@@ -93,6 +93,6 @@ public sealed class GardabexReconciliationService(
     /// </summary>
     private static void EnsureSuccess(int success, string? message, string fallback)
     {
-        if (success != 1) throw new WorkflowException(string.IsNullOrWhiteSpace(message) ? fallback : message);
+        if (success != APISTATUS.OK) throw new WorkflowException(string.IsNullOrWhiteSpace(message) ? fallback : message);
     }
 }

@@ -95,7 +95,7 @@ public sealed class SatMetadataService
 
         // Only an Exito value of 1 counts as success; an empty message is replaced by a default
         // text either way.
-        if (reply.Exito != 1)
+        if (reply.Exito != APISTATUS.OK)
         {
             throw new WorkflowException(string.IsNullOrWhiteSpace(reply.Mensaje)
                 ? "La API no pudo procesar la metadata SAT."

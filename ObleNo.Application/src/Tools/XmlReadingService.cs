@@ -4,6 +4,7 @@ using ObleNo.Application.Access;
 using ObleNo.Application.Downloads;
 using ObleNo.Application.Files;
 using ObleNo.Application.Notifications;
+using ObleNo.Contracts;
 
 namespace ObleNo.Application.Tools;
 
@@ -35,7 +36,7 @@ public sealed class XmlReadingService(
             ct.ThrowIfCancellationRequested();
             progress?.Report(new XmlReadingProgress("inspect", "Analizando " + Path.GetFileName(paths[index]), index + 1, paths.Count));
             XmlReadingItem item;
-            try { item = await InspectAsync(paths[index], context.RfcUsuario, ct); }
+            try { item = await InspectAsync(paths[index], context.TaxpayerRfc, ct); }
             catch (OperationCanceledException) { throw; }
             catch (Exception exception) { item = Invalid(paths[index], Path.GetFileName(paths[index]), "XML inválido", exception.Message); }
             // The first file with a given UUID stays processable and later copies become
@@ -46,7 +47,7 @@ public sealed class XmlReadingService(
         // A session revision that changed during inspection means the results belong to another
         // context. This surfaces as OperationCanceledException, not as a workflow error.
         ValidateContext(context.Revision, ct);
-        await PublishRejectedAsync(output.Where(x => !x.CanProcess).ToArray(), context.RfcUsuario, "XML rechazados durante la validación", ct);
+        await PublishRejectedAsync(output.Where(x => !x.CanProcess).ToArray(), context.TaxpayerRfc, "XML rechazados durante la validación", ct);
         return output;
     }
 
@@ -72,7 +73,7 @@ public sealed class XmlReadingService(
                 progress?.Report(new XmlReadingProgress("upload", "Cargando " + selected.FileName + " como " + group.Key.Direction, ++position, valid.Length));
                 try
                 {
-                    var current = await InspectAsync(selected.Path, context.RfcUsuario, ct);
+                    var current = await InspectAsync(selected.Path, context.TaxpayerRfc, ct);
                     // The file is inspected again right before upload, because it may have been
                     // edited, replaced or moved to another direction or portal since it was
                     // picked. If the UUID, direction or portal no longer match the group, only
@@ -80,7 +81,7 @@ public sealed class XmlReadingService(
                     if (!current.CanProcess || !current.Uuid.Equals(selected.Uuid, StringComparison.OrdinalIgnoreCase) || current.Direction != group.Key.Direction || current.Portal != group.Key.Portal)
                         throw new WorkflowException("El archivo cambió después de seleccionarlo o ya no corresponde al grupo detectado.");
                     var bytes = await ReadBytesAsync(selected.Path, ct);
-                    await api.UploadAsync(selected.Uuid, context.RfcUsuario, group.Key.Direction, group.Key.Portal, bytes, ct);
+                    await api.UploadAsync(selected.Uuid, context.TaxpayerRfc, group.Key.Direction, group.Key.Portal, bytes, ct);
                     uploaded++;
                     groupUploads++;
                     results[selected.Path] = selected with { Status = "Cargado", Message = "XML enviado a ObleNo." };
@@ -97,8 +98,8 @@ public sealed class XmlReadingService(
                 // The read request is always sent two seconds after the group's last upload, and
                 // cancellation interrupts the wait.
                 await Task.Delay(TimeSpan.FromSeconds(2), ct);
-                var process = await api.ProcessAsync(new SatProcessRequest(context.DeviceId, context.RfcUsuario, group.Key.Direction, group.Key.Portal), ct);
-                if (process.Exito != 1) throw new WorkflowException(string.IsNullOrWhiteSpace(process.Mensaje) ? $"Los XML de {group.Key.Portal} · {group.Key.Direction} se cargaron, pero la API no confirmó su lectura." : process.Mensaje);
+                var process = await api.ProcessAsync(new SatProcessRequest(context.DeviceId, context.TaxpayerRfc, group.Key.Direction, group.Key.Portal), ct);
+                if (process.Exito != APISTATUS.OK) throw new WorkflowException(string.IsNullOrWhiteSpace(process.Mensaje) ? $"Los XML de {group.Key.Portal} · {group.Key.Direction} se cargaron, pero la API no confirmó su lectura." : process.Mensaje);
                 processedGroups++;
                 // Only items still marked "Cargado" are promoted. Files that failed their own
                 // upload keep their specific error message.
@@ -122,7 +123,7 @@ public sealed class XmlReadingService(
         var errors = ordered.Count(x => x.CanProcess && x.Status == "Error");
         var message = $"Proceso concluido: {uploaded:N0} XML cargados en {processedGroups:N0} grupos.";
         if (errors > 0) message += $" {errors:N0} archivos presentaron errores y no detuvieron los demás grupos.";
-        if (errors > 0) await PublishRejectedAsync(ordered.Where(x => x.CanProcess && x.Status == "Error").ToArray(), context.RfcUsuario, "XML no procesados", ct);
+        if (errors > 0) await PublishRejectedAsync(ordered.Where(x => x.CanProcess && x.Status == "Error").ToArray(), context.TaxpayerRfc, "XML no procesados", ct);
         return new XmlReadingResult(source.Count, valid.Length, uploaded, processedGroups, ordered, message);
     }
 
@@ -208,7 +209,7 @@ public sealed class XmlReadingService(
     private static XmlReadingItem Invalid(string path, string fileName, string status, string message, string emitter = "", string receiver = "", string portal = "", string uuid = "")
         => new(path, fileName, uuid, emitter, receiver, "", portal, "", false, status, message);
 
-    private (string DeviceId, string RfcUsuario, long Revision) Context()
+    private (string DeviceId, string TaxpayerRfc, long Revision) Context()
     {
         LicenseAccessPolicy.RequireCloud(session, "Lectura XML");
         // This throws when no taxpayer is selected. The revision is captured so it can be compared
