@@ -98,8 +98,7 @@ public partial class Support : WorkflowComponent
     private void AddAttachment(SupportAttachmentInput item)
     {
         // Rejected images have their bytes zeroed too, so image content never outlives the page.
-        // Three is the attachment limit.
-        if (attachments.Count >= 3) { Array.Clear(item.Content); return; }
+        if (attachments.Count >= SupportAttachmentPolicy.MaximumFiles) { Array.Clear(item.Content); return; }
         // Duplicates are detected by file name only, ignoring case.
         if (attachments.Any(x => string.Equals(x.FileName, item.FileName, StringComparison.OrdinalIgnoreCase)))
         { Array.Clear(item.Content); Notice = "Esa imagen ya está agregada."; return; }

@@ -19,9 +19,7 @@ public class WsSat : WorkflowComponent
     private const string PendingStatus = "Pendientes";
     /// <summary>
     /// This is the CSS isolation scope attribute. Every element this page builds carries it, either
-    /// as an attribute or written inline in markup, so that the page's scoped styles apply. If you
-    /// change it in one place, change it in all of them, including the literal copies inside the
-    /// markup strings.
+    /// as an attribute or written inline in markup, so that the page's scoped styles apply.
     /// </summary>
     private const string Scope = "b-ivjj8i672c";
 
@@ -44,10 +42,9 @@ public class WsSat : WorkflowComponent
     private bool creating;
     private WsSatNewRequest draft = NewDraft();
     /// <summary>
-    /// The default is "Pendientes". This must stay in step with PendingStatus and with the fallback
-    /// used in ChangeStatus.
+    /// The default is PendingStatus, as is the fallback used in ChangeStatus.
     /// </summary>
-    private string status = "Pendientes";
+    private string status = PendingStatus;
     /// <summary>
     /// A value of 0 means all years. The same holds for month, where 0 means all months.
     /// </summary>
@@ -73,7 +70,7 @@ public class WsSat : WorkflowComponent
     /// "Pendientes" always comes first because it is a virtual filter (see Filtered), not a stored
     /// status. If a row also carries that exact text as its status, it is not listed a second time.
     /// </summary>
-    private IReadOnlyList<string> Statuses => ["Pendientes", .. rows
+    private IReadOnlyList<string> Statuses => [PendingStatus, .. rows
         .Select(x => x.WsSatEstadoSolicitud)
         .Where(x => !string.IsNullOrWhiteSpace(x) && x != PendingStatus)
         .Distinct()
@@ -81,7 +78,7 @@ public class WsSat : WorkflowComponent
     private IReadOnlyList<WsSatRequestRow> Filtered => [.. rows
         .Where(x => year == 0 || Date(x).Year == year)
         .Where(x => month == 0 || Date(x).Month == month)
-        .Where(x => status == "Pendientes" ? x.IsPending : status == "Todos" || x.WsSatEstadoSolicitud == status)];
+        .Where(x => status == PendingStatus ? x.IsPending : status == "Todos" || x.WsSatEstadoSolicitud == status)];
     /// <summary>
     /// The KPIs are computed over the filtered rows, so they follow the filters. They are
     /// recomputed on every access.
@@ -145,7 +142,7 @@ public class WsSat : WorkflowComponent
     /// means the label and the filter value must stay identical.
     /// </summary>
     private void ChangeStatus(ChangeEventArgs e) =>
-        status = e.Value?.ToString() ?? "Pendientes";
+        status = e.Value?.ToString() ?? PendingStatus;
 
     private Task Create(WsSatNewRequest value) => RunAsync(async () =>
     {
@@ -344,8 +341,8 @@ public class WsSat : WorkflowComponent
             builder.OpenComponent<IconGlyph>(102);
             builder.AddComponentParameter(103, "Name", "cloud");
             builder.CloseComponent();
-            builder.AddMarkupContent(104, "<h2 b-ivjj8i672c>Sin solicitudes para mostrar</h2>");
-            builder.AddMarkupContent(105, "<p b-ivjj8i672c>Ajusta los filtros o crea una nueva solicitud WS SAT.</p>");
+            builder.AddMarkupContent(104, $"<h2 {Scope}>Sin solicitudes para mostrar</h2>");
+            builder.AddMarkupContent(105, $"<p {Scope}>Ajusta los filtros o crea una nueva solicitud WS SAT.</p>");
             builder.OpenComponent<IconButton>(106);
             builder.AddComponentParameter(107, "Variant", "primary");
             builder.AddComponentParameter(108, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, OpenNew));
@@ -519,7 +516,7 @@ public class WsSat : WorkflowComponent
         builder.AddAttribute(145, Scope);
         builder.OpenElement(146, "div");
         builder.AddAttribute(147, Scope);
-        builder.AddMarkupContent(148, "<small b-ivjj8i672c>ESTADO</small>");
+        builder.AddMarkupContent(148, $"<small {Scope}>ESTADO</small>");
         builder.OpenElement(149, "h2");
         builder.AddAttribute(150, Scope);
         builder.AddContent(151, current.WsSatEstadoSolicitud);
