@@ -64,8 +64,8 @@ namespace ObleNo.UI.Layout
             __builder.AddComponentParameter(15, "ThemeChanged", Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, ToggleTheme));
             __builder.AddComponentParameter(16, "SidebarChanged", Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, ToggleSidebar));
             __builder.AddComponentParameter(17, "License", Session.LicenseDetails);
-            __builder.AddComponentParameter(18, "Logout", Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, (Func<Task>)(() => Logout())));
-            __builder.AddComponentParameter(19, "UpdateRequested", Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, (Func<Task>)(() => LaunchUpdate())));
+            __builder.AddComponentParameter(18, "Logout", Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, Logout));
+            __builder.AddComponentParameter(19, "UpdateRequested", Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, LaunchUpdate));
             __builder.AddComponentParameter(20, "UpdateBusy", launchingUpdate);
             __builder.AddComponentParameter(21, "UpdateError", updateError);
             __builder.CloseComponent();
@@ -143,9 +143,9 @@ namespace ObleNo.UI.Layout
             var satAutomation = Services.GetService(typeof(ObleNo.Application.Downloads.SatDownloadAutomationCoordinator))
                 as ObleNo.Application.Downloads.SatDownloadAutomationCoordinator;
             if (satAutomation is not null && satAutomation.IsRunning) return;
-            var wssAutomation = Services.GetService(typeof(ObleNo.Application.Downloads.WsSatAutomationCoordinator))
+            var wsSatAutomation = Services.GetService(typeof(ObleNo.Application.Downloads.WsSatAutomationCoordinator))
                 as ObleNo.Application.Downloads.WsSatAutomationCoordinator;
-            if (wssAutomation is not null && wssAutomation.IsRunning) return;
+            if (wsSatAutomation is not null && wsSatAutomation.IsRunning) return;
             // BeginSignOut and EndSignOut are always paired through finally, even when logout
             // fails or times out after 10 s.
             Session.BeginSignOut();

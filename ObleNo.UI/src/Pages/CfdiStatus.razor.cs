@@ -169,9 +169,9 @@ public class CfdiStatus : WorkflowComponent {
         if (Busy) return Task.CompletedTask;
         // Changing year, status or period asks for a fresh process list. A change of process alone
         // keeps the current list, so the process choices do not shrink to the one just picked.
-        var database = value.Year != filter.Year || value.Status != filter.Status || value.Period != filter.Period;
+        var resetProcesses = value.Year != filter.Year || value.Status != filter.Status || value.Period != filter.Period;
         filter = value;
-        return Consult(database);
+        return Consult(resetProcesses);
     }
 
     private Task Consult() => Consult(false);

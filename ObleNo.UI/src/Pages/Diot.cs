@@ -138,7 +138,7 @@ public class Diot : WorkflowComponent
             builder.CloseComponent();
 
             builder.OpenComponent<DiotEditableGrid>(53);
-            builder.AddComponentParameter(54, "Items", (IReadOnlyList<DiotRow>)rows);
+            builder.AddComponentParameter(54, "Items", rows);
             builder.AddComponentParameter(55, "Busy", Busy);
             builder.AddComponentParameter(56, "CanRemove", new Func<DiotRow, bool>(IsManual));
             builder.AddComponentParameter(57, "AddRow", EventCallback.Factory.Create(this, AddManualRow));

@@ -150,8 +150,7 @@ public class Efos : WorkflowComponent
 
     private Task OpenExplorer(oVisorEfosD row) => RunAsync(async () =>
     {
-        CfdiExplorerResult explored = await ExplorerResult(row, NewRequest());
-        explorerResult = explored; explorerOpen = true;
+        explorerResult = await ExplorerResult(row, NewRequest()); explorerOpen = true;
     });
 
     private async Task<CfdiExplorerResult> ExplorerResult(oVisorEfosD row, CancellationToken ct)

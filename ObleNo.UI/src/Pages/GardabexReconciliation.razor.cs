@@ -120,7 +120,7 @@ public partial class GardabexReconciliation : Components.WorkflowComponent
     /// <summary>
     /// Exports just the rows of the open account drawer, using the page's year and period.
     /// </summary>
-    private Task ExportAccountingDetail(Components.GridExport<GardabexAccountingResultRow> g) => RunAsync(async () =>
+    private Task ExportAccountingDetail(Components.GridExport<GardabexAccountingResultRow> _) => RunAsync(async () =>
     {
         if (accountingDetail is null)
             throw new WorkflowException("Selecciona una integración contable.");

@@ -97,7 +97,7 @@ public class Income : WorkflowComponent
  protected override void BuildRenderTree(RenderTreeBuilder builder)
  {
   builder.OpenElement(0,"div");
-  builder.AddAttribute(1,"onkeydown",EventCallback.Factory.Create(this,new Func<KeyboardEventArgs,Task>(HandleKey)));
+  builder.AddAttribute(1,"onkeydown",EventCallback.Factory.Create<KeyboardEventArgs>(this,HandleKey));
   builder.OpenComponent<IconPage>(2);
   builder.AddComponentParameter(3,"Title","Visor SAT · Ingreso");
   builder.AddComponentParameter(4,"Description","Ingresos emitidos y recibidos, comprobantes vigentes, cancelados y desglose de impuestos.");
@@ -115,7 +115,7 @@ public class Income : WorkflowComponent
    {
     builder.OpenComponent<IconDrawer>(6);
     builder.AddComponentParameter(7,"Title",detailTitle);
-    builder.AddComponentParameter(8,"Closed",EventCallback.Factory.Create(this,new Action(CloseDetail)));
+    builder.AddComponentParameter(8,"Closed",EventCallback.Factory.Create(this,CloseDetail));
     builder.AddAttribute(9,"ChildContent",(RenderFragment)(drawer=>{
      drawer.OpenComponent<FiscalAmountBreakdown>(0);
      drawer.AddComponentParameter(1,"Items",taxes);
@@ -131,7 +131,7 @@ public class Income : WorkflowComponent
     builder.AddComponentParameter(12,"Title",detailTitle);
     builder.AddComponentParameter(13,"Document",new Func<olstVisorSATIngresosRDetalle,oVisorCfdiCancelados>(Document));
     builder.AddComponentParameter(14,"Preview",new Func<olstVisorSATIngresosRDetalle,FiscalDocumentPreview>(Preview));
-    builder.AddComponentParameter(15,"Closed",EventCallback.Factory.Create(this,new Action(CloseDetail)));
+    builder.AddComponentParameter(15,"Closed",EventCallback.Factory.Create(this,CloseDetail));
     builder.CloseComponent();
    }
   }
@@ -148,21 +148,21 @@ public class Income : WorkflowComponent
   b.AddComponentParameter(5,"Options",options);
   b.AddComponentParameter(6,"Filter",filter);
   b.AddComponentParameter(7,"Busy",Busy);
-  b.AddComponentParameter(8,"Changed",EventCallback.Factory.Create(this,new Action<IncomeFilter>(ChangeFilter)));
-  b.AddComponentParameter(9,"Consult",EventCallback.Factory.Create(this,new Func<Task>(Consult)));
+  b.AddComponentParameter(8,"Changed",EventCallback.Factory.Create<IncomeFilter>(this,ChangeFilter));
+  b.AddComponentParameter(9,"Consult",EventCallback.Factory.Create(this,Consult));
   b.CloseComponent();
   b.OpenElement(10,"div");
   b.AddAttribute(11,"class","status-actions");
   b.OpenComponent<IconButton>(12);
   b.AddComponentParameter(13,"Disabled",Busy);
-  b.AddComponentParameter(14,"OnClick",EventCallback.Factory.Create<MouseEventArgs>(this,new Func<Task>(Load)));
+  b.AddComponentParameter(14,"OnClick",EventCallback.Factory.Create<MouseEventArgs>(this,Load));
   b.AddAttribute(15,"ChildContent",(RenderFragment)(c=>c.AddMarkupContent(0,"Actualizar parámetros")));
   b.CloseComponent();
   if(Busy)
   {
    b.OpenComponent<IconButton>(16);
    b.AddComponentParameter(17,"Variant","danger");
-   b.AddComponentParameter(18,"OnClick",EventCallback.Factory.Create<MouseEventArgs>(this,new Action(Cancel)));
+   b.AddComponentParameter(18,"OnClick",EventCallback.Factory.Create<MouseEventArgs>(this,Cancel));
    b.AddAttribute(19,"ChildContent",(RenderFragment)(c=>c.AddContent(0,"Cancelar consulta")));
    b.CloseComponent();
   }
@@ -188,7 +188,7 @@ public class Income : WorkflowComponent
   b.OpenComponent<IconButton>(10);
   // Export is disabled when the last query returned no rows, so an empty report is never written.
   b.AddComponentParameter(11,"Disabled",Busy||data.Rows.Count==0);
-  b.AddComponentParameter(12,"OnClick",EventCallback.Factory.Create<MouseEventArgs>(this,new Func<Task>(Export)));
+  b.AddComponentParameter(12,"OnClick",EventCallback.Factory.Create<MouseEventArgs>(this,Export));
   b.AddAttribute(13,"ChildContent",(RenderFragment)(c=>c.AddContent(0,data.Filter.Period==0?"Exportar ejercicio":"Exportar periodo")));
   b.CloseComponent();
   b.CloseElement();
@@ -201,8 +201,8 @@ public class Income : WorkflowComponent
   {
    b.OpenComponent<IncomeMonthCard>(18);
    b.AddComponentParameter(19,"Month",month);
-   b.AddComponentParameter(20,"Detail",EventCallback.Factory.Create(this,new Action<int>(ShowDetail)));
-   b.AddComponentParameter(21,"Taxes",EventCallback.Factory.Create(this,new Action<int>(ShowTaxes)));
+   b.AddComponentParameter(20,"Detail",EventCallback.Factory.Create<int>(this,ShowDetail));
+   b.AddComponentParameter(21,"Taxes",EventCallback.Factory.Create<int>(this,ShowTaxes));
    // Keyed by month number so each card keeps its identity when the period filter changes the
    // list.
    b.SetKey(month.Number);

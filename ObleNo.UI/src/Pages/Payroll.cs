@@ -182,7 +182,7 @@ public class Payroll : WorkflowComponent
     {
         builder.OpenElement(0, "div");
         builder.AddAttribute(1, "class", "payroll-view");
-        builder.AddAttribute(2, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, (Func<KeyboardEventArgs, Task>)HandleKey));
+        builder.AddAttribute(2, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, HandleKey));
         builder.OpenComponent<IconPage>(3);
         builder.AddComponentParameter(4, "Title", "Visor SAT · Nómina");
         builder.AddComponentParameter(5, "Description", "Recibos por mes de pago, percepciones, deducciones, subsidio e ISR.");
@@ -203,7 +203,7 @@ public class Payroll : WorkflowComponent
             {
                 builder.OpenComponent<IconDrawer>(68);
                 builder.AddComponentParameter(69, "Title", detailTitle);
-                builder.AddComponentParameter(70, "Closed", EventCallback.Factory.Create(this, (Action)CloseDetail));
+                builder.AddComponentParameter(70, "Closed", EventCallback.Factory.Create(this, CloseDetail));
                 builder.AddAttribute(71, "ChildContent", (RenderFragment)(drawer =>
                 {
                     drawer.OpenComponent<FiscalDetailGrid<olstVisorSATNominasGrupos>>(72);
@@ -220,7 +220,7 @@ public class Payroll : WorkflowComponent
                 builder.AddComponentParameter(77, "Title", detailTitle);
                 builder.AddComponentParameter(78, "Document", (Func<olstVisorSATNominas, oVisorCfdiCancelados?>)Document);
                 builder.AddComponentParameter(79, "Preview", (Func<olstVisorSATNominas, FiscalDocumentPreview>)Preview);
-                builder.AddComponentParameter(80, "Closed", EventCallback.Factory.Create(this, (Action)CloseDetail));
+                builder.AddComponentParameter(80, "Closed", EventCallback.Factory.Create(this, CloseDetail));
                 builder.CloseComponent();
             }
         }
@@ -239,22 +239,22 @@ public class Payroll : WorkflowComponent
         builder.AddComponentParameter(15, "Options", options);
         builder.AddComponentParameter(16, "Filter", filter);
         builder.AddComponentParameter(17, "Busy", Busy);
-        builder.AddComponentParameter(18, "Changed", EventCallback.Factory.Create<PayrollFilter>(this, (Action<PayrollFilter>)ChangeFilter));
-        builder.AddComponentParameter(19, "Consult", EventCallback.Factory.Create(this, (Func<Task>)Consult));
+        builder.AddComponentParameter(18, "Changed", EventCallback.Factory.Create<PayrollFilter>(this, ChangeFilter));
+        builder.AddComponentParameter(19, "Consult", EventCallback.Factory.Create(this, Consult));
         builder.CloseComponent();
         builder.AddMarkupContent(20, "\n    ");
         builder.OpenElement(21, "div");
         builder.AddAttribute(22, "class", "status-actions");
         builder.OpenComponent<IconButton>(23);
         builder.AddComponentParameter(24, "Disabled", Busy);
-        builder.AddComponentParameter(25, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, (Func<Task>)Load));
+        builder.AddComponentParameter(25, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, Load));
         builder.AddAttribute(26, "ChildContent", (RenderFragment)(b => b.AddMarkupContent(27, "Actualizar parámetros")));
         builder.CloseComponent();
         if (Busy)
         {
             builder.OpenComponent<IconButton>(28);
             builder.AddComponentParameter(29, "Variant", "danger");
-            builder.AddComponentParameter(30, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, (Action)Cancel));
+            builder.AddComponentParameter(30, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, Cancel));
             builder.AddAttribute(31, "ChildContent", (RenderFragment)(b => b.AddMarkupContent(32, "Cancelar operación")));
             builder.CloseComponent();
         }
@@ -278,7 +278,7 @@ public class Payroll : WorkflowComponent
             // Each export is disabled on its own source: integration needs rows, the yearly
             // analytical report needs analytical data.
             builder.AddComponentParameter(44, "Disabled", Busy || value.Rows.Count == 0);
-            builder.AddComponentParameter(45, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, (Func<Task>)ExportIntegration));
+            builder.AddComponentParameter(45, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, ExportIntegration));
             builder.AddAttribute(46, "ChildContent", (RenderFragment)(b => b.AddMarkupContent(47, "Exportar integración")));
             builder.CloseComponent();
             builder.AddMarkupContent(48, "\n            ");
@@ -302,8 +302,8 @@ public class Payroll : WorkflowComponent
                 builder.OpenComponent<PayrollMonthCard>(61);
                 builder.AddComponentParameter(62, "Month", m);
                 builder.AddComponentParameter(63, "Busy", Busy);
-                builder.AddComponentParameter(64, "Detail", EventCallback.Factory.Create<int>(this, (Action<int>)ShowDetail));
-                builder.AddComponentParameter(65, "Breakdown", EventCallback.Factory.Create<int>(this, (Action<int>)ShowBreakdown));
+                builder.AddComponentParameter(64, "Detail", EventCallback.Factory.Create<int>(this, ShowDetail));
+                builder.AddComponentParameter(65, "Breakdown", EventCallback.Factory.Create<int>(this, ShowBreakdown));
                 builder.AddComponentParameter(66, "Analytical", EventCallback.Factory.Create<int>(this, (Func<int, Task>)(month => ExportAnalytical(month))));
                 // Keying by month number lets Blazor reuse each card when the visible months
                 // change between a single period and the full year.

@@ -312,7 +312,7 @@ public class PpdDocumentChain : WorkflowComponent
         content.OpenComponent<PpdChainTimeline>(10);
         content.AddComponentParameter(11, "Chains", visibleChains);
         content.AddComponentParameter(12, "SelectedKey", selected?.Key);
-        content.AddComponentParameter(13, "FiscalRisks", (IReadOnlyDictionary<string, string>)fiscalRisks);
+        content.AddComponentParameter(13, "FiscalRisks", fiscalRisks);
         content.AddComponentParameter(14, "Selected", EventCallback.Factory.Create<PpdChainDocument>(this, Select));
         content.CloseComponent();
         content.OpenComponent<PpdChainInspector>(15);

@@ -216,7 +216,7 @@ public class PpdIntegration: WorkflowComponent
         if (result is { } current)
         {
             // Exports are disabled while busy or when the query returned no rows.
-            var empty = Busy || current.Rows.Count == 0;
+            var exportDisabled = Busy || current.Rows.Count == 0;
             content.OpenElement(32, "div");
             content.AddAttribute(33, "class", "ppd-result-heading");
             content.OpenElement(34, "p");
@@ -229,17 +229,17 @@ public class PpdIntegration: WorkflowComponent
             content.OpenElement(40, "div");
             content.AddAttribute(41, "class", "status-actions");
             content.OpenComponent<IconButton>(42);
-            content.AddComponentParameter(43, "Disabled", empty);
+            content.AddComponentParameter(43, "Disabled", exportDisabled);
             content.AddComponentParameter(44, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Export(PpdExportKind.Integration)));
             content.AddAttribute(45, "ChildContent", (RenderFragment)(text => text.AddMarkupContent(46, "Exportar integración")));
             content.CloseComponent();
             content.OpenComponent<IconButton>(48);
-            content.AddComponentParameter(49, "Disabled", empty);
+            content.AddComponentParameter(49, "Disabled", exportDisabled);
             content.AddComponentParameter(50, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Export(PpdExportKind.Analytical)));
             content.AddAttribute(51, "ChildContent", (RenderFragment)(text => text.AddMarkupContent(52, "Exportar analítica")));
             content.CloseComponent();
             content.OpenComponent<IconButton>(54);
-            content.AddComponentParameter(55, "Disabled", empty);
+            content.AddComponentParameter(55, "Disabled", exportDisabled);
             content.AddComponentParameter(56, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Export(PpdExportKind.Balances)));
             content.AddAttribute(57, "ChildContent", (RenderFragment)(text => text.AddContent(58, "Exportar saldos")));
             content.CloseComponent();

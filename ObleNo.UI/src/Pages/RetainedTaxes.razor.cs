@@ -30,7 +30,7 @@ public partial class RetainedTaxes : WorkflowComponent
     IReadOnlyList<olstVisorSATIngresosRDetalle> incomeDetail = [];
     IReadOnlyList<olstVisorSATPagosRDetalle> paymentDetail = [];
     string? localDirection;
-    bool? localMode;
+    bool? localConceptMode;
     IReadOnlyList<olstVisorSATIngresosRDetalle> localIncomeDetail = [];
     IReadOnlyList<oVisorConceptosImpuestosRLocales> localConcepts = [];
     CancellationTokenSource? request;
@@ -162,9 +162,9 @@ public partial class RetainedTaxes : WorkflowComponent
         if (result is null || result.Value("Impuesto Local", direction) == 0) { Notice = "No hay información que mostrar para este importe."; return Task.CompletedTask; }
         CloseAll();
         localDirection = direction;
-        // localMode false shows the invoice integration and true the concept breakdown; null means
+        // localConceptMode false shows the invoice integration and true the concept breakdown; null means
         // no local drawer is open.
-        localMode = false;
+        localConceptMode = false;
         localIncomeDetail = result.Incomes.Where(x => x.TipoConsulta == direction && x.TotalImpuestosLocalesRetenidos != 0).ToArray();
         return Task.CompletedTask;
     }
@@ -174,7 +174,7 @@ public partial class RetainedTaxes : WorkflowComponent
         if (result is null || result.Value("Impuesto Local", direction) == 0) { Notice = "No hay información que mostrar para este importe."; return; }
         CloseAll();
         localDirection = direction;
-        localMode = true;
+        localConceptMode = true;
         localConcepts = await Service.LocalConceptsAsync(result.Filter, direction, NewRequest());
     });
 
@@ -186,7 +186,7 @@ public partial class RetainedTaxes : WorkflowComponent
 
     void CloseLocalMode()
     {
-        localMode = null;
+        localConceptMode = null;
         localIncomeDetail = [];
         localConcepts = [];
     }

@@ -10,7 +10,7 @@ namespace ObleNo.UI.Pages
         [Inject] private NavigationManager Navigation { get; set; } = default!;
         [Inject] private TaxpayerService Catalog { get; set; } = default!;
         private TaxpayerDraft? draft;
-        private readonly Dictionary<CertificateSlot, string?> names = [];
+        private readonly Dictionary<CertificateSlot, string?> fileNames = [];
         private bool saved;
         private string? logoPreview;
         private int? loadedId;
@@ -28,16 +28,16 @@ namespace ObleNo.UI.Pages
                 draft = Catalog.BeginEdit(Id);
                 saved = false;
                 logoPreview = null;
-                names.Clear();
+                fileNames.Clear();
                 return Task.CompletedTask;
             });
         }
-        private string? NameOf(CertificateSlot slot) => names.GetValueOrDefault(slot);
+        private string? FileNameOf(CertificateSlot slot) => fileNames.GetValueOrDefault(slot);
         private Task Attach(CertificateSlot slot) => RunAsync(async () =>
         {
             var name = await Catalog.AttachCertificateAsync(draft!, slot, Lifetime.Token);
             // A null name leaves the slot's earlier file name in place.
-            if (name is not null) names[slot] = name;
+            if (name is not null) fileNames[slot] = name;
         });
         private Task SelectLogo() => RunAsync(async () =>
         {

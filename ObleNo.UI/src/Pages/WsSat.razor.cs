@@ -158,13 +158,13 @@ public class WsSat : WorkflowComponent
     {
         // CanDownload is read before processing because the row's state changes afterwards. It
         // decides which notice is shown.
-        var download = value.CanDownload;
+        var couldDownload = value.CanDownload;
         await Automation.ProcessManualAsync(value, NewToken());
         rows = await Service.LoadAsync(NewToken());
         // The detail is re-selected by Id so that the drawer shows the refreshed row. If the row
         // no longer exists, selected becomes null and the drawer closes.
         selected = rows.FirstOrDefault(x => x.Id == value.Id);
-        Notice = download
+        Notice = couldDownload
             ? "La descarga y lectura de paquetes concluyó."
             : "El estado de la solicitud fue actualizado.";
     });
