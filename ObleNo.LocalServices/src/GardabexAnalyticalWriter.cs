@@ -26,9 +26,9 @@ public sealed class GardabexAnalyticalWriter : IGardabexAnalyticalWriter
             WorkbookPart workbook = document.WorkbookPart!;
             Sheet[] sheets = workbook.Workbook.Sheets!.Elements<Sheet>().ToArray();
             // Single throws if the sheet is missing or its name appears more than once.
-            WorksheetPart Sheet(string name) => (WorksheetPart)workbook.GetPartById(sheets.Single(x => x.Name == name).Id!);
-            WorksheetPart input = Sheet("Integración");
-            WorksheetPart summary = Sheet("Resumen");
+            WorksheetPart Part(string name) => (WorksheetPart)workbook.GetPartById(sheets.Single(x => x.Name == name).Id!);
+            WorksheetPart input = Part("Integración");
+            WorksheetPart summary = Part("Resumen");
             Table table = input.TableDefinitionParts.Single().Table;
             // Each table column header must match a property name on the result row. The
             // properties are read in header order.

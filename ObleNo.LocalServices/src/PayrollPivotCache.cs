@@ -12,11 +12,11 @@ namespace ObleNo.LocalServices{internal sealed class PayrollPivotCache{static re
 /// the spreadsheet app rebuilds the cache from the Integracion sheet when the file opens. Single()
 /// throws unless the workbook has exactly one pivot cache.
 /// </summary>
-public PayrollPivotCache(WorkbookPart workbook,WorksheetPart summary){var c=workbook.PivotTableCacheDefinitionParts.Single();var r=Read(c);foreach(var f in r.Root!.Element(Ns+"cacheFields")!.Elements().ToArray())f.ReplaceNodes(new XElement(Ns+"sharedItems",new XAttribute("count",0)));
-r.Root.SetAttributeValue("recordCount",0);r.Root.SetAttributeValue("refreshOnLoad",1);r.Root.SetAttributeValue("saveData",0);r.Root.SetAttributeValue("enableRefresh",1);r.Root.SetAttributeValue("missingItemsLimit",0);r.Root.Descendants(Ns+"worksheetSource").Single().ReplaceAttributes(new XAttribute("name","Integracion"));Write(c,r);
+public PayrollPivotCache(WorkbookPart workbook,WorksheetPart summary){var cacheDefinitionPart=workbook.PivotTableCacheDefinitionParts.Single();var cacheDefinition=Read(cacheDefinitionPart);foreach(var f in cacheDefinition.Root!.Element(Ns+"cacheFields")!.Elements().ToArray())f.ReplaceNodes(new XElement(Ns+"sharedItems",new XAttribute("count",0)));
+cacheDefinition.Root.SetAttributeValue("recordCount",0);cacheDefinition.Root.SetAttributeValue("refreshOnLoad",1);cacheDefinition.Root.SetAttributeValue("saveData",0);cacheDefinition.Root.SetAttributeValue("enableRefresh",1);cacheDefinition.Root.SetAttributeValue("missingItemsLimit",0);cacheDefinition.Root.Descendants(Ns+"worksheetSource").Single().ReplaceAttributes(new XAttribute("name","Integracion"));Write(cacheDefinitionPart,cacheDefinition);
 // The records part is replaced with an empty list so that it agrees with the zero recordCount
 // written into the definition.
-Write(c.PivotTableCacheRecordsPart,new XDocument(new XElement(Ns+"pivotCacheRecords",new XAttribute("count",0))));pivotPart=summary.PivotTableParts.Single();pivot=Read(pivotPart);
+Write(cacheDefinitionPart.PivotTableCacheRecordsPart,new XDocument(new XElement(Ns+"pivotCacheRecords",new XAttribute("count",0))));pivotPart=summary.PivotTableParts.Single();pivot=Read(pivotPart);
 // Stored items and row and column items point into the cache that was just emptied, so they are
 // removed here. Axis fields also lose their default subtotals.
 foreach(var f in pivot.Root!.Element(Ns+"pivotFields")!.Elements()){f.Element(Ns+"items")?.Remove();if(f.Attribute("axis")!=null)f.SetAttributeValue("defaultSubtotal",0);}
@@ -30,22 +30,22 @@ var periods=rows.Select(x=>x.NominaPeriodoPago).Distinct().Order().ToArray();
 var groups=rows.GroupBy(x=>(x.NominaEjercicioPago,x.Grupo,x.SubGrupo,x.ClaveSatTipo,x.NominaConcepto)).OrderBy(x=>x.Key.NominaEjercicioPago).ThenBy(x=>x.Key.Grupo,StringComparer.Ordinal).ThenBy(x=>x.Key.SubGrupo,StringComparer.Ordinal).ThenBy(x=>x.Key.ClaveSatTipo,StringComparer.Ordinal).ThenBy(x=>x.Key.NominaConcepto,StringComparer.Ordinal).ToArray();
 data.Append(new Row(PayrollAnalyticalWriter.Cell("A8","Suma de Importe",headerStyle)){RowIndex=8});
 var header=new Row{RowIndex=9};data.Append(header);
-var headers=new List<object>{"Ejercicio de pago","Grupo","Subgrupo","Clave SAT","Concepto"};headers.AddRange(periods.Cast<object>());headers.Add("Total general");var headerValues=headers.ToArray();
-for(int i=0;i<headerValues.Length;i++)header.Append(PayrollAnalyticalWriter.Cell(PayrollAnalyticalWriter.Letters(i)+"9",headerValues[i],headerStyle));
-uint r2=10;foreach(var g in groups){ct.ThrowIfCancellationRequested();var row=new Row{RowIndex=r2};data.Append(row);
+var headers=new List<object>{"Ejercicio de pago","Grupo","Subgrupo","Clave SAT","Concepto"};headers.AddRange(periods.Cast<object>());headers.Add("Total general");
+for(int i=0;i<headers.Count;i++)header.Append(PayrollAnalyticalWriter.Cell(PayrollAnalyticalWriter.Letters(i)+"9",headers[i],headerStyle));
+uint rowNumber=10;foreach(var g in groups){ct.ThrowIfCancellationRequested();var row=new Row{RowIndex=rowNumber};data.Append(row);
 var labels=new object[]{g.Key.NominaEjercicioPago,g.Key.Grupo,g.Key.SubGrupo,g.Key.ClaveSatTipo,g.Key.NominaConcepto};
-for(int i=0;i<labels.Length;i++)row.Append(PayrollAnalyticalWriter.Cell(PayrollAnalyticalWriter.Letters(i)+r2,labels[i],bodyStyle));
+for(int i=0;i<labels.Length;i++)row.Append(PayrollAnalyticalWriter.Cell(PayrollAnalyticalWriter.Letters(i)+rowNumber,labels[i],bodyStyle));
 var lookup=g.ToLookup(x=>x.NominaPeriodoPago);
 // Periods start in column F, after the five label columns. A period with no rows in a group sums
 // to zero, which keeps the grid rectangular.
-for(int i=0;i<periods.Length;i++)row.Append(PayrollAnalyticalWriter.Cell(PayrollAnalyticalWriter.Letters(i+5)+r2,lookup[periods[i]].Sum(x=>x.Importe),moneyStyle));
-row.Append(PayrollAnalyticalWriter.Cell(PayrollAnalyticalWriter.Letters(periods.Length+5)+r2,g.Sum(x=>x.Importe),moneyStyle));
-r2++;}
-var total=new Row{RowIndex=r2};data.Append(total);total.Append(PayrollAnalyticalWriter.Cell("A"+r2,"Total general",headerStyle));
+for(int i=0;i<periods.Length;i++)row.Append(PayrollAnalyticalWriter.Cell(PayrollAnalyticalWriter.Letters(i+5)+rowNumber,lookup[periods[i]].Sum(x=>x.Importe),moneyStyle));
+row.Append(PayrollAnalyticalWriter.Cell(PayrollAnalyticalWriter.Letters(periods.Length+5)+rowNumber,g.Sum(x=>x.Importe),moneyStyle));
+rowNumber++;}
+var total=new Row{RowIndex=rowNumber};data.Append(total);total.Append(PayrollAnalyticalWriter.Cell("A"+rowNumber,"Total general",headerStyle));
 var full=rows.ToLookup(x=>x.NominaPeriodoPago);
-for(int i=0;i<periods.Length;i++)total.Append(PayrollAnalyticalWriter.Cell(PayrollAnalyticalWriter.Letters(i+5)+r2,full[periods[i]].Sum(x=>x.Importe),moneyStyle));
-total.Append(PayrollAnalyticalWriter.Cell(PayrollAnalyticalWriter.Letters(periods.Length+5)+r2,rows.Sum(x=>x.Importe),moneyStyle));
+for(int i=0;i<periods.Length;i++)total.Append(PayrollAnalyticalWriter.Cell(PayrollAnalyticalWriter.Letters(i+5)+rowNumber,full[periods[i]].Sum(x=>x.Importe),moneyStyle));
+total.Append(PayrollAnalyticalWriter.Cell(PayrollAnalyticalWriter.Letters(periods.Length+5)+rowNumber,rows.Sum(x=>x.Importe),moneyStyle));
 // The pivot location covers A8 through the last total cell. With 3 periods that is column I,
 // giving "A8:I" followed by the total row's number.
-pivot.Root!.Element(Ns+"location")!.SetAttributeValue("ref",$"A8:{PayrollAnalyticalWriter.Letters(periods.Length+5)}{r2}");Write(pivotPart,pivot);}
+pivot.Root!.Element(Ns+"location")!.SetAttributeValue("ref",$"A8:{PayrollAnalyticalWriter.Letters(periods.Length+5)}{rowNumber}");Write(pivotPart,pivot);}
 static XDocument Read(OpenXmlPart part){using var s=part.GetStream();return XDocument.Load(s);} static void Write(OpenXmlPart part,XDocument document){using var s=part.GetStream(System.IO.FileMode.Create,System.IO.FileAccess.Write);document.Save(s);}}}

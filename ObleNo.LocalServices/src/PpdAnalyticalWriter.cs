@@ -55,10 +55,10 @@ public sealed class PpdAnalyticalWriter : IPpdAnalyticalWriter
             var worksheetPart = (WorksheetPart)workbookPart.GetPartById(
                 knownSheets.Single(x => x.Name == "Integración").Id!);
             var data = worksheetPart.Worksheet.GetFirstChild<SheetData>()!;
-            var headerRow = data.Elements<Row>().FirstOrDefault(x => x.RowIndex == 2);
+            var styleRow = data.Elements<Row>().FirstOrDefault(x => x.RowIndex == 2);
             // Maps column letters of row 2 to their style, so new cells reuse the template's
             // formatting; without row 2 every cell gets style 0.
-            var styles = headerRow?.Elements<Cell>().ToDictionary(
+            var styles = styleRow?.Elements<Cell>().ToDictionary(
                 x => new string(((string)x.CellReference!).Where(char.IsLetter).ToArray()),
                 x => x.StyleIndex?.Value ?? 0U) ?? new Dictionary<string, uint>();
             // Every row below the header goes, including the template's sample rows, so only the

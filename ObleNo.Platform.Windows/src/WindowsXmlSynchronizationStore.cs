@@ -61,10 +61,10 @@ public sealed class WindowsXmlSynchronizationStore(DesktopSession session, strin
         if (parts.Any(Unsafe)) throw new WorkflowException("La API devolvió una ruta XML no válida.");
         var path = parts.Aggregate(root, Path.Combine);
         // Trailing separator prevents a sibling such as C:\ObleNo2 from passing the prefix check.
-        var base_ = Path.GetFullPath(root + Path.DirectorySeparatorChar);
+        var rootPrefix = Path.GetFullPath(root + Path.DirectorySeparatorChar);
         var full = Path.GetFullPath(path);
         // Second guard after full resolution, in case a segment still resolves outside Root.
-        if (!full.StartsWith(base_, StringComparison.OrdinalIgnoreCase))
+        if (!full.StartsWith(rootPrefix, StringComparison.OrdinalIgnoreCase))
             throw new WorkflowException("La ruta XML salió del directorio de ObleNo.");
         return full;
     }

@@ -449,7 +449,7 @@ public sealed class WindowsSatPortalAutomation : ISatPortalAutomation, IAsyncDis
     }
     private Task NavigateToLoginAsync(CancellationToken ct) => NavigateAndValidateAsync(
         Page(),
-        "https://portalcfdi.facturaelectronica.sat.gob.mx/",
+        InvoiceBase + "/",
         ct);
     private async Task<byte[]> ReadCaptchaAsync(CancellationToken ct) {
         var current = Page();
@@ -807,11 +807,11 @@ public sealed class WindowsSatPortalAutomation : ISatPortalAutomation, IAsyncDis
     /// dropped session. That order lets portal errors surface as retryable failures before an
     /// expired session is reported.
     /// </summary>
-    private async Task ClickSearchAsync(IPage page, string selector, CancellationToken ct) {
-        await page.Locator(selector).ClickAsync(new() { Force = true }).WaitAsync(ct);
-        await WaitPostbackAsync(page, ct);
-        await ValidatePortalResponseAsync(page, null, ct);
-        await EnsureSessionActiveAsync(page, ct);
+    private async Task ClickSearchAsync(IPage current, string selector, CancellationToken ct) {
+        await current.Locator(selector).ClickAsync(new() { Force = true }).WaitAsync(ct);
+        await WaitPostbackAsync(current, ct);
+        await ValidatePortalResponseAsync(current, null, ct);
+        await EnsureSessionActiveAsync(current, ct);
     }
     /// <summary>
     /// Pages without the ASP.NET AJAX Sys object pass at once. Otherwise this waits up to 60 s for
@@ -963,8 +963,7 @@ public sealed class WindowsSatPortalAutomation : ISatPortalAutomation, IAsyncDis
         authenticatedRfc=rfc;
         // The heartbeat uses its own page so reloading it never disturbs the main page in the
         // middle of a query.
-        var target=await (context ?? throw new WorkflowException("La sesión SAT no creó un contexto de navegación.")).NewPageAsync();
-        keepAlivePage=target;
+        keepAlivePage=await (context ?? throw new WorkflowException("La sesión SAT no creó un contexto de navegación.")).NewPageAsync();
         keepAlivePage.SetDefaultTimeout(30_000);
         keepAlivePage.SetDefaultNavigationTimeout(60_000);
         var response=await keepAlivePage.GotoAsync(InvoiceBase + "/",
