@@ -136,4 +136,22 @@ public sealed class UiTestsOnStandIn(StandInFixture standIn) : IDisposable
             cut.FindAll("article.income-month div[data-total] dd").Take(4).Select(x => x.TextContent)), TimeSpan.FromSeconds(10));
         Assert.Equal("enero", cut.Find("article.income-month h2").TextContent);
     }
+
+    [Fact]
+    public async Task Ws_sat_page_lists_a_request_stored_with_the_pending_label_once()
+    {
+        _ = standIn.App;
+        await using var context = new BunitContext();
+        context.JSInterop.Mode = JSRuntimeMode.Loose;
+        foreach (var service in StandInFixture.Register(root, new Dialogs(root))) context.Services.Add(service);
+        StandInFixture.SignIn(context.Services.GetRequiredService<DesktopSession>(), rfc: "BBB020202BBB");
+        lock (standIn.Store.WsSat)
+            standIn.Store.WsSat.AddRange([new() { Id = 900, RfcContribuyente = "BBB020202BBB", WsSatEstadoSolicitud = "Pendientes" },
+                new() { Id = 901, RfcContribuyente = "BBB020202BBB", WsSatEstadoSolicitud = "Terminada" }]);
+
+        var cut = context.Render<WsSat>();
+
+        cut.WaitForAssertion(() => Assert.Contains(cut.FindAll("option"), x => x.TextContent == "Terminada"), TimeSpan.FromSeconds(10));
+        Assert.Single(cut.FindAll("option"), x => x.TextContent == "Pendientes");
+    }
 }
