@@ -32,7 +32,9 @@ public sealed class UuidReportWriter : IUuidReportWriter, IGridReportWriter
         CancellationToken ct,
         string title)
     {
-        var accessors = ColumnCache<T>.Resolve(columns);
+        // Rows handed over as object are read through the runtime type of the first row.
+        var accessors = ColumnCache<T>.Resolve(columns,
+            typeof(T) == typeof(object) && rows.Count > 0 ? rows[0]!.GetType() : typeof(T));
         if (accessors.Length == 0)
         {
             throw new ArgumentException("Se requiere una columna.");
@@ -133,23 +135,25 @@ public sealed class UuidReportWriter : IUuidReportWriter, IGridReportWriter
         private static readonly ConcurrentDictionary<string, ColumnAccessor<T>[]> Cache =
             new(StringComparer.Ordinal);
 
-        public static ColumnAccessor<T>[] Resolve(IReadOnlyList<string> columns)
+        public static ColumnAccessor<T>[] Resolve(IReadOnlyList<string> columns, Type rowType)
         {
             // Columns are joined with the unit-separator character, so lists such as ["A","BC"]
             // and ["AB","C"] get different keys. Accessors are compiled once per row type and
             // column list, and the same instance serves every later call.
-            return Cache.GetOrAdd(string.Join('\u001F', columns), _ => columns.Select(Create).ToArray());
+            return Cache.GetOrAdd(rowType.FullName + '\u001E' + string.Join('\u001F', columns),
+                _ => columns.Select(name => Create(name, rowType)).ToArray());
         }
 
-        private static ColumnAccessor<T> Create(string name)
+        private static ColumnAccessor<T> Create(string name, Type rowType)
         {
             // The lookup is case-sensitive and public only, so a column name must match the
             // property exactly. Any unknown name fails the whole request.
-            var property = typeof(T).GetProperty(name)
+            var property = rowType.GetProperty(name)
                 ?? throw new ArgumentException("Columna no reconocida: " + name + ".");
             var parameter = Expression.Parameter(typeof(T), "row");
             var accessor = Expression.Lambda<Func<T, object?>>(
-                Expression.Convert(Expression.Property(parameter, property), typeof(object)),
+                Expression.Convert(Expression.Property(Expression.Convert(parameter, rowType), property),
+                    typeof(object)),
                 parameter).Compile();
             var type = Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
             // The tax code, rate and factor columns stay text and are never styled as money. This

@@ -70,6 +70,18 @@ public sealed class LocalServicesTests : IDisposable
     }
 
     [Fact]
+    public async Task Rows_handed_over_as_object_are_written_with_the_columns_of_their_type()
+    {
+        object[] rows = [new olstVisorSATIngresosRDetalle { UUID = "I-1", SubTotal = 1000m }, new olstVisorSATIngresosRDetalle { UUID = "I-2" }];
+        var columns = typeof(olstVisorSATIngresosRDetalle).GetProperties().Where(x => x.Name != "Id").Select(x => x.Name).ToArray();
+
+        var path = await services.GetRequiredService<GridReportService>().ExportAsync(rows, columns, "Integración IVA", default);
+
+        var sheet = Read(path, "Reporte");
+        Assert.Equal(["UUID", "I-1", "1000"], [sheet["A8"], sheet["A9"], sheet[sheet.Single(x => x.Value == "SubTotal").Key[..^1] + "9"]]);
+    }
+
+    [Fact]
     public async Task Payroll_analytical_workbook_fills_its_template()
     {
         var rows = new List<olstVisorSATNominasD>
@@ -82,7 +94,6 @@ public sealed class LocalServicesTests : IDisposable
         var path = await services.GetRequiredService<PayrollReportService>().AnalyticalAsync(result, null);
 
         Assert.EndsWith("AAA010101AAA_Nómina_Analítica_Emitidos_2024_Ejercicio.xlsx", path);
-        File.Copy(path, "/tmp/payroll-debug.xlsx", true);
         var data = Read(path, "Integración");
         Assert.Equal(["N-2", "1700"], [data[Column(data, "UUID") + "3"], data[Column(data, "Importe") + "3"]]);
         var summary = Read(path, "Resumen");
